@@ -8,7 +8,7 @@ namespace RemoteDesktop.Core.Session;
 
 using System.Buffers.Binary;
 using System.Text;
-using RemoteDesktop.Core.Capture;
+using MonitorInfo = RemoteDesktop.Shared.Models.MonitorInfo;
 
 public sealed class RecordingReader : IDisposable
 {

@@ -196,3 +196,47 @@ public class BrowseDirectoryResponse
     /// </summary>
     public string? ErrorMessage { get; set; }
 }
+
+/// <summary>
+/// One piece of a file on its way between viewer and agent.
+/// </summary>
+public class FileChunk
+{
+    public string TransferId { get; set; } = string.Empty;
+    public int ChunkIndex { get; set; }
+    public int TotalChunks { get; set; }
+    /// <summary>Byte position of Data in the file.</summary>
+    public long Offset { get; set; }
+    public byte[] Data { get; set; } = [];
+
+    /// <summary>
+    /// Follows from the index, so a sender cannot flag a chunk other than the last one.
+    /// </summary>
+    public bool IsLastChunk => ChunkIndex == TotalChunks - 1;
+}
+
+/// <summary>
+/// The outcome of a transfer, sent once at its end.
+/// </summary>
+public class FileTransferComplete
+{
+    public string TransferId { get; set; } = string.Empty;
+    public bool Success { get; set; }
+    public string? FilePath { get; set; }
+    /// <summary>SHA-256 of the whole file, hex.</summary>
+    public string? Checksum { get; set; }
+    public string? ErrorMessage { get; set; }
+}
+
+/// <summary>
+/// One entry of a remote directory listing.
+/// </summary>
+public class RemoteFileInfo
+{
+    public string Name { get; set; } = string.Empty;
+    public string FullPath { get; set; } = string.Empty;
+    public bool IsDirectory { get; set; }
+    public long Size { get; set; }
+    public DateTime LastModified { get; set; }
+    public FileAttributes Attributes { get; set; }
+}

@@ -35,3 +35,15 @@ public class MonitorInfo
     public int Right => Left + Width;
     public int Bottom => Top + Height;
 }
+
+/// <summary>
+/// Special monitor index values used when selecting a monitor
+/// </summary>
+public static class MonitorSelection
+{
+    /// <summary>Select the primary monitor</summary>
+    public const int Primary = -1;
+
+    /// <summary>Select all monitors as one virtual screen</summary>
+    public const int AllMonitors = -2;
+}

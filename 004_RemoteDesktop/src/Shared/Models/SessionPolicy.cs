@@ -4,23 +4,6 @@ using System.Text;
 namespace RemoteDesktop.Shared.Models;
 
 /// <summary>
-/// A capability the host can grant independently from interactive control.
-/// </summary>
-public enum SessionCapability
-{
-    View,
-    Control,
-    ClipboardRead,
-    ClipboardWrite,
-    TransferFiles,
-    Audio,
-    /// <summary>SendSAS (ctrl+alt+del). Part of the Control+ grant.</summary>
-    SecureAttention,
-    /// <summary>Out-of-band black-screen privacy. Part of the Control+ grant.</summary>
-    BlankScreen
-}
-
-/// <summary>
 /// Immutable capability policy for a remote session.
 /// </summary>
 public sealed record SessionPolicy
@@ -88,13 +71,13 @@ public sealed record SessionPolicy
 
         // Higher tiers are capped at Control+; never silently over-request authority
         // while preserving the requested level for diagnostics.
-        var request = (ConnectionPermissionLevel)Math.Min((int)requestedPermission, (int)ConnectionPermissionLevel.ControlPlus);
+        var request = (ConnectionPermissionLevel)Math.Min((int)requestedPermission, (int)ConnectionPermissionLevel.FullAccess);
         var granted = (ConnectionPermissionLevel)Math.Min((int)request, (int)maximumGrantedPermission);
         // Unspecified or local times are converted so the digest and expiry checks compare
         // consistent UTC ticks.
         var expiry = expiresAtUtc.Kind == DateTimeKind.Utc ? expiresAtUtc : expiresAtUtc.ToUniversalTime();
         bool control = granted >= ConnectionPermissionLevel.Control;
-        bool controlPlus = granted >= ConnectionPermissionLevel.ControlPlus;
+        bool controlPlus = granted >= ConnectionPermissionLevel.FullAccess;
         var policy = new SessionPolicy
         {
             CanView = true,

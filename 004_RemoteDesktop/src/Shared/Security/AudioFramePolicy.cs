@@ -109,7 +109,7 @@ public static class AudioFramePolicy
         // Codecs other than Pcm and Opus map to null and are rejected as invalid_codec.
         string? protocolCodec = frame.Codec switch
         {
-            AudioCodec.Pcm => "pcm",
+            AudioCodec.PCM => "pcm",
             AudioCodec.Opus => "opus",
             _ => null
         };

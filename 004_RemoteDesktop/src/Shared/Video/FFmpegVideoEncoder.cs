@@ -513,7 +513,7 @@ public unsafe partial class FFmpegVideoEncoder : IVideoEncoder
                 Data = encodedData,
                 Width = _settings.Width,
                 Height = _settings.Height,
-                FrameType = isKeyFrame ? FrameType.KeyFrame : FrameType.DeltaFrame,
+                FrameType = isKeyFrame ? FrameType.IFrame : FrameType.PFrame,
                 Codec = _settings.Codec,
                 Pts = _packet->pts,
                 Dts = _packet->dts,
@@ -575,7 +575,7 @@ public unsafe partial class FFmpegVideoEncoder : IVideoEncoder
                 Data = encodedData,
                 Width = _settings.Width,
                 Height = _settings.Height,
-                FrameType = (_packet->flags & ffmpeg.AV_PKT_FLAG_KEY) != 0 ? FrameType.KeyFrame : FrameType.DeltaFrame,
+                FrameType = (_packet->flags & ffmpeg.AV_PKT_FLAG_KEY) != 0 ? FrameType.IFrame : FrameType.PFrame,
                 Codec = _settings.Codec,
                 Pts = _packet->pts,
                 Dts = _packet->dts,
@@ -610,7 +610,7 @@ public unsafe partial class FFmpegVideoEncoder : IVideoEncoder
 
         var capability = BitrateCapability;
         // Rebuild-mode encoders return false so the caller knows to rebuild the encoder instead.
-        if (capability.Mode != BitrateApplyMode.Runtime)
+        if (capability.Mode != BitrateApplyMode.RuntimeReconfigure)
             return false;
 
         int previousBitrate = _settings.Bitrate;

@@ -66,11 +66,11 @@ internal class JpegFallbackEncoder : IVideoEncoder
         {
             // The bitmap is 32 bits per pixel, so the source rows are expected to be 4 bytes per
             // pixel.
-            using var bitmap = new Bitmap(_width, _height, PixelFormat.Format32bppRgb);
+            using var bitmap = new Bitmap(_width, _height, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
             var bitmapData = bitmap.LockBits(
                 new Rectangle(0, 0, _width, _height),
                 ImageLockMode.WriteOnly,
-                PixelFormat.Format32bppRgb);
+                System.Drawing.Imaging.PixelFormat.Format32bppRgb);
             
             try
             {

@@ -7,23 +7,6 @@ using RemoteDesktop.Shared.Video;
 namespace RemoteDesktop.Shared.WebRTC;
 
 /// <summary>
-/// Message types for DataChannel protocol.
-/// </summary>
-public enum DataChannelMessageType : byte
-{
-    Frame = 0x01,           // Screen capture frame (H.264 encoded)
-    Input = 0x02,           // Mouse/keyboard input
-    Clipboard = 0x03,       // Clipboard data
-    Ping = 0x04,            // Latency measurement request
-    Pong = 0x05,            // Latency measurement response
-    FileChunk = 0x06,       // File transfer data chunk
-    FileStart = 0x07,       // File transfer start (JSON FileStartInfo)
-    FileComplete = 0x08,    // File transfer complete (JSON FileTransferComplete)
-    FileCancel = 0x09,      // File transfer cancelled (JSON FileTransferCancel)
-    FileRequest = 0x0A,     // Agent requests file from viewer (JSON FileRequestInfo)
-}
-
-/// <summary>
 /// Helper class for serializing/deserializing DataChannel messages.
 /// </summary>
 public static class DataChannelProtocol

@@ -11,20 +11,6 @@ public enum TurnProvider
 }
 
 /// <summary>
-/// Signaling message type for WebRTC connection establishment
-/// </summary>
-public enum WebRTCSignalType
-{
-    Offer,
-    Answer,
-    IceCandidate,
-    IceGatheringComplete,
-    ConnectionStateChange,
-    DataChannelOpen,
-    DataChannelClose
-}
-
-/// <summary>
 /// ICE candidate transport policy mode.
 /// </summary>
 public enum IceTransportMode
@@ -34,16 +20,6 @@ public enum IceTransportMode
 
     /// <summary>Force relay-only transport through allocated TURN relay candidates.</summary>
     TurnOnly
-}
-
-/// <summary>
-/// Effective network path of the connection.
-/// </summary>
-public enum WebRTCRoute
-{
-    Unknown,
-    Direct,
-    TurnRelay
 }
 
 /// <summary>

@@ -1,1 +1,0 @@
-namespace RemoteDesktop.Core.Meeting;
