@@ -28,7 +28,7 @@ public partial class App : Application
 
         _running = mode switch
         {
-            StartMode.Kunde   => ClientMode.Start(this, autoStart: e.Args.Contains("--autostart", StringComparer.OrdinalIgnoreCase)),
+            StartMode.Kunde   => ClientMode.Start(this, autostart: e.Args.Contains("--autostart", StringComparer.OrdinalIgnoreCase)),
             StartMode.Support => AdminMode.Start(this),
             _ => null,
         };

@@ -5,6 +5,7 @@ using RemoteDesktop.Shared.Localization;
 using RemoteDesktop.Shared.Models;
 using RemoteDesktop.Shared.Protocol;
 using RemoteDesktop.Shared.Security;
+using ErrorMessages = RemoteDesktop.Shared.Models.ErrorMessages;
 
 namespace RemoteDesktop.Client.UI;
 
@@ -57,7 +58,7 @@ public partial class MainWindow : Window
             ShowActive(info);
 
             // در نشستِ فقط-چت برگهٔ چت نمایش داده می‌شود
-            if (info.Access == AccessLevel.Chat)
+            if (info.Access == AccessLevel.ChatOnly)
             {
                 Tabs.SelectedItem = ChatTab;
             }
@@ -146,7 +147,7 @@ public partial class MainWindow : Window
             ActiveText.Text = Loc.T(_active.Access switch
             {
                 AccessLevel.FullControl => "client.active.full",
-                AccessLevel.Chat => "client.active.chat",
+                AccessLevel.ChatOnly => "client.active.chat",
                 _ => "client.active.view",
             }, _active.AdminName);
             CodeText.Text = Loc.T("client.code", _active.VerificationCode);
@@ -157,8 +158,8 @@ public partial class MainWindow : Window
             Title = "Belleza  V 1.86";
             // Shutting down takes precedence over an ended-session reason, which takes precedence
             // over the default info text.
-            InfoText.Text = _status == ClientStatus.ShuttingDown
-                ? ErrorMessages.Text(ErrorCode.ShuttingDown)
+            InfoText.Text = _status == ClientStatus.Expired
+                ? ErrorMessages.Text(ErrorCode.Expired)
                 : _endedReason == ErrorCode.None
                     ? Loc.T("client.info")
                     : Loc.T("client.sessionEnded", ErrorMessages.Text(_endedReason));
@@ -171,15 +172,15 @@ public partial class MainWindow : Window
         StatusText.Text = Loc.T("client.status", StatusTexts.Text(s));
         StatusDot.Fill = s switch
         {
-            ClientStatus.Connected => Brushes.SeaGreen,
-            ClientStatus.InSession => Brushes.LimeGreen,
-            ClientStatus.ServerDown or ClientStatus.ShuttingDown => Brushes.IndianRed,
-            ClientStatus.Connecting or ClientStatus.Reconnecting or ClientStatus.Busy => Brushes.Orange,
+            ClientStatus.Ready => Brushes.SeaGreen,
+            ClientStatus.Active => Brushes.LimeGreen,
+            ClientStatus.ServerUnreachable or ClientStatus.Expired => Brushes.IndianRed,
+            ClientStatus.Connecting or ClientStatus.Reconnecting or ClientStatus.ConsentPending or ClientStatus.EstablishingP2P => Brushes.Orange,
             _ => Brushes.Gray,
         };
 
         // وقتی برنامه در حال پایان‌یافتن است، شناسه و رمز دیگر معتبر نیستند
-        if (s == ClientStatus.ShuttingDown)
+        if (s == ClientStatus.Expired)
         {
             NewPasswordButton.IsEnabled = false;
             CopyButton.IsEnabled = false;
@@ -264,7 +265,7 @@ public partial class MainWindow : Window
         PairMessage.Text = Loc.T(result switch
         {
             PairResult.Ok => "pair.ok",
-            PairResult.Own => "pair.err.own",
+            PairResult.OwnId => "pair.err.own",
             PairResult.AlreadyPaired => "pair.err.exists",
             PairResult.TooMany => "pair.err.tooMany",
             _ => "pair.err.id",

@@ -28,7 +28,7 @@ public partial class StartWindow : Window
         FlowDirection = Loc.IsRightToLeft
             ? System.Windows.FlowDirection.RightToLeft
             : System.Windows.FlowDirection.LeftToRight;
-        Title = "Belleza  V " + RemoteDesktop.Shared.ProductInfo.Version;
+        Title = "Belleza  V " + RemoteDesktop.Shared.Configuration.BellezaVersion.Number;
         SubTitle.Text = Loc.T("start.question");
         CustomerTitle.Text = Loc.T("start.customer.title");
         CustomerSub.Text = Loc.T("start.customer.sub");

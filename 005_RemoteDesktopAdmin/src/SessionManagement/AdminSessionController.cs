@@ -46,7 +46,7 @@ namespace RemoteDesktop.Admin.SessionManagement {
         public string? DisplayName { get; private set; }
         public string? OwnId { get; private set; }
         public AccessLevel Access { get; private set; } = AccessLevel.None;
-        public bool CanControl => IsRemoteControlActive && Access == AccessLevel.ControlAssigned;
+        public bool CanControl => IsRemoteControlActive && Access == AccessLevel.FullControl;
         /// <summary>
         /// Busy covers a pending request, a live peer and a session awaiting resume.
         /// </summary>
@@ -59,7 +59,7 @@ namespace RemoteDesktop.Admin.SessionManagement {
         }
 
         /// <summary>
-        /// Keys follow the enum name, e.g. ErrorCode.InvalidId gives "error.InvalidId".
+        /// Keys follow the enum name, e.g. ErrorCode.InvalidIdFormat gives "error.InvalidIdFormat".
         /// </summary>
         private static string Key(ErrorCode code) => "error." + code;
 
@@ -93,7 +93,7 @@ namespace RemoteDesktop.Admin.SessionManagement {
             try {
                 // A bad server setting makes the constructor throw; this is reported like an
                 // unreachable server.
-                sig = new SignalingClient(server, custom, fallback: BellezaServer.FallbackFor(server));
+                sig = new SignalingClient(server, custom, fallbackAddress: BellezaServer.FallbackFor(server));
             }
             catch (ArgumentException) {
                 return (false, Key(ErrorCode.ServerUnreachable));
@@ -101,9 +101,9 @@ namespace RemoteDesktop.Admin.SessionManagement {
             sig.MessageReceived += OnMessageAsync;
             sig.Disconnected += OnSignalingLost;
 
-            try { await sig.ConnectAsync(); }
+            try { await sig.ConnectAsync(CancellationToken.None); }
             catch (BellezaExpiredException) {
-                return (false, Key(ErrorCode.LinkExpired)); // ne reconnect smyčka
+                return (false, Key(ErrorCode.Expired)); // ne reconnect smyčka
             }
             catch (Exception) {
                 return (false, Key(ErrorCode.ServerUnreachable));
@@ -133,7 +133,7 @@ namespace RemoteDesktop.Admin.SessionManagement {
                 return (true, null);
             }
             var err = reply.GetPayload<ErrorPayload>();
-            var code = err?.Code ?? ErrorCode.AuthenticationFailed;
+            var code = err?.Code ?? ErrorCode.Unauthorized;
             await DropSignalingAsync();
             return (false, Key(code));
         }
@@ -141,7 +141,7 @@ namespace RemoteDesktop.Admin.SessionManagement {
         public async Task LogoutAsync() {
             _reconnectCts?.Cancel();
             _reconnectCts = null;
-            EndLocal(ErrorCode.SessionEnded, notifyServer: true);
+            EndLocal(ErrorCode.AdminEnded, notifyServer: true);
             await DropSignalingAsync();
         }
 
@@ -179,7 +179,7 @@ namespace RemoteDesktop.Admin.SessionManagement {
                     }
                     return;
                 }
-                if (key == Key(ErrorCode.LinkExpired)) break;
+                if (key == Key(ErrorCode.Expired)) break;
                 // Backoff waits 1, 2, 4, 8, 15, 15 s between attempts. While a session awaits
                 // resume it stays at 1 s so a login can land inside the resume window.
                 delay = _resume != null ? TimeSpan.FromSeconds(1)
@@ -210,13 +210,13 @@ namespace RemoteDesktop.Admin.SessionManagement {
             }
             if (IsBusy) {
                 // The status stays the same; the call only delivers the message key.
-                SetStatus(Status, Key(ErrorCode.AlreadyConnected));
+                SetStatus(Status, Key(ErrorCode.SessionAlreadyActive));
                 return;
             }
 
             var id = IdGenerator.Normalize(customerIdInput);
             if (!IdGenerator.IsValid(id)) {
-                SetStatus(AdminStatus.Error, Key(ErrorCode.InvalidId));
+                SetStatus(AdminStatus.Failed, Key(ErrorCode.InvalidIdFormat));
                 return;
             }
             string? pw = null;
@@ -224,12 +224,12 @@ namespace RemoteDesktop.Admin.SessionManagement {
             if (!chatOnly) {
                 pw = AccessPassword.Normalize(passwordInput);
                 if (!AccessPassword.IsValid(pw)) {
-                    SetStatus(AdminStatus.Error, "admin.passwordFormat");
+                    SetStatus(AdminStatus.Failed, "admin.passwordFormat");
                     return;
                 }
             }
 
-            SetStatus(AdminStatus.Requesting);
+            SetStatus(AdminStatus.SearchingId);
             await sig.SendAsync("admin.connectRequest", new ConnectRequestPayload(id, pw, chatOnly));
         }
 
@@ -239,15 +239,15 @@ namespace RemoteDesktop.Admin.SessionManagement {
             if (req != null && _signaling is { IsConnected: true }) {
                 _requestId = null;
                 await _signaling.SendAsync("admin.cancelRequest", new CancelRequestPayload(req));
-                SetStatus(AdminStatus.Ended, Key(ErrorCode.RequestCancelled));
+                SetStatus(AdminStatus.SessionEnded, Key(ErrorCode.RequestCancelled));
                 return;
             }
-            EndLocal(ErrorCode.SessionEnded, notifyServer: true);
+            EndLocal(ErrorCode.AdminEnded, notifyServer: true);
         }
 
         public void SendInput(ControlMessage m) {
             // Input goes out only with assigned control; frame acks go out at any access level.
-            if (m.IsInput && Access == AccessLevel.ControlAssigned)
+            if (m.IsInput && Access == AccessLevel.FullControl)
                 _p2p?.Peer.SendControl(m);
         }
 
@@ -260,10 +260,10 @@ namespace RemoteDesktop.Admin.SessionManagement {
             // A login still waiting gets an error envelope now, so AuthenticateAsync fails at once
             // with ServerUnreachable instead of waiting out its 20 s.
             _loginReply?.TrySetResult(ProtocolJson.Create("error",
-                new ErrorPayload(ErrorCode.ServerUnreachable, "disconnected")));
+                new ErrorPayload(ErrorCode.ServerUnreachable, "disconnected"), 0, 0));
             if (_requestId != null) {
                 _requestId = null;
-                SetStatus(AdminStatus.Error, Key(ErrorCode.ServerUnreachable));
+                SetStatus(AdminStatus.Failed, Key(ErrorCode.ServerUnreachable));
             }
             lock (_lock) {
                 var p2p = _p2p;
@@ -278,7 +278,7 @@ namespace RemoteDesktop.Admin.SessionManagement {
                 }
                 if (_resume is not null) { StartReconnect(); return; }
             }
-            EndLocal(ErrorCode.SessionInterrupted, notifyServer: false);
+            EndLocal(ErrorCode.ConnectionLost, notifyServer: false);
             SetStatus(AdminStatus.Offline, Key(ErrorCode.ServerUnreachable));
             SignalingLost?.Invoke();
             StartReconnect();
@@ -292,7 +292,7 @@ namespace RemoteDesktop.Admin.SessionManagement {
                 _resume ??= p2p.Session;
                 StartResumeTimer();
             }
-            p2p.Peer.Close(ErrorCode.SessionInterrupted, notifySession: false);
+            p2p.Peer.Close(ErrorCode.ConnectionLost, notifyRemote: false);
             p2p.Dispose();
             SetStatus(AdminStatus.Reconnecting, "admin.msg.reconnecting");
             // Fire-and-forget. It does nothing while signalling is down; the reconnect loop sends
@@ -333,11 +333,11 @@ namespace RemoteDesktop.Admin.SessionManagement {
             // ContinueWith observes the send task, so a failed send raises nothing; the end is
             // best-effort.
             if (sig?.IsConnected == true)
-                _ = sig.SendAsync("session.end", new SessionEndPayload(ErrorCode.SessionInterrupted),
+                _ = sig.SendAsync("session.end", new SessionEndPayload(ErrorCode.ConnectionLost),
                     s.SessionId, s.Token).ContinueWith(_ => { }, TaskScheduler.Default);
-            peer?.Close(ErrorCode.SessionInterrupted);
-            SetStatus(AdminStatus.Ended, Key(ErrorCode.SessionInterrupted));
-            SessionEnded?.Invoke(ErrorCode.SessionInterrupted);
+            peer?.Close(ErrorCode.ConnectionLost);
+            SetStatus(AdminStatus.SessionEnded, Key(ErrorCode.ConnectionLost));
+            SessionEnded?.Invoke(ErrorCode.ConnectionLost);
             // With signalling also down, the session end is followed by Offline; any reconnect
             // loop keeps running.
             if (sig?.IsConnected != true) {
@@ -392,7 +392,7 @@ namespace RemoteDesktop.Admin.SessionManagement {
                 fresh = CreateP2P(sig, s, r.Gen, r.Relay);
                 _p2p = fresh;
             }
-            dead?.Peer.Close(ErrorCode.SessionInterrupted, notifySession: false);
+            dead?.Peer.Close(ErrorCode.ConnectionLost, notifyRemote: false);
             dead?.Dispose();
             if (hadSession) SetStatus(AdminStatus.Reconnecting, "admin.msg.reconnecting");
             try {
@@ -400,7 +400,7 @@ namespace RemoteDesktop.Admin.SessionManagement {
             }
             catch (Exception) {
                 // Pád startu je selhání znovunavazování, ne tiché vyvázání.
-                OnP2PClosed(fresh, ErrorCode.ConnectionFailed);
+                OnP2PClosed(fresh, ErrorCode.P2PFailed);
             }
         }
 
@@ -430,7 +430,7 @@ namespace RemoteDesktop.Admin.SessionManagement {
         /// </summary>
         private void OnP2PClosed(AdminP2PSession p2p, ErrorCode reason) {
             // Přímé spojení selhalo dřív, než se ověřilo, a server nabízí relé → zkusit relé.
-            if (reason == ErrorCode.ConnectionFailed && p2p.Relay is null
+            if (reason == ErrorCode.P2PFailed && p2p.Relay is null
                 && p2p.Session.RelayAvailable
                 && !p2p.Peer.IsConnected && p2p.Peer.VerificationCode is null) {
                 RequestRelay(p2p);
@@ -440,7 +440,7 @@ namespace RemoteDesktop.Admin.SessionManagement {
             // Přerušení sítě u probíhající relace řeší automatické obnovení, nikoli
             // tvrdý konec.
             bool recoverable = _everActive
-                && reason is ErrorCode.ConnectionFailed or ErrorCode.SessionInterrupted;
+                && reason is ErrorCode.P2PFailed or ErrorCode.ConnectionLost;
 
             // Other reasons, or any failure before the first connect, end the session for good.
             if (recoverable) {
@@ -468,7 +468,7 @@ namespace RemoteDesktop.Admin.SessionManagement {
                 Interrupt(p2p);
             }
             else {
-                EndLocal(ErrorCode.ConnectionFailed, notifyServer: false, onlyIf: p2p);
+                EndLocal(ErrorCode.P2PFailed, notifyServer: false, onlyIf: p2p);
             }
         }
 
@@ -481,7 +481,7 @@ namespace RemoteDesktop.Admin.SessionManagement {
                     var i = env.GetPayload<RequestStatusPayload>();
                     // The request ID is kept so EndAsync can cancel it.
                     _requestId = i?.RequestId;
-                    SetStatus(AdminStatus.AwaitingAccept);
+                    SetStatus(AdminStatus.RequestSent);
                     break;
                 }
                 case "request.awaitingConsent":
@@ -490,7 +490,7 @@ namespace RemoteDesktop.Admin.SessionManagement {
                 case "request.declined": {
                     var d = env.GetPayload<RequestDeclinedPayload>();
                     _requestId = null;
-                    SetStatus(AdminStatus.Error, Key(d?.Reason ?? ErrorCode.AccessDenied));
+                    SetStatus(AdminStatus.Failed, Key(d?.Reason ?? ErrorCode.Declined));
                     break;
                 }
                 case "session.started":
@@ -537,13 +537,13 @@ namespace RemoteDesktop.Admin.SessionManagement {
                         && (_p2p != null || _resume != null)) {
                         // A suspension during resume is reported as an interruption, not as the
                         // server's code.
-                        EndLocal(_resume != null ? ErrorCode.SessionInterrupted : err.Code,
+                        EndLocal(_resume != null ? ErrorCode.ConnectionLost : err.Code,
                             notifyServer: false);
                         break;
                     }
                     // Other errors are shown only while a connect request is in flight.
-                    if (Status is AdminStatus.Requesting or AdminStatus.AwaitingAccept)
-                        SetStatus(AdminStatus.Error, Key(err.Code));
+                    if (Status is AdminStatus.SearchingId or AdminStatus.RequestSent)
+                        SetStatus(AdminStatus.Failed, Key(err.Code));
                     break;
                 }
             }
@@ -563,13 +563,13 @@ namespace RemoteDesktop.Admin.SessionManagement {
                 p2p = CreateP2P(sig, s, 0);
                 _p2p = p2p;
             }
-            SetStatus(AdminStatus.Connecting);
+            SetStatus(AdminStatus.EstablishingP2P);
             try {
                 await p2p.StartAsync();
             }
             catch (Exception) {
                 // Pád startu ukončí relaci s viditelnou chybou, admin nečeká bez vysvětlení.
-                EndLocal(ErrorCode.ConnectionFailed, notifyServer: true, onlyIf: p2p);
+                EndLocal(ErrorCode.P2PFailed, notifyServer: true, onlyIf: p2p);
             }
         }
 
@@ -583,7 +583,7 @@ namespace RemoteDesktop.Admin.SessionManagement {
                 resumed = _everActive;
                 _everActive = true;
             }
-            p2p.SafeSend("session.connected");
+            p2p.SafeSend("session.connected", null);
             SetStatus(AdminStatus.Connected);
             // The placeholder "—" stands in when the peer reports no verification code.
             Connected?.Invoke(p2p.Peer.VerificationCode ?? "—", path, Access, resumed);
@@ -612,11 +612,11 @@ namespace RemoteDesktop.Admin.SessionManagement {
                         s.SessionId, s.Token).ContinueWith(_ => { }, TaskScheduler.Default); // best-effort
             }
             p2p?.Close(reason);
-            // ConnectionFailed shows as Error; every other reason shows as Ended.
-            if (reason == ErrorCode.ConnectionFailed) {
-                SetStatus(AdminStatus.Error, Key(ErrorCode.ConnectionFailed));
+            // P2PFailed shows as Failed; every other reason shows as SessionEnded.
+            if (reason == ErrorCode.P2PFailed) {
+                SetStatus(AdminStatus.Failed, Key(ErrorCode.P2PFailed));
             } else {
-                SetStatus(AdminStatus.Ended, Key(reason));
+                SetStatus(AdminStatus.SessionEnded, Key(reason));
             }
             SessionEnded?.Invoke(reason);
         }

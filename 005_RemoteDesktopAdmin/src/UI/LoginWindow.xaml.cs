@@ -1,5 +1,6 @@
 using System.Windows;
 using RemoteDesktop.Admin.SessionManagement;
+using RemoteDesktop.Shared.Configuration;
 using RemoteDesktop.Shared.Localization;
 
 namespace RemoteDesktop.Admin.UI;
@@ -29,7 +30,7 @@ public partial class LoginWindow : Window
     private void ApplyTexts()
     {
         FlowDirection = Loc.IsRightToLeft ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
-        Title = Loc.T("admin.title") + $"  V {AppVersion.Full}";
+        Title = Loc.T("admin.title") + $"  V {BellezaVersion.Number}";
         SubTitle.Text = Loc.T("admin.login.subtitle");
         NameLabel.Text = Loc.T("admin.login.name");
         GoButton.Content = Loc.T("admin.login.go");

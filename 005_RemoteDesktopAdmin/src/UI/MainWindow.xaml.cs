@@ -52,12 +52,12 @@ namespace RemoteDesktop.Admin.UI
                 _session = (code, path, access);
                 AccessText.Foreground = access switch
                 {
-                    AccessLevel.Full => Brushes.SeaGreen,
-                    AccessLevel.Chat => Brushes.SteelBlue,
+                    AccessLevel.FullControl => Brushes.SeaGreen,
+                    AccessLevel.ChatOnly => Brushes.SteelBlue,
                     _ => Brushes.DarkOrange,
                 };
                 ShowSession();
-                _messageKey = access == AccessLevel.Chat ? "admin.msg.chatOnly" : "admin.waitingImage";
+                _messageKey = access == AccessLevel.ChatOnly ? "admin.msg.chatOnly" : "admin.waitingImage";
                 ShowMessage();
                 // A resumed session keeps its chat history.
                 if (!resumed)
@@ -65,7 +65,7 @@ namespace RemoteDesktop.Admin.UI
                     Chat.Clear();
                 }
                 Chat.SetActive(true);
-                if (access == AccessLevel.Chat)
+                if (access == AccessLevel.ChatOnly)
                 {
                     Chat.FocusInput();
                     return;
@@ -136,8 +136,8 @@ namespace RemoteDesktop.Admin.UI
 
             AccessText.Text = Loc.T(session.Access switch
             {
-                AccessLevel.Full => "admin.access.full",
-                AccessLevel.Chat => "admin.access.chat",
+                AccessLevel.FullControl => "admin.access.full",
+                AccessLevel.ChatOnly => "admin.access.chat",
                 _ => "admin.access.view",
             });
             CodeText.Text = Loc.T("admin.code", session.Code);
@@ -249,14 +249,14 @@ namespace RemoteDesktop.Admin.UI
             StatusDot.Fill = s switch
             {
                 AdminStatus.Connected => Brushes.LimeGreen,
-                AdminStatus.Ready or AdminStatus.Ended => Brushes.SeaGreen,
+                AdminStatus.Ready or AdminStatus.SessionEnded => Brushes.SeaGreen,
                 AdminStatus.Failed => Brushes.IndianRed,
                 AdminStatus.Offline => Brushes.Gray,
                 _ => Brushes.Orange,
             };
 
-            var busy = s is AdminStatus.Connecting or AdminStatus.Requesting or AdminStatus.AwaitingConsent
-                or AdminStatus.Establishing or AdminStatus.Connected or AdminStatus.Reconnecting;
+            var busy = s is AdminStatus.EstablishingP2P or AdminStatus.SearchingId or AdminStatus.AwaitingConsent
+                or AdminStatus.RequestSent or AdminStatus.Connected or AdminStatus.Reconnecting;
             // Offline is not busy, yet connecting stays disabled.
             ConnectButton.IsEnabled = !busy && s != AdminStatus.Offline;
             ChatOnlyButton.IsEnabled = ConnectButton.IsEnabled;
@@ -278,7 +278,7 @@ namespace RemoteDesktop.Admin.UI
                 : s switch
                 {
                     AdminStatus.AwaitingConsent => "admin.msg.awaitingConsent",
-                    AdminStatus.Establishing => "admin.msg.establishing",
+                    AdminStatus.EstablishingP2P => "admin.msg.establishing",
                     _ => _messageKey,
                 };
             ShowMessage();

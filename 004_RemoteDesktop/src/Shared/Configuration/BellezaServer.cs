@@ -31,6 +31,11 @@ public static class BellezaServer
     }
 
     /// <summary>
+    /// Stands for the process arguments where a host passes them another way (the tests do).
+    /// </summary>
+    internal static string[]? CommandLine { get; set; }
+
+    /// <summary>
     /// The address belleza connects to, optionally overridden on the command line
     /// with <c>--testserver</c> followed by a ws or wss address.
     /// </summary>
@@ -43,7 +48,7 @@ public static class BellezaServer
     /// </returns>
     public static (System.Uri Uri, bool AllowCleartext) Resolve(string[]? args = null)
     {
-        var source = args ?? System.Environment.GetCommandLineArgs();
+        var source = args ?? CommandLine ?? System.Environment.GetCommandLineArgs();
         // Only the first --testserver counts.
         var index = System.Array.IndexOf(source, "--testserver");
         // A flag with no value after it, an unparsable value or any other scheme falls back to the

@@ -10,5 +10,7 @@ public enum AccessLevel
     /// <summary>Full control of the mouse and keyboard.</summary>
     FullControl,
     /// <summary>A text conversation only — no screen and no control of anything.</summary>
-    ChatOnly
+    ChatOnly,
+    /// <summary>No session, so no access.</summary>
+    None
 }

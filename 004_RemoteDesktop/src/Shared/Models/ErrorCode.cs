@@ -33,5 +33,9 @@ public enum ErrorCode
     TooManyWrongPasswords,
     NameRequired,
     /// <summary>This build is past its date.</summary>
-    Expired
+    Expired,
+    /// <summary>The session gave way to a newer one.</summary>
+    AnotherSessionStarted,
+    /// <summary>The server has suspended this admin's service.</summary>
+    ServiceSuspended
 }

@@ -2,7 +2,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 
-namespace RemoteDesktop.Agent.Services;
+namespace RemoteDesktop.Shared.Video;
 
 /// <summary>
 /// Enforces the encoded-JPEG byte budget before the frame enters the agent's
