@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Timer = System.Threading.Timer;
 
 namespace RemoteDesktop.Agent.Services;
 
@@ -169,7 +170,7 @@ public class AutoUpdateService
             await RemoteDesktop.Shared.Security.UpdateDownloadPolicy.CopyToAsync(
                 responseStream,
                 fileStream,
-                token: bodyCts.Token);
+                cancellationToken: bodyCts.Token);
             await fileStream.FlushAsync(bodyCts.Token);
             // The file is closed before hashing and before the script runs, because both reopen it
             // by path.

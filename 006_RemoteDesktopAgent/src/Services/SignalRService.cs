@@ -117,7 +117,7 @@ namespace RemoteDesktop.Agent.Services
         public bool StrictNoPlaintextFallback { get; set; }
         /// <summary>Set once the secure session was established; blocks plaintext downgrade.</summary>
         public bool EverSecure { get; private set; }
-        public EncryptionState EncryptionState => _secureSession?.State ?? EncryptionState.NotInitialized;
+        public EncryptionState EncryptionState => _secureSession?.State ?? EncryptionState.None;
         public HubConnection HubConnection => _connection;
         internal string CurrentEncryptionSessionId
         {
@@ -448,14 +448,14 @@ namespace RemoteDesktop.Agent.Services
                 });
                 _connection.On<ClipboardSyncSettings>("ReceiveClipboardSettings", (settings) =>
                 {
-                    Console.WriteLine($"Clipboard settings received: Enabled={settings.Enabled}, Direction={settings.Direction}");
+                    Console.WriteLine($"Clipboard settings received: Enabled={settings.Direction != ClipboardSyncDirection.Disabled}, Direction={settings.Direction}");
                     OnClipboardSettingsReceived?.Invoke(settings);
                 });
 
                 // Chat handlers
                 _connection.On<ChatMessage>("ReceiveChatMessage", (message) =>
                 {
-                    Console.WriteLine($"Chat message received from {message.SenderName}: {message.Text?.Length ?? 0} chars");
+                    Console.WriteLine($"Chat message received from {message.Sender}: {message.Content?.Length ?? 0} chars");
                     OnChatMessageReceived?.Invoke(message);
                 });
 
@@ -1028,7 +1028,7 @@ namespace RemoteDesktop.Agent.Services
                         throw new InvalidOperationException("No local controller-verification UI is available.");
                     }
                     // All prompts share one two-minute deadline. When it expires, WaitAsync throws
-                    // OperationCanceledException, which is mapped to ApprovalTimedOut.
+                    // OperationCanceledException, which is mapped to TimedOut.
                     using var promptDeadline = new CancellationTokenSource(TimeSpan.FromMinutes(2));
                     approved = true;
                     foreach (var handler in handlers)
@@ -1057,17 +1057,17 @@ namespace RemoteDesktop.Agent.Services
                     {
                         // If the session changed while the prompt was open, the approval applies
                         // to a challenge that is no longer current, and it is reported as
-                        // StaleChallenge.
+                        // SessionEnded.
                         if (_currentSessionId != sessionId || _secureSession != secureSession)
                         {
-                            rejectionReason = PeerIdentityRejectionReason.StaleChallenge;
+                            rejectionReason = PeerIdentityRejectionReason.SessionEnded;
                             approved = false;
                             return;
                         }
                     }
                     if (!secureSession.ApprovePeerIdentity(out var confirm))
                     {
-                        rejectionReason = PeerIdentityRejectionReason.StaleChallenge;
+                        rejectionReason = PeerIdentityRejectionReason.SessionEnded;
                         approved = false;
                         return;
                     }
@@ -1085,7 +1085,7 @@ namespace RemoteDesktop.Agent.Services
                 }
                 catch (OperationCanceledException)
                 {
-                    rejectionReason = PeerIdentityRejectionReason.ApprovalTimedOut;
+                    rejectionReason = PeerIdentityRejectionReason.TimedOut;
                     approved = false;
                 }
                 catch (Exception exception)
@@ -1623,7 +1623,7 @@ namespace RemoteDesktop.Agent.Services
                     RequireEncryption || encryptedOnly,
                     _secureSession?.IsSecure ?? false,
                     _secureSession?.IsBlockedPendingPeerApproval ?? false);
-                if (mode == E2ESendMode.Held) return;
+                if (mode == E2ESendMode.Hold) return;
                 // The frame's SessionId is set to the session it is sent under, before it is
                 // serialized, plain or encrypted.
                 frame.SessionId = sessionId;
@@ -1682,7 +1682,7 @@ namespace RemoteDesktop.Agent.Services
                 // flag. Held items go into the newest-only hold and are sent from
                 // OnSecureSessionStateChanged once encryption is established.
                 mode = E2ESendPolicy.Decide(RequireEncryption, _secureSession?.IsSecure ?? false, elapsedSinceStreamStartMs, 5000, StrictNoPlaintextFallback, _secureSession?.IsBlockedPendingPeerApproval ?? false);
-                if (mode == E2ESendMode.Held) { _clipboardHold.Hold(data); return; }
+                if (mode == E2ESendMode.Hold) { _clipboardHold.Hold(data); return; }
                 if (mode == E2ESendMode.Encrypted)
                     encrypted = _secureSession.EncryptMessage("ClipboardData", data);
                 else

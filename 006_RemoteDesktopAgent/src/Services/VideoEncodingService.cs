@@ -103,10 +103,10 @@ public sealed class VideoEncodingService : IDisposable
             };
 
             _activityDetection = new ActivityDetectionService(
-                activeFps: 15,
-                idleFps: frameRate,
-                idleThresholdMs: 10000,
-                changeThreshold: 0.3
+                minFps: 15,
+                maxFps: frameRate,
+                idleTimeoutMs: 10000,
+                changeThresholdPercent: 0.3
             );
             _activityDetection.OnFpsChanged += newFps => OnActivityFpsChanged?.Invoke(newFps);
 
@@ -180,10 +180,10 @@ public sealed class VideoEncodingService : IDisposable
             };
 
             _activityDetection = new ActivityDetectionService(
-                activeFps: 15,
-                idleFps: frameRate,
-                idleThresholdMs: 10000,
-                changeThreshold: 0.3
+                minFps: 15,
+                maxFps: frameRate,
+                idleTimeoutMs: 10000,
+                changeThresholdPercent: 0.3
             );
             _activityDetection.OnFpsChanged += (newFps) => OnActivityFpsChanged?.Invoke(newFps);
         }
@@ -218,7 +218,7 @@ public sealed class VideoEncodingService : IDisposable
     ///          supported).</returns>
     public bool ForceCodecSwitch(VideoCodec targetCodec, int jpegQuality = 90)
     {
-        if (targetCodec != VideoCodec.JPEG)
+        if (targetCodec != VideoCodec.Jpeg)
         {
             Console.WriteLine($"[Agent/Codec] Switch to {targetCodec} requested but not supported yet — ignoring");
             return false;
@@ -228,7 +228,7 @@ public sealed class VideoEncodingService : IDisposable
         // UpdateSettings never lands on the disposed encoder.
         lock (_encoderResetLock)
         {
-            if (_encoder != null && _encoder.Codec == VideoCodec.JPEG)
+            if (_encoder != null && _encoder.Codec == VideoCodec.Jpeg)
             {
                 Console.WriteLine("[Agent/Codec] Already on JPEG — forcing keyframe only");
                 _forceNextKeyFrame = true;
@@ -404,7 +404,7 @@ public sealed class VideoEncodingService : IDisposable
                 return EncoderBitrateApplyResult.None;
 
             // Prefer a runtime reconfigure over recreating the encoder.
-            if (capability.Mode == BitrateApplyMode.RuntimeKeyframed)
+            if (capability.Mode == BitrateApplyMode.RuntimeReconfigure)
             {
                 if (ffmpegEncoder.UpdateSettings(bitrate: latest))
                 {

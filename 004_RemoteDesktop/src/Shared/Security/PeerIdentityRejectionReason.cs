@@ -11,5 +11,7 @@ public enum PeerIdentityRejectionReason
     UserRejected = 0,
     TimedOut = 1,
     TrustPersistenceFailed = 2,
-    SessionEnded = 3
+    SessionEnded = 3,
+    /// <summary>The local prompt could not be shown or the approved key could not be kept.</summary>
+    PromptFailed = 4
 }

@@ -18,5 +18,7 @@ public enum EncoderPreset
     /// <summary>Higher quality, more latency</summary>
     Slow,
     /// <summary>Highest quality, longest encoding time</summary>
-    Placebo
+    Placebo,
+    /// <summary>Between VeryFast and Medium (x264 "fast"; NVENC p4)</summary>
+    Fast
 }
