@@ -46,6 +46,7 @@ public class ProtocolTests
         Assert.False(g.Check(E(1, TimeSpan.Zero), now));                 // replay
         Assert.False(g.Check(E(5, TimeSpan.FromMinutes(11)), now));      // too old
         Assert.False(g.Check(E(5, TimeSpan.FromMinutes(-11)), now));     // too far ahead
+        Assert.False(g.Check(new SignalingEnvelope { Seq = 5, Ts = long.MaxValue }, now)); // beyond the calendar
         Assert.True(g.Check(E(2, TimeSpan.FromMinutes(-9)), now));       // rejected 5 did not advance
         Assert.Equal(2, g.LastSeq);
     }

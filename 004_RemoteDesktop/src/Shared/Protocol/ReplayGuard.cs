@@ -25,10 +25,10 @@ public sealed class ReplayGuard
         if (env.Seq <= _lastSeq)
             return false;
 
-        var ts = DateTimeOffset.FromUnixTimeMilliseconds(env.Ts);
-        // Duration() makes the window symmetric: with 10 minutes, a Ts up to 10 minutes in the
-        // past or future passes.
-        if ((now - ts).Duration() > _maxSkew)
+        // The distance is taken both ways: with 10 minutes, a Ts up to 10 minutes in the past or
+        // future passes. It is compared in milliseconds, so a Ts beyond the calendar's range is
+        // refused like any other stale one.
+        if (Math.Abs((double)env.Ts - now.ToUnixTimeMilliseconds()) > _maxSkew.TotalMilliseconds)
             return false;
 
         // Only a message that passed both checks advances _lastSeq.
