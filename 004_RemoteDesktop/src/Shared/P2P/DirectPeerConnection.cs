@@ -8,6 +8,7 @@ using RemoteDesktop.Shared.Models;
 using RemoteDesktop.Shared.Protocol;
 using SIPSorcery.Net;
 using SIPSorcery.Sys;
+using ChatMessage = RemoteDesktop.Shared.Protocol.ChatMessage;
 
 namespace RemoteDesktop.Shared.P2P;
 

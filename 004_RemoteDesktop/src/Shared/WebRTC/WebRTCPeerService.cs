@@ -421,7 +421,7 @@ public class WebRTCPeerService : IDisposable
                 {
                     _framesReceived++;
                     OnFrameReceived?.Invoke(
-                        frameData.Value.Data,
+                        frameData.Value.FrameData,
                         frameData.Value.Width,
                         frameData.Value.Height,
                         frameData.Value.Codec,
