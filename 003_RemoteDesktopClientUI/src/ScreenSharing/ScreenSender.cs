@@ -7,6 +7,7 @@ using RemoteDesktop.Client.SessionManagement;
 using RemoteDesktop.Shared.P2P;
 using RemoteDesktop.Shared.Protocol;
 using RemoteDesktop.Shared.Video;
+using PixelFormat = System.Drawing.Imaging.PixelFormat;
 
 namespace RemoteDesktop.Client.ScreenSharing;
 

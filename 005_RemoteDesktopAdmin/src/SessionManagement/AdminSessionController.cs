@@ -10,6 +10,7 @@ using RemoteDesktop.Shared.Models;
 using RemoteDesktop.Shared.P2P;
 using RemoteDesktop.Shared.Protocol;
 using RemoteDesktop.Shared.Security;
+using ChatMessage = RemoteDesktop.Shared.Protocol.ChatMessage;
 
 namespace RemoteDesktop.Admin.SessionManagement {
 
