@@ -22,6 +22,10 @@ public static class Program
     private static readonly SystemTrayService _tray = new();
     private static readonly AudioCaptureService _audio = new();
     private static readonly VideoEncodingService _video = new();
+    private static readonly ScreenCaptureService _capture = new(_video);
+    private static readonly InputInjectionService _input = new(() => _capture.CaptureBounds);
+    private static readonly ClipboardService _clipboard = new(() => SessionAllows(SessionCapability.ClipboardRead));
+    private static readonly ScreenBlankingService _blanking = new();
     private static ConfigurationService _config = null!;
     private static AppSettings _settings = null!;
     private static FileTransferService _files = null!;
@@ -30,6 +34,8 @@ public static class Program
     private static WebRTCAgentService? _webRtc;
     private static AutoUpdateService? _update;
     private static string? _sessionId;
+    private static SessionPolicy? _policy;
+    private static readonly System.Diagnostics.Stopwatch _sessionClock = new();
     private static SignalRService? _connectingHub;
     private static readonly object _gate = new();
     private static volatile bool _exiting;
@@ -39,6 +45,8 @@ public static class Program
 
     public static async Task Main()
     {
+        // Capture and input work in physical pixels on every monitor.
+        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         _config = new ConfigurationService(ConfigurationService.DefaultFilePath);
         var logDirectory = Path.Combine(Path.GetDirectoryName(_config.FilePath)!, "Logs");
         Directory.CreateDirectory(logDirectory);
@@ -64,6 +72,13 @@ public static class Program
         _audio.Initialize();
         _audio.OnAudioFrameCaptured += frame => { if (_sessionId is { } sid) _ = _signalR?.SendAudioFrameAsync(sid, frame); };
         _telemetry = new TelemetryCollectorService(() => _signalR?.HubConnection, _settings.PersistentAgentId);
+        _clipboard.OnLocalClipboardChanged += data =>
+        {
+            if (_sessionId is not { } sid) return;
+            data.SessionId = sid;
+            _ = _signalR?.SendClipboardDataAsync(sid, data, _sessionClock.ElapsedMilliseconds);
+        };
+        _clipboard.Start();
 
         _ = StartHubAsync();
 
@@ -75,12 +90,28 @@ public static class Program
         _audio.Dispose();
         _video.Dispose();
         _files.Dispose();
+        _clipboard.Dispose();
         _tray.Dispose();
         _log.Dispose();
     }
 
     private static bool FilesAllowed => LocalAgentFeaturePolicy.Allows(_settings.Agent, SessionCapability.TransferFiles);
     private static bool AudioAllowed => LocalAgentFeaturePolicy.Allows(_settings.Agent, SessionCapability.Audio);
+
+    /// <summary>
+    /// The running session's grant (StartStreaming's policy) for one capability, read as 001's agent
+    /// reads it: bound to this session, version 1, with a lease, unexpired, digest intact — and not
+    /// switched off in the local settings.
+    /// </summary>
+    private static bool SessionAllows(SessionCapability capability) =>
+        _sessionId is { } sessionId && _policy is { } policy
+        && policy.SessionId == sessionId
+        && policy.Version == SessionPolicy.CurrentVersion
+        && policy.AgentLeaseGeneration > 0
+        && policy.ExpiresAtUtc > DateTime.UtcNow
+        && policy.HasValidDigest()
+        && policy.Allows(capability)
+        && LocalAgentFeaturePolicy.Allows(_settings.Agent, capability);
 
     /// <summary>Creates the hub client for the configured server URL and connects it.</summary>
     private static async Task StartHubAsync()
@@ -139,6 +170,7 @@ public static class Program
                     if (_webRtc != null) await _webRtc.DisposeAsync();
                     _webRtc = new WebRTCAgentService(s.HubConnection) { RequireEncryption = true };
                     _webRtc.OnKeyFrameRequestedByPeer += _video.RequestKeyFrame;
+                    _webRtc.OnInputReceived += command => { if (SessionAllows(SessionCapability.Control)) _input.Inject(command); };
                     _tray.UpdateState(TrayState.Connected);
                     Log($"Connected and registered with {_settings.Server.Url}");
                     return;
@@ -170,7 +202,8 @@ public static class Program
             OperatingSystem = RuntimeInformation.OSDescription,
             ScreenWidth = screen.Width,
             ScreenHeight = screen.Height,
-            RequiresApproval = _settings.RequiresConnectionApproval
+            RequiresApproval = _settings.RequiresConnectionApproval,
+            Monitors = ScreenCaptureService.GetMonitors()
         };
     }
 
@@ -228,32 +261,47 @@ public static class Program
             Log($"Session {sessionId} started by {clientId}");
             // A repeated activation keeps the running session; another session replaces it.
             s.ActivateSession(sessionId, requireEncryption: true, strictNoPlaintextFallback: true);
+            // A renewed grant for the running session replaces the old one.
+            _policy = policy;
             if (_sessionId == sessionId) return;
             if (_sessionId is { } previous) await EndLocalSessionAsync(previous);
             _sessionId = sessionId;
             if (_webRtc != null) await _webRtc.InitializeAsync(sessionId);
-            if (_video.Encoder == null)
-            {
-                var screen = Screen.PrimaryScreen?.Bounds ?? Rectangle.Empty;
-                _video.Initialize(screen.Width, screen.Height, _settings.Capture.FrameRate, _settings.Capture.Quality);
-            }
+            // The capture loop opens the encoder at the selected monitor's size.
             _video.ResetForNewSession();
+            _sessionClock.Restart();
             _telemetry.Start(sessionId);
             _ = _telemetry.SendHardwareInfoAsync(sessionId);
             SessionBanner.Show(clientId, () => _ = DisconnectSessionAsync());
             _tray.UpdateState(TrayState.SessionActive, clientId);
 
-            // ── Screen capture, input injection, clipboard, blanking and SAS join here ──
-            // (OnInputReceived, OnMonitorSwitchRequested, OnClipboardDataReceived,
-            // OnClipboardSettingsReceived, OnScreenBlankingChanged, OnSecureAttentionRequested,
-            // webRtc.OnInputReceived; frames go out through _video.Encoder → _webRtc.TrySendFrameAsync
-            // or s.SendEncryptedFrameAsync.)
+            // ── Screen capture; input, clipboard, blanking and SAS are wired below and in ConnectLoopAsync ──
+            await _capture.StartAsync(sessionId, s, () => _webRtc, _settings.Capture.FrameRate, _settings.Capture.Quality,
+                () => SessionAllows(SessionCapability.View));
         };
         s.OnStopStreaming += EndLocalSessionAsync;
         s.OnSessionEnded += (sessionId, reason) =>
         {
             Log($"Session {sessionId} ended: {reason}");
             return EndLocalSessionAsync(sessionId);
+        };
+
+        // ── Screen, input, clipboard, blanking and Ctrl+Alt+Del, each as the session's policy allows ──
+        s.OnMonitorSwitchRequested += (sessionId, monitorIndex) =>
+        {
+            if (sessionId == _sessionId && SessionAllows(SessionCapability.View)) _capture.SwitchMonitor(monitorIndex);
+            return Task.CompletedTask;
+        };
+        s.OnInputReceived += (sessionId, command) =>
+        {
+            if (sessionId == _sessionId && SessionAllows(SessionCapability.Control)) _input.Inject(command);
+        };
+        s.OnClipboardDataReceived += data => { if (SessionAllows(SessionCapability.ClipboardWrite)) _clipboard.SetLocal(data); };
+        s.OnClipboardSettingsReceived += settings => _clipboard.Settings = settings;
+        s.OnScreenBlankingChanged += enabled => _blanking.SetBlanked(enabled && SessionAllows(SessionCapability.BlankScreen));
+        s.OnSecureAttentionRequested += sessionId =>
+        {
+            if (sessionId == _sessionId && SessionAllows(SessionCapability.SecureAttention)) SecureAttentionService.Send();
         };
 
         // ── Files ──
@@ -306,8 +354,8 @@ public static class Program
         s.OnFrameAckReceived += (frameNumber, clientTimestampMs) => _video.BitrateController?.RecordFrameAckByTime(frameNumber, clientTimestampMs);
         s.OnKeyFrameRequested += _video.RequestKeyFrame;
         s.OnCodecChangeRequested += (_, codec, _) => _video.ForceCodecSwitch((VideoCodec)codec);
-        s.OnBandwidthCapChanged += capBps => _video.BitrateController?.SetBandwidthCap(capBps);
-        s.OnQualityPresetChanged += preset => _video.BitrateController?.ApplyPreset(QualityPresetExtensions.Parse(preset));
+        s.OnBandwidthCapChanged += capBps => { if (SessionAllows(SessionCapability.View)) _video.BitrateController?.SetBandwidthCap(capBps); };
+        s.OnQualityPresetChanged += preset => { if (SessionAllows(SessionCapability.View)) _video.BitrateController?.ApplyPreset(QualityPresetExtensions.Parse(preset)); };
 
         // ── Server notices ──
         s.OnRemoteCommandRequested += (commandId, _, _) =>
@@ -355,6 +403,11 @@ public static class Program
             if (_sessionId != sessionId) return;
             _sessionId = null;
         }
+        // Nothing the viewer pressed stays down, and the local screen comes back.
+        _input.ReleaseAll();
+        await _capture.StopAsync();
+        _blanking.SetBlanked(false);
+        _clipboard.Settings = new();
         _audio.StopCapture();
         await _telemetry.StopAsync();
         await _files.CancelSessionTransfersAsync(sessionId);
