@@ -31,8 +31,8 @@ public sealed class ClipboardService : IDisposable
     {
         var thread = new Thread(() =>
         {
+            // The handle is made without showing the window.
             _window = new ClipboardWindow(this);
-            _window.CreateControl();
             AddClipboardFormatListener(_window.Handle);
             _ready.Set();
             Application.Run();
@@ -123,8 +123,8 @@ public sealed class ClipboardService : IDisposable
         try { _window?.BeginInvoke(Application.ExitThread); } catch (InvalidOperationException) { }
     }
 
-    /// <summary>Hidden window that receives WM_CLIPBOARDUPDATE and runs work on the clipboard thread.</summary>
-    private sealed class ClipboardWindow(ClipboardService owner) : Control
+    /// <summary>Never-shown window that receives WM_CLIPBOARDUPDATE and runs work on the clipboard thread.</summary>
+    private sealed class ClipboardWindow(ClipboardService owner) : Form
     {
         private const int WM_CLIPBOARDUPDATE = 0x031D;
 
