@@ -38,6 +38,8 @@ public sealed class TrustedControllerIdentityStore
         _protectionScope = serviceOwned
             ? DataProtectionScope.LocalMachine
             : DataProtectionScope.CurrentUser;
+        Protect = plaintext => ProtectedData.Protect(plaintext, OptionalEntropy, _protectionScope);
+        Unprotect = sealedBytes => ProtectedData.Unprotect(sealedBytes, OptionalEntropy, _protectionScope);
         if (!string.IsNullOrWhiteSpace(customPath))
         {
             _path = Path.GetFullPath(customPath);
@@ -57,6 +59,13 @@ public sealed class TrustedControllerIdentityStore
         byte[] pathHash = SHA256.HashData(Encoding.UTF8.GetBytes(_path.ToUpperInvariant()));
         _mutexName = "Local\\QUATELOR.RemoteDesktop.TrustedControllers." + Convert.ToHexString(pathHash);
     }
+
+    /// <summary>
+    /// How the set is sealed on disk: DPAPI for this user or this machine. Tests off Windows, which
+    /// has no DPAPI, seal it another way.
+    /// </summary>
+    internal Func<byte[], byte[]> Protect { get; init; }
+    internal Func<byte[], byte[]> Unprotect { get; init; }
 
     public bool IsTrusted(byte[] identityPublicKey)
     {
@@ -135,7 +144,7 @@ public sealed class TrustedControllerIdentityStore
             if (file.Length <= Header.Length || !file.AsSpan(0, Header.Length).SequenceEqual(Header))
                 throw new InvalidDataException("Trusted-controller store has an invalid or unsupported header.");
 
-            plaintext = ProtectedData.Unprotect(file.AsSpan(Header.Length).ToArray(), OptionalEntropy, _protectionScope);
+            plaintext = Unprotect(file.AsSpan(Header.Length).ToArray());
             var parsed = JsonSerializer.Deserialize<ControllerTrustStore>(plaintext)
                 ?? throw new InvalidDataException("Trusted-controller store is empty.");
             if (parsed.Version != FormatVersion || parsed.Keys is null)
@@ -158,7 +167,7 @@ public sealed class TrustedControllerIdentityStore
     private void Save(ControllerTrustStore store)
     {
         byte[] plaintext = JsonSerializer.SerializeToUtf8Bytes(store);
-        byte[] encrypted = ProtectedData.Protect(plaintext, OptionalEntropy, _protectionScope);
+        byte[] encrypted = Protect(plaintext);
         byte[] file = new byte[Header.Length + encrypted.Length];
         Header.CopyTo(file, 0);
         encrypted.CopyTo(file, Header.Length);

@@ -73,7 +73,12 @@ public sealed class AgentHubTests : IAsyncLifetime
         {
             Info = NewInfo(id);
             S = new SignalRService(url, DeviceIdentity.Generate(),
-                trustedControllerIdentityStore: new TrustedControllerIdentityStore(false, Path.Combine(dir, id + ".trust")));
+                trustedControllerIdentityStore: new TrustedControllerIdentityStore(false, Path.Combine(dir, id + ".trust"))
+                {
+                    // DPAPI is Windows-only: here the approved keys are kept unsealed.
+                    Protect = b => b.ToArray(),
+                    Unprotect = b => b.ToArray()
+                });
             Downloads = Path.Combine(dir, id);
             Files = new FileTransferService(Downloads, [dir]);
             S.OnSecureRegistrationComplete += r => Secret = string.IsNullOrEmpty(r.AgentSecret) ? Secret : r.AgentSecret;
@@ -267,22 +272,13 @@ public sealed class AgentHubTests : IAsyncLifetime
         var prompted = await agent.In.Next<PeerVerificationRequest>("verify");
         Assert.Equal(shown!.Sas, prompted.Sas);
         Assert.Equal(DeviceIdentity.Fingerprint(identity.PublicKey), prompted.Fingerprint);
-        if (OperatingSystem.IsWindows())
-        {
-            await viewer.InvokeAsync("SendEncryptedInput", sid, mine.EncryptMessage("InputCommand", new InputCommand { Type = InputType.MouseMove, X = 7 }));
-            Assert.Equal(7, (await agent.In.Next<InputCommand>("input")).X);
-            Assert.True(agent.S.IsEncrypted);
-        }
-        else
-        {
-            // The approved key is kept with DPAPI, which only Windows has: the agent cannot
-            // remember the controller, so it refuses it and ends the session.
-            Assert.Equal(sid, (await inbox.Next<object?[]>("SessionEnded"))[0]);
-            Assert.False(agent.S.IsEncrypted || agent.In.Any("input"));
-        }
+        // The plaintext input sent first was refused: the first input the agent takes is this one.
+        await viewer.InvokeAsync("SendEncryptedInput", sid, mine.EncryptMessage("InputCommand", new InputCommand { Type = InputType.MouseMove, X = 7 }));
+        Assert.Equal(7, (await agent.In.Next<InputCommand>("input")).X);
+        Assert.True(agent.S.IsEncrypted);
     }
 
-    // ── Session traffic (relayed without required encryption: off Windows the agent cannot keep an approved controller) ──
+    // ── Session traffic, relayed without required encryption (a mode ActivateSession offers) ──
 
     [Fact]
     public async Task Frame_FromTheAgent_ReachesTheViewer()
