@@ -1,4 +1,7 @@
 using System.Collections.Concurrent;
+using System.Reflection;
+using RemoteDesktop.Client.P2P;
+using RemoteDesktop.Client.SessionManagement;
 using RemoteDesktop.Client.InputControl;
 using RemoteDesktop.Client.ScreenSharing;
 using RemoteDesktop.Shared.Models;
@@ -83,6 +86,32 @@ public sealed class AdminClientTests
 
         await admin.WaitFor(AdminStatus.Failed, "error.WrongPassword");
         Assert.Equal(0, customer.Prompts);
+    }
+
+    [Fact]
+    public async Task PeerLinkLost_BothSidesResumeTheSession()
+    {
+        ScreenSender.Grab = _ => new ScreenShot(4, 3, [0xFF, 0xD8, 1]);
+        await using var customer = new Customer(AccessLevel.ViewOnly);
+        await using var admin = new Supporter();
+        if (await customer.RegisterAsync() is not { } reg) return;
+        var adminResumed = Customer.New<bool>();
+        var customerResumed = Customer.New<ActiveSessionInfo>();
+        admin.A.Connected += (_, _, _, resumed) => { if (resumed) adminResumed.TrySetResult(true); };
+        customer.C.SessionActivated += i => { if (i.Resumed) customerResumed.TrySetResult(i); };
+        Assert.True((await admin.A.GoOnlineAsync("Anna")).Ok);
+        await admin.A.ConnectAsync(reg.Id, reg.Password);
+        await customer.Activated.Task.WaitAsync(TimeSpan.FromSeconds(30));
+
+        // The link drops without a goodbye, as when the network goes away.
+        var p2p = (ClientP2PSession)typeof(ClientSessionController)
+            .GetField("_p2p", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(customer.C)!;
+        p2p.Peer.Close(ErrorCode.ConnectionLost, notifyRemote: false);
+
+        await adminResumed.Task.WaitAsync(TimeSpan.FromSeconds(40));
+        Assert.Equal(AccessLevel.ViewOnly, (await customerResumed.Task.WaitAsync(TimeSpan.FromSeconds(40))).Access);
+        await admin.WaitFor(AdminStatus.Reconnecting, "admin.msg.reconnecting");
+        Assert.False(customer.Ended.Task.IsCompleted);
     }
 
     private static async Task Until(Func<bool> condition)

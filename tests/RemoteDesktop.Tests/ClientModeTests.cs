@@ -60,19 +60,23 @@ public sealed class ClientModeTests
     }
 
     [Fact]
-    public async Task PairedAdmin_SkipsThePromptWithFullControl()
+    public async Task PairedAdmin_SkipsThePromptWithFullControl_AndTheCustomerEndsIt()
     {
         await using var customer = new Customer(answer: null);
         await using var admin = new Supporter();
         if (await customer.RegisterAsync() is not { } reg) return;
         Assert.True((await admin.A.GoOnlineAsync("Anna")).Ok);
         Assert.Equal(PairResult.Ok, customer.C.Pair(admin.A.OwnId, "Anna"));
+        var adminEnded = Customer.New<ErrorCode>();
+        admin.A.SessionEnded += r => adminEnded.TrySetResult(r);
 
         await admin.A.ConnectAsync(reg.Id, reg.Password);
 
         var info = await customer.Activated.Task.WaitAsync(TimeSpan.FromSeconds(30));
         Assert.Equal(AccessLevel.FullControl, info.Access);
         Assert.Equal(0, customer.Prompts);
+        customer.C.EndSessionByCustomer();
+        Assert.Equal(ErrorCode.CustomerEnded, await adminEnded.Task.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
     [Fact]
