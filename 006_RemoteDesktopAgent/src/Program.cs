@@ -7,6 +7,7 @@ using RemoteDesktop.Shared.Models;
 using RemoteDesktop.Shared.Security;
 using RemoteDesktop.Shared.Services;
 using RemoteDesktop.Shared.Video;
+using RemoteDesktop.Shared.WebRTC;
 using TrayState = RemoteDesktop.Agent.UI.SystemTrayService.TrayState;
 
 namespace RemoteDesktop.Agent;
@@ -79,6 +80,8 @@ public static class Program
             _ = _signalR?.SendClipboardDataAsync(sid, data, _sessionClock.ElapsedMilliseconds);
         };
         _clipboard.Start();
+        // The P2P engine WebRTCAgentService creates its peers with (SIPSorcery).
+        WebRtcPeerProvider.Current = new WebRTCPeerServiceFactory();
 
         _ = StartHubAsync();
 

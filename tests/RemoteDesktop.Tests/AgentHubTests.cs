@@ -21,7 +21,7 @@ namespace RemoteDesktop.Tests;
 /// same public events, with the dialogs' answers given by the test. A SignalR connection in the test
 /// plays the viewer. The device identity is made in memory (DPAPI is Windows-only).
 /// </summary>
-public sealed class AgentHubTests : IAsyncLifetime
+public sealed partial class AgentHubTests : IAsyncLifetime
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
     private readonly string _dir = Directory.CreateTempSubdirectory("agenthub").FullName;

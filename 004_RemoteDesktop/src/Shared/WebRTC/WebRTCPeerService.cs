@@ -10,7 +10,7 @@ namespace RemoteDesktop.Shared.WebRTC;
 /// Handles the lifecycle of a WebRTC connection including signaling,
 /// data channel setup, and message handling.
 /// </summary>
-public class WebRTCPeerService : IDisposable
+public class WebRTCPeerService : IWebRtcPeer
 {
     private RTCPeerConnection? _peerConnection;
     private RTCDataChannel? _dataChannel;
@@ -26,16 +26,30 @@ public class WebRTCPeerService : IDisposable
     private long _bytesReceived;
     private int _framesSent;
     private int _framesReceived;
+    private long _plaintextIngressDropped;
+
+    // Payload cipher (SetCipher); null until the session's keys exist.
+    private Func<byte[], byte[]>? _encryptor;
+    private Func<byte[], byte[]>? _decryptor;
     
     // Events for UI/logic layer
     /// <summary>Event fired when a video frame is received via P2P.</summary>
-    public event Action<byte[], int, int, int, bool>? OnFrameReceived;
+    public event Action<byte[], int, int, int, bool, int>? OnFrameReceived;
     
     /// <summary>Event fired when input data is received via P2P.</summary>
     public event Action<byte[]>? OnInputReceived;
     
     /// <summary>Event fired when audio data is received via P2P.</summary>
     public event Action<byte[]>? OnAudioReceived;
+
+    /// <summary>Event fired when a file chunk is received via P2P.</summary>
+    public event Action<string, int, int, byte[]>? OnFileChunkReceived;
+
+    // RTCP feedback (PLI/FIR, NACK) and ICE restarts belong to RTP media and ICE restart, which
+    // this peer does not offer: these never fire.
+    public event Action? OnKeyFrameRequestedByPeer { add { } remove { } }
+    public event Action<ushort, ushort>? OnNackObservedByPeer { add { } remove { } }
+    public event Action<string>? OnIceRestartOffer { add { } remove { } }
     
     /// <summary>Event fired when an ICE candidate is generated locally (needs to be sent to peer).</summary>
     public event Action<IceCandidateInfo>? OnIceCandidate;
@@ -44,7 +58,7 @@ public class WebRTCPeerService : IDisposable
     public event Action<string, string>? OnLocalDescription; // type, sdp
     
     /// <summary>Event fired when connection state changes.</summary>
-    public event Action<RTCPeerConnectionState>? OnConnectionStateChange;
+    public event Action<WebRtcPeerConnectionState>? OnConnectionStateChange;
     
     /// <summary>Event fired when data channel is opened and ready.</summary>
     public event Action? OnDataChannelOpen;
@@ -56,7 +70,7 @@ public class WebRTCPeerService : IDisposable
     public event Action<string>? OnLog;
     
     /// <summary>Gets the current connection state.</summary>
-    public RTCPeerConnectionState ConnectionState => _peerConnection?.connectionState ?? RTCPeerConnectionState.@new;
+    public WebRtcPeerConnectionState ConnectionState => ToState(_peerConnection?.connectionState ?? RTCPeerConnectionState.@new);
     
     /// <summary>Gets whether the data channel is open and ready for communication.</summary>
     public bool IsDataChannelOpen => _dataChannel?.readyState == RTCDataChannelState.open;
@@ -66,6 +80,41 @@ public class WebRTCPeerService : IDisposable
     
     /// <summary>Gets the round-trip time in milliseconds.</summary>
     public double RoundTripTimeMs => _roundTripTimeMs;
+
+    /// <summary>
+    /// Files and reliable input have no channel of their own here: the one data channel is
+    /// unordered and never resends, so the callers keep both on the relay.
+    /// </summary>
+    public bool IsFileChannelOpen => false;
+    public bool IsReliableInputChannelOpen => false;
+
+    // Media goes over the data channel only: no RTP tracks, so no RTP, RTX or RTCP counts.
+    public bool IsRtpVideoActive => false;
+    public bool IsRtpAudioActive => false;
+    public long RtpFramesSent => 0;
+    public long RtpAudioFramesSent => 0;
+    public long RtxResentCount => 0;
+    public long RtxSendFailureCount => 0;
+    public bool? RtxNackNegotiated => false;
+    public long PliCount => 0;
+    public long FirCount => 0;
+    public long NackCount => 0;
+
+    /// <summary>Gets whether a payload cipher is set (SetCipher).</summary>
+    public bool HasCipher => _encryptor != null && _decryptor != null;
+
+    /// <summary>When set, received messages are dropped (and counted) while there is no cipher.</summary>
+    public bool RequireEncryption { get; set; }
+
+    public long PlaintextIngressDropped => Interlocked.Read(ref _plaintextIngressDropped);
+
+    /// <summary>Applied when the peer connection is created (TurnOnly: relay candidates only).</summary>
+    public IceTransportMode IceTransportMode { get; set; }
+
+    /// <summary>Gets the route of the candidate pair the connection runs on.</summary>
+    public WebRTCRoute Route => _peerConnection?.GetRtpChannel().NominatedEntry is { } pair
+        ? WebRTCRouteClassifier.Classify(pair.LocalCandidate.type.ToString(), pair.RemoteCandidate.type.ToString())
+        : WebRTCRoute.Unknown;
     
     /// <summary>Queue for outgoing data to serialize sends.</summary>
     private readonly ConcurrentQueue<byte[]> _sendQueue = new();
@@ -210,39 +259,78 @@ public class WebRTCPeerService : IDisposable
     }
     
     /// <summary>
+    /// Keeps the ICE servers of the running peer connection: they are fixed once it exists.
+    /// </summary>
+    public Task<bool> UpdateIceServersAsync(WebRTCConfig newConfig) => Task.FromResult(false);
+
+    /// <summary>ICE restart is not offered; the caller keeps the connection it has.</summary>
+    public Task<bool> TryRestartIceAsync() => Task.FromResult(false);
+
+    /// <summary>There is no reliable input channel to enable (IsReliableInputChannelOpen stays false).</summary>
+    public void EnableReliableInputChannel() { }
+
+    /// <summary>
+    /// Set the payload cipher: every message sent is encrypted, every message received decrypted.
+    /// </summary>
+    public void SetCipher(Func<byte[], byte[]>? encryptor, Func<byte[], byte[]>? decryptor)
+    {
+        _encryptor = encryptor;
+        _decryptor = decryptor;
+    }
+
+    /// <summary>No RTP tracks: the callers send over the data channel instead.</summary>
+    public bool TrySendAudioRtp(byte[] opusFrame, uint durationRtpUnits) => false;
+    public bool TrySendVideoAccessUnit(byte[] accessUnit, uint durationRtpUnits) => false;
+
+    /// <summary>
     /// Send a compressed video frame via P2P data channel.
     /// </summary>
-    public async Task SendFrameAsync(byte[] frameData, int width, int height, int codec, bool isKeyFrame)
+    public async Task<bool> SendFrameAsync(byte[] frameData, int width, int height, int codec, bool isKeyFrame, int frameNumber = 0)
     {
-        if (!IsDataChannelOpen) return;
+        if (!IsDataChannelOpen) return false;
         
-        var message = DataChannelProtocol.CreateFrameMessage(frameData, width, height, codec, isKeyFrame);
-        await SendDataAsync(message);
+        var message = DataChannelProtocol.CreateFrameMessage(frameData, width, height, codec, isKeyFrame, frameNumber);
+        var sent = await SendDataAsync(message);
         // The frame counter goes up even when SendDataAsync dropped the message or returned early,
         // so frames sent counts attempts once the channel was open.
         _framesSent++;
+        return sent;
     }
     
     /// <summary>
     /// Send input event data (mouse/keyboard) via P2P.
     /// </summary>
-    public async Task SendInputAsync(byte[] inputData)
+    public async Task<bool> SendInputAsync(byte[] inputData)
     {
-        if (!IsDataChannelOpen) return;
+        if (!IsDataChannelOpen) return false;
         
         var message = DataChannelProtocol.CreateMessage(DataChannelMessageType.Input, inputData);
-        await SendDataAsync(message);
+        return await SendDataAsync(message);
     }
+
+    /// <summary>No reliable input channel: the caller sends reliable input over the relay.</summary>
+    public Task<bool> SendReliableInputAsync(byte[] inputData, bool ignoreBufferThreshold = false) => Task.FromResult(false);
     
     /// <summary>
     /// Send audio data via P2P.
     /// </summary>
-    public async Task SendAudioAsync(byte[] audioData)
+    public async Task<bool> SendAudioAsync(byte[] audioData)
     {
-        if (!IsDataChannelOpen) return;
+        if (!IsDataChannelOpen) return false;
         
         var message = DataChannelProtocol.CreateMessage(DataChannelMessageType.Audio, audioData);
-        await SendDataAsync(message);
+        return await SendDataAsync(message);
+    }
+
+    /// <summary>
+    /// Send a file chunk via the P2P data channel.
+    /// </summary>
+    public async Task<bool> SendFileChunkAsync(string transferId, int chunkIndex, int totalChunks, byte[] data)
+    {
+        if (!IsDataChannelOpen) return false;
+
+        var message = DataChannelProtocol.CreateFileChunkMessage(transferId, chunkIndex, totalChunks, data);
+        return await SendDataAsync(message);
     }
     
     /// <summary>
@@ -306,6 +394,7 @@ public class WebRTCPeerService : IDisposable
         var pcConfig = new RTCConfiguration
         {
             iceServers = iceServers,
+            iceTransportPolicy = IceTransportMode == IceTransportMode.TurnOnly ? RTCIceTransportPolicy.relay : RTCIceTransportPolicy.all,
             X_UseRtpFeedbackProfile = true
         };
         
@@ -340,7 +429,7 @@ public class WebRTCPeerService : IDisposable
         _peerConnection.onconnectionstatechange += (state) =>
         {
             Log($"Connection state: {state}");
-            OnConnectionStateChange?.Invoke(state);
+            OnConnectionStateChange?.Invoke(ToState(state));
             
             if (state == RTCPeerConnectionState.failed || 
                 state == RTCPeerConnectionState.closed)
@@ -365,9 +454,28 @@ public class WebRTCPeerService : IDisposable
             SetupDataChannelHandlers(channel);
         };
         
+        _ = FailUnlessConnectedAsync(_connectionCts.Token);
         Log("Peer connection initialized with ICE servers");
         await Task.CompletedTask;
     }
+
+    /// <summary>
+    /// Report Failed, and close the peer connection, when it has not connected within
+    /// ConnectionTimeoutMs (the other side never offered, answered or reached this side).
+    /// </summary>
+    private async Task FailUnlessConnectedAsync(CancellationToken token)
+    {
+        try { await Task.Delay(_config.ConnectionTimeoutMs, token); }
+        catch (OperationCanceledException) { return; }
+        if (ConnectionState is not (WebRtcPeerConnectionState.New or WebRtcPeerConnectionState.Connecting)) return;
+        Log($"Not connected after {_config.ConnectionTimeoutMs} ms");
+        _peerConnection?.close();
+        OnConnectionStateChange?.Invoke(WebRtcPeerConnectionState.Failed);
+    }
+
+    /// <summary>The engine's connection state under the engine-neutral name (the same names).</summary>
+    private static WebRtcPeerConnectionState ToState(RTCPeerConnectionState state) =>
+        Enum.Parse<WebRtcPeerConnectionState>(state.ToString(), ignoreCase: true);
     
     /// <summary>
     /// Set up handlers for data channel events.
@@ -407,6 +515,17 @@ public class WebRTCPeerService : IDisposable
         // Bytes are counted before parsing, so malformed messages that are later discarded still
         // add to the received total.
         _bytesReceived += data.Length;
+
+        if (_decryptor is { } decrypt)
+        {
+            try { data = decrypt(data); }
+            catch (Exception ex) { Log($"Dropping a message that does not decrypt: {ex.Message}"); return; }
+        }
+        else if (RequireEncryption)
+        {
+            Interlocked.Increment(ref _plaintextIngressDropped);
+            return;
+        }
         
         var parsed = DataChannelProtocol.ParseMessage(data);
         if (parsed == null) return;
@@ -425,7 +544,8 @@ public class WebRTCPeerService : IDisposable
                         frameData.Value.Width,
                         frameData.Value.Height,
                         frameData.Value.Codec,
-                        frameData.Value.IsKeyFrame);
+                        frameData.Value.IsKeyFrame,
+                        frameData.Value.FrameNumber);
                 }
                 break;
                 
@@ -435,6 +555,12 @@ public class WebRTCPeerService : IDisposable
                 
             case DataChannelMessageType.Audio:
                 OnAudioReceived?.Invoke(payload);
+                break;
+
+            case DataChannelMessageType.FileChunk:
+                var chunk = DataChannelProtocol.ParseFileChunkMessage(payload);
+                if (chunk.HasValue)
+                    OnFileChunkReceived?.Invoke(chunk.Value.TransferId, chunk.Value.ChunkIndex, chunk.Value.TotalChunks, chunk.Value.Data);
                 break;
                 
             case DataChannelMessageType.Ping:
@@ -466,10 +592,13 @@ public class WebRTCPeerService : IDisposable
     /// <summary>
     /// Send data via data channel with flow control.
     /// </summary>
-    private async Task SendDataAsync(byte[] data)
+    private async Task<bool> SendDataAsync(byte[] data)
     {
         if (_dataChannel == null || _dataChannel.readyState != RTCDataChannelState.open)
-            return;
+            return false;
+
+        if (_encryptor is { } encrypt)
+            data = encrypt(data);
         
         // All sends are serialized through this one-slot semaphore, so the buffer check and the
         // send that follows it happen as one step. _bytesSent is only updated while the lock is
@@ -482,11 +611,12 @@ public class WebRTCPeerService : IDisposable
             {
                 // Drop data to prevent overwhelming the network
                 Log($"Buffer full ({_dataChannel.bufferedAmount} bytes), dropping data");
-                return;
+                return false;
             }
             
             _dataChannel.send(data);
             _bytesSent += data.Length;
+            return true;
         }
         finally
         {
