@@ -6,7 +6,7 @@ using RemoteDesktop.Client.InputControl;
 using RemoteDesktop.Client.ScreenSharing;
 using RemoteDesktop.Shared.Models;
 using RemoteDesktop.Shared.Protocol;
-using static RemoteDesktop.Client.InputControl.InputInjector;
+using static RemoteDesktop.Shared.Protocol.NativeInput;
 using ChatMessage = RemoteDesktop.Shared.Protocol.ChatMessage;
 
 namespace RemoteDesktop.Tests;

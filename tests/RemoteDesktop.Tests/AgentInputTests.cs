@@ -2,6 +2,7 @@ using System.Drawing;
 using RemoteDesktop.Agent.Services;
 using RemoteDesktop.Shared.Models;
 using static RemoteDesktop.Agent.Services.InputInjectionService;
+using static RemoteDesktop.Shared.Protocol.NativeInput;
 
 namespace RemoteDesktop.Tests;
 

@@ -1,5 +1,5 @@
-using System.Runtime.InteropServices;
 using RemoteDesktop.Shared.Protocol;
+using static RemoteDesktop.Shared.Protocol.NativeInput;
 
 namespace RemoteDesktop.Client.InputControl;
 
@@ -11,7 +11,7 @@ namespace RemoteDesktop.Client.InputControl;
 internal sealed class InputInjector
 {
     /// <summary>Where inputs go; SendInput unless a test puts another sink here.</summary>
-    internal static Func<INPUT[], uint> Send = inputs => SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<INPUT>());
+    internal static Func<INPUT[], uint> Send = NativeInput.Send;
 
     private readonly HashSet<int> _heldKeys = [];
     private readonly HashSet<string> _heldButtons = [];
@@ -92,26 +92,4 @@ internal sealed class InputInjector
             }
         }
     };
-
-    internal const uint INPUT_MOUSE = 0, INPUT_KEYBOARD = 1;
-    internal const uint MOUSEEVENTF_MOVE = 0x0001, MOUSEEVENTF_LEFTDOWN = 0x0002, MOUSEEVENTF_LEFTUP = 0x0004,
-        MOUSEEVENTF_RIGHTDOWN = 0x0008, MOUSEEVENTF_RIGHTUP = 0x0010, MOUSEEVENTF_MIDDLEDOWN = 0x0020,
-        MOUSEEVENTF_MIDDLEUP = 0x0040, MOUSEEVENTF_WHEEL = 0x0800, MOUSEEVENTF_VIRTUALDESK = 0x4000,
-        MOUSEEVENTF_ABSOLUTE = 0x8000;
-    internal const uint KEYEVENTF_EXTENDEDKEY = 0x0001, KEYEVENTF_KEYUP = 0x0002;
-
-    [StructLayout(LayoutKind.Sequential)]
-    internal struct INPUT { public uint type; public InputUnion u; }
-
-    [StructLayout(LayoutKind.Explicit)]
-    internal struct InputUnion { [FieldOffset(0)] public MOUSEINPUT mi; [FieldOffset(0)] public KEYBDINPUT ki; }
-
-    [StructLayout(LayoutKind.Sequential)]
-    internal struct MOUSEINPUT { public int dx, dy; public int mouseData; public uint dwFlags, time; public IntPtr dwExtraInfo; }
-
-    [StructLayout(LayoutKind.Sequential)]
-    internal struct KEYBDINPUT { public ushort wVk, wScan; public uint dwFlags, time; public IntPtr dwExtraInfo; }
-
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern uint SendInput(uint count, INPUT[] inputs, int size);
 }
