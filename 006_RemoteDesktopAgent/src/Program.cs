@@ -104,15 +104,13 @@ public static class Program
     /// <summary>
     /// The running session's grant (StartStreaming's policy) for one capability, read as 001's agent
     /// reads it: bound to this session, version 1, with a lease, unexpired, digest intact — and not
-    /// switched off in the local settings.
+    /// switched off in the local settings. The policy is immutable, so all but the binding and the
+    /// expiry were checked once as it arrived (OnStartStreaming).
     /// </summary>
     private static bool SessionAllows(SessionCapability capability) =>
         _sessionId is { } sessionId && _policy is { } policy
         && policy.SessionId == sessionId
-        && policy.Version == SessionPolicy.CurrentVersion
-        && policy.AgentLeaseGeneration > 0
         && policy.ExpiresAtUtc > DateTime.UtcNow
-        && policy.HasValidDigest()
         && policy.Allows(capability)
         && LocalAgentFeaturePolicy.Allows(_settings.Agent, capability);
 
@@ -264,8 +262,10 @@ public static class Program
             Log($"Session {sessionId} started by {clientId}");
             // A repeated activation keeps the running session; another session replaces it.
             s.ActivateSession(sessionId, requireEncryption: true, strictNoPlaintextFallback: true);
-            // A renewed grant for the running session replaces the old one.
-            _policy = policy;
+            // A renewed grant for the running session replaces the old one; one that is not version 1,
+            // has no lease or a broken digest grants nothing.
+            _policy = policy.Version == SessionPolicy.CurrentVersion && policy.AgentLeaseGeneration > 0
+                && policy.HasValidDigest() ? policy : null;
             if (_sessionId == sessionId) return;
             if (_sessionId is { } previous) await EndLocalSessionAsync(previous);
             _sessionId = sessionId;
