@@ -114,6 +114,35 @@ public sealed class AdminClientTests
         Assert.False(customer.Ended.Task.IsCompleted);
     }
 
+    [Fact]
+    public async Task SignalingDropsWhileTheLinkStaysUp_CustomerIsActiveAgain()
+    {
+        ScreenSender.Grab = _ => new ScreenShot(4, 3, [0xFF, 0xD8, 1]);
+        await using var customer = new Customer(AccessLevel.ViewOnly);
+        await using var admin = new Supporter();
+        if (await customer.RegisterAsync() is not { } reg) return;
+        Assert.True((await admin.A.GoOnlineAsync("Anna")).Ok);
+        await admin.A.ConnectAsync(reg.Id, reg.Password);
+        await customer.Activated.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        var dropped = false;
+        var activeAgain = Customer.New<bool>();
+        customer.C.StatusChanged += (s, _) =>
+        {
+            if (s == ClientStatus.Reconnecting) dropped = true;
+            else if (dropped && s == ClientStatus.Active) activeAgain.TrySetResult(true);
+        };
+
+        // Both signaling connections go away; the server and the peer link stay.
+        object? Signaling(object controller) => controller.GetType()
+            .GetField("_signaling", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(controller);
+        await ((SignalingClient)Signaling(customer.C)!).DisposeAsync();
+        await ((SignalingClient)Signaling(admin.A)!).DisposeAsync();
+
+        await activeAgain.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal(ClientStatus.Active, customer.C.Status);
+        Assert.False(customer.Ended.Task.IsCompleted);
+    }
+
     private static async Task Until(Func<bool> condition)
     {
         for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(50);

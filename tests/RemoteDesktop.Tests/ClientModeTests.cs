@@ -75,7 +75,18 @@ public sealed class ClientModeTests
         var info = await customer.Activated.Task.WaitAsync(TimeSpan.FromSeconds(30));
         Assert.Equal(AccessLevel.FullControl, info.Access);
         Assert.Equal(0, customer.Prompts);
+        // The end is raised after the call returned, on another thread (the banner closes in it).
+        var returned = new ManualResetEventSlim();
+        var raised = Customer.New<(bool AfterReturn, int Thread)>();
+        customer.C.SessionEnded += _ => raised.TrySetResult((returned.Wait(TimeSpan.FromSeconds(5)), Environment.CurrentManagedThreadId));
+        var caller = Environment.CurrentManagedThreadId;
         customer.C.EndSessionByCustomer();
+        returned.Set();
+        // The caller's thread waits here, so it cannot be the one that raises the event.
+        Assert.True(SpinWait.SpinUntil(() => raised.Task.IsCompleted, TimeSpan.FromSeconds(10)));
+        var (afterReturn, thread) = await raised.Task;
+        Assert.True(afterReturn);
+        Assert.NotEqual(caller, thread);
         Assert.Equal(ErrorCode.CustomerEnded, await adminEnded.Task.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 

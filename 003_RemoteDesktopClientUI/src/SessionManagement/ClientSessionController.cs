@@ -341,18 +341,25 @@ public sealed class ClientSessionController : IAsyncDisposable
     private void HandleResumed(SignalingEnvelope env)
     {
         var r = env.GetPayload<SessionResumedPayload>();
+        // Without renegotiation only signaling was re-bound; with the link up that ends the resume
+        // and the session goes on.
+        if (r is { Renegotiate: false })
+        {
+            bool linkUp;
+            lock (_lock)
+            {
+                linkUp = _session?.SessionId == env.SessionId && _p2p?.Peer.IsConnected == true;
+                if (linkUp) ResumeDone();
+            }
+            if (linkUp) SetStatus(ClientStatus.Active);
+            return;
+        }
         var sig = _signaling;
         ClientP2PSession? dead;
         lock (_lock)
         {
             var s = _session;
             if (r is null || sig is null || s is null || env.SessionId != s.SessionId) return;
-            // Without renegotiation only signaling was re-bound; with the link up that ends the resume.
-            if (!r.Renegotiate)
-            {
-                if (_p2p?.Peer.IsConnected == true) ResumeDone();
-                return;
-            }
             // Generations only grow; the admin's next offer carries this one.
             if (_p2p is { Generation: var cur } && cur >= r.Gen) return;
             if (_everActive) StartResumeTimer();
@@ -478,7 +485,8 @@ public sealed class ClientSessionController : IAsyncDisposable
         SessionEnded?.Invoke(reason);
     }
 
-    public void EndSessionByCustomer() => EndLocal(ErrorCode.CustomerEnded, notifyServer: true);
+    /// <summary>Returns at once; the end and its events follow off the caller's thread.</summary>
+    public void EndSessionByCustomer() => _ = Task.Run(() => EndLocal(ErrorCode.CustomerEnded, notifyServer: true));
 
     // ---------- Chat ----------
 
