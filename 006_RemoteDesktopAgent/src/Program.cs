@@ -4,6 +4,7 @@ using RemoteDesktop.Agent.Services;
 using RemoteDesktop.Agent.UI;
 using RemoteDesktop.Shared.Configuration;
 using RemoteDesktop.Shared.Models;
+using RemoteDesktop.Shared.Models.Telemetry;
 using RemoteDesktop.Shared.Security;
 using RemoteDesktop.Shared.Services;
 using RemoteDesktop.Shared.Video;
@@ -133,9 +134,21 @@ public static class Program
         WireHub(s);
         _signalR = s;
         _update = new AutoUpdateService(_settings.Server.Url);
-        _update.OnUpdateAvailable += version => _tray.ShowNotification("QUATELOR Remote Desktop", $"Update available: {version}");
+        _update.OnUpdateAvailable += update =>
+        {
+            _tray.ShowNotification("QUATELOR Remote Desktop", $"Update available: {update.Version}");
+            _ = ApplyUpdateAsync(update);
+        };
         _update.StartPeriodicCheck();
         await ConnectLoopAsync(s);
+    }
+
+    /// <summary>Installs what the periodic check found; once the restart script runs, the agent exits.</summary>
+    private static async Task ApplyUpdateAsync(UpdateInfo update)
+    {
+        if (_update is not { } service || !await service.DownloadAndApplyAsync(update)) return;
+        Log($"Update {update.Version} applied; exiting for the restart");
+        _exit.TrySetResult();
     }
 
     private static async Task StopHubAsync()
@@ -171,7 +184,7 @@ public static class Program
                     if (_webRtc != null) await _webRtc.DisposeAsync();
                     _webRtc = new WebRTCAgentService(s.HubConnection) { RequireEncryption = true };
                     _webRtc.OnKeyFrameRequestedByPeer += _video.RequestKeyFrame;
-                    _webRtc.OnInputReceived += command => { if (SessionAllows(SessionCapability.Control)) _input.Inject(command); };
+                    _webRtc.OnInputReceived += command => { if (SessionAllows(SessionCapability.Control)) Inject(command); };
                     _tray.UpdateState(TrayState.Connected);
                     Log($"Connected and registered with {_settings.Server.Url}");
                     return;
@@ -233,6 +246,13 @@ public static class Program
         {
             Log($"Hub connection: {state}");
             _tray.UpdateState(state == "Connected" ? TrayState.Connected : TrayState.Disconnected);
+            // Back after a drop during a session: the new transport carries no session, so it is
+            // activated again for the viewer's new key exchange; the drop is told now that the hub hears.
+            if (state == "Connected" && _sessionId is { } sessionId)
+            {
+                s.ActivateSession(sessionId, requireEncryption: true, strictNoPlaintextFallback: true);
+                _ = ReportHubReturnAsync();
+            }
             // Automatic reconnect gave up or re-registration failed: start over.
             if (state == "Disconnected" && !_exiting && ReferenceEquals(s, _signalR)) _ = ConnectLoopAsync(s);
         };
@@ -279,7 +299,7 @@ public static class Program
             _tray.UpdateState(TrayState.SessionActive, clientId);
 
             // ── Screen capture; input, clipboard, blanking and SAS are wired below and in ConnectLoopAsync ──
-            await _capture.StartAsync(sessionId, s, () => _webRtc, _settings.Capture.FrameRate, _settings.Capture.Quality,
+            await _capture.StartAsync(sessionId, s, () => _webRtc, _telemetry, _settings.Capture.FrameRate, _settings.Capture.Quality,
                 () => SessionAllows(SessionCapability.View));
         };
         s.OnStopStreaming += EndLocalSessionAsync;
@@ -297,7 +317,7 @@ public static class Program
         };
         s.OnInputReceived += (sessionId, command) =>
         {
-            if (sessionId == _sessionId && SessionAllows(SessionCapability.Control)) _input.Inject(command);
+            if (sessionId == _sessionId && SessionAllows(SessionCapability.Control)) Inject(command);
         };
         s.OnClipboardDataReceived += data => { if (SessionAllows(SessionCapability.ClipboardWrite)) _clipboard.SetLocal(data); };
         s.OnClipboardSettingsReceived += settings => _clipboard.Settings = settings;
@@ -350,6 +370,7 @@ public static class Program
             catch (Exception ex)
             {
                 Log($"Audio capture failed: {ex.Message}");
+                _telemetry.ReportError(ex, "AudioSettings");
             }
         };
 
@@ -380,7 +401,28 @@ public static class Program
         catch (Exception ex)
         {
             Log($"Sending file {transferId} stopped: {ex.Message}");
+            _telemetry.ReportError(ex, "SendFileChunks");
         }
+    }
+
+    private static async Task ReportHubReturnAsync()
+    {
+        await _telemetry.SendConnectionEventAsync("HubDisconnected", ErrorSeverityLevel.Warning, "The hub connection dropped");
+        await _telemetry.SendConnectionEventAsync("HubReconnected", ErrorSeverityLevel.Info);
+    }
+
+    /// <summary>Plays a viewer's input and counts what was played, by kind.</summary>
+    private static void Inject(InputCommand command)
+    {
+        if (!_input.Inject(command)) return;
+        _telemetry.RecordInputEvent(command.Type switch
+        {
+            InputType.MouseMove => TelemetryCollectorService.InputType.MouseMove,
+            InputType.MouseDown or InputType.MouseUp => TelemetryCollectorService.InputType.MouseClick,
+            InputType.MouseWheel => TelemetryCollectorService.InputType.MouseWheel,
+            InputType.TextInput => TelemetryCollectorService.InputType.TextInput,
+            _ => TelemetryCollectorService.InputType.Keyboard
+        });
     }
 
     /// <summary>Tray "Disconnect Session" and the banner's ✕: ask the hub to end the session, then tear down here.</summary>
@@ -394,6 +436,7 @@ public static class Program
         catch (Exception ex)
         {
             Log($"EndSession failed: {ex.Message}");
+            _telemetry.ReportError(ex, "EndSession");
         }
         s.DeactivateSession(sessionId);
         await EndLocalSessionAsync(sessionId);

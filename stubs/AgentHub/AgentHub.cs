@@ -3,7 +3,9 @@
 // viewer as 004 Hubs/IRemoteDesktopHub and IRemoteDesktopClient describe it. It registers agents
 // (RegisterAgentSecure: a secret issued at the first registration, checked afterwards), carries a
 // viewer's session request through the agent's approval, opens the session with a SessionPolicy,
-// routes every session message by session ID between agent and viewer, and ends sessions.
+// routes every session message by session ID between agent and viewer, and ends sessions. An agent's
+// sessions wait a while for it after its connection drops and go on once it registers again. The
+// agent's telemetry is kept in memory.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -38,11 +40,15 @@ public sealed class HubState
     internal readonly Dictionary<string, (string Agent, string Console)> Commands = new();
     /// <summary>Viewer calls waiting for the agent's answer (file transfer, browse, audio devices).</summary>
     internal readonly ConcurrentDictionary<string, TaskCompletionSource<object>> Replies = new();
+    /// <summary>The telemetry reports the agents sent, in the order they came.</summary>
+    public readonly ConcurrentQueue<object> Telemetry = new();
 }
 
-public sealed class AgentHub(HubState state) : Hub
+public sealed class AgentHub(HubState state, IHubContext<AgentHub> hubContext) : Hub
 {
     private static readonly TimeSpan SessionLifetime = TimeSpan.FromHours(12);
+    /// <summary>How long an agent's sessions wait for it to register again after its connection dropped.</summary>
+    private static readonly TimeSpan AgentReturnWindow = TimeSpan.FromSeconds(30);
     private static readonly TimeSpan ApprovalTimeout = TimeSpan.FromSeconds(60);
     private static readonly TimeSpan ReplyTimeout = TimeSpan.FromSeconds(30);
 
@@ -73,6 +79,9 @@ public sealed class AgentHub(HubState state) : Hub
             agent.Info = info;
             agent.ConnectionId = Context.ConnectionId;
             agent.LeaseGeneration++;
+            // Back after a dropped connection: its sessions go on with this one.
+            foreach (var s in state.Sessions.Values.Where(s => s.Policy.HostPersistentAgentId == info.PersistentAgentId).ToList())
+                state.Sessions[s.Id] = s with { AgentConnectionId = Context.ConnectionId };
             return new() { Success = true, AgentSecret = issued };
         }
     }
@@ -179,19 +188,34 @@ public sealed class AgentHub(HubState state) : Hub
 
     public override async Task OnDisconnectedAsync(Exception? exception)
     {
-        List<HubState.Session> ended;
+        List<HubState.Session> ended, waiting;
         lock (state.Gate)
         {
             foreach (var agent in state.Agents.Values.Where(a => a.ConnectionId == Context.ConnectionId))
                 agent.ConnectionId = null;
             foreach (var request in state.Requests.Values.Where(r => r.ViewerConnectionId == Context.ConnectionId || r.Agent.ConnectionId == null).ToList())
                 state.Requests.Remove(request.Request.RequestId);
-            ended = state.Sessions.Values.Where(s => s.AgentConnectionId == Context.ConnectionId || s.ViewerConnectionId == Context.ConnectionId).ToList();
+            ended = state.Sessions.Values.Where(s => s.ViewerConnectionId == Context.ConnectionId).ToList();
             foreach (var session in ended) state.Sessions.Remove(session.Id);
+            waiting = state.Sessions.Values.Where(s => s.AgentConnectionId == Context.ConnectionId).ToList();
         }
         foreach (var session in ended)
-            await Close(session, session.AgentConnectionId == Context.ConnectionId ? "The agent disconnected" : "The viewer disconnected");
+            await Close(session, "The viewer disconnected");
+        foreach (var session in waiting)
+            _ = EndUnlessAgentReturnsAsync(session);
         await base.OnDisconnectedAsync(exception);
+    }
+
+    /// <summary>Ends a session for its viewer when the agent has not registered again within the window.</summary>
+    private async Task EndUnlessAgentReturnsAsync(HubState.Session session)
+    {
+        await Task.Delay(AgentReturnWindow);
+        lock (state.Gate)
+        {
+            if (state.Sessions.GetValueOrDefault(session.Id)?.AgentConnectionId != session.AgentConnectionId) return;
+            state.Sessions.Remove(session.Id);
+        }
+        await hubContext.Clients.Client(session.ViewerConnectionId).SendAsync("SessionEnded", session.Id, "The agent disconnected");
     }
 
     // ── Routing by session ID ──
@@ -356,11 +380,11 @@ public sealed class AgentHub(HubState state) : Hub
         return Clients.Client(console).SendAsync("ReceiveCommandResult", commandId, stdout, stderr, exitCode, durationMs);
     }
 
-    // Telemetry is taken and not kept.
-    public void SendHardwareInfo(HardwareInfoReport hardwareInfo) { }
-    public void SendConfigurationSnapshot(ConfigurationReport config) { }
-    public void SendConnectionEvent(ConnectionEventReport connectionEvent) { }
-    public void SendTelemetryBatch(TelemetryBatch batch) { }
-    public void SendErrorReport(ErrorReport errorReport) { }
-    public void SendInputStats(InputStatsReport inputStats) { }
+    // Telemetry is kept as it comes.
+    public void SendHardwareInfo(HardwareInfoReport hardwareInfo) => state.Telemetry.Enqueue(hardwareInfo);
+    public void SendConfigurationSnapshot(ConfigurationReport config) => state.Telemetry.Enqueue(config);
+    public void SendConnectionEvent(ConnectionEventReport connectionEvent) => state.Telemetry.Enqueue(connectionEvent);
+    public void SendTelemetryBatch(TelemetryBatch batch) => state.Telemetry.Enqueue(batch);
+    public void SendErrorReport(ErrorReport errorReport) => state.Telemetry.Enqueue(errorReport);
+    public void SendInputStats(InputStatsReport inputStats) => state.Telemetry.Enqueue(inputStats);
 }

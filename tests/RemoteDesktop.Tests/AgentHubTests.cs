@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using RemoteDesktop.Agent.Services;
 using RemoteDesktop.Shared.Models;
+using RemoteDesktop.Shared.Models.Telemetry;
 using RemoteDesktop.Shared.Security;
 using RemoteDesktop.Shared.Services;
 using RemoteDesktop.Shared.Video;
@@ -354,16 +355,47 @@ public sealed partial class AgentHubTests : IAsyncLifetime
         await Assert.ThrowsAsync<HubException>(() => viewer.InvokeAsync("SendInput", sid, new InputCommand()));
     }
 
+    // ── Telemetry ──
+
+    [Fact]
+    public async Task Telemetry_FedDuringASession_ReachesTheHub()
+    {
+        var (agent, _, _, sid) = await Session(requireEncryption: false);
+        var kept = _hub.Services.GetRequiredService<HubState>().Telemetry;
+        var telemetry = new TelemetryCollectorService(() => agent.S.HubConnection, agent.Info.PersistentAgentId);
+        telemetry.Start(sid);
+
+        // A full batch of frames goes out at once; the input stats when the session stops.
+        for (var i = 0; i < 10; i++) telemetry.RecordFrameMetrics(4, 6, 900, 1280, 720, "Jpeg", false, "mjpeg", i == 0, 8000);
+        for (var i = 0; i < 100 && kept.IsEmpty; i++) await Task.Delay(50);
+        telemetry.RecordInputEvent(TelemetryCollectorService.InputType.MouseClick);
+        await telemetry.SendConfigurationAsync(sid, 30, 80, "Jpeg", "Fast", false, "mjpeg", 0, "1280x720", "GDI");
+        await telemetry.SendConnectionEventAsync("HubReconnected", ErrorSeverityLevel.Info);
+        await telemetry.StopAsync();
+
+        var batch = Assert.IsType<TelemetryBatch>(kept.First());
+        Assert.Equal((sid, 10, 900), (batch.SessionId, batch.AgentMetrics!.Count, batch.AgentMetrics[9].FrameSizeBytes));
+        Assert.Equal((30, "1280x720"), (kept.OfType<ConfigurationReport>().Single().FrameRate, kept.OfType<ConfigurationReport>().Single().ScreenResolution));
+        Assert.Equal("HubReconnected", kept.OfType<ConnectionEventReport>().Single().EventType);
+        Assert.Equal((1, 1), (kept.OfType<InputStatsReport>().Single().MouseClickCount, kept.OfType<InputStatsReport>().Single().TotalInputCommands));
+    }
+
     // ── Update manifest ──
 
     [Fact]
-    public async Task UpdateCheck_OffersTheReleaseTheHubPublishes()
+    public async Task UpdateCheck_OffersTheReleaseTheHubPublishes_WhichIsNotInstalledOverHttp()
     {
         var package = Path.Combine(_dir, "RemoteDesktop.Agent.exe");
         File.WriteAllBytes(package, [1, 2, 3]);
         await using var hub = await AgentHubHost.StartAsync(["--urls", "http://127.0.0.1:0", "--ManifestVersion", "9.0.0", "--AgentPackage", package]);
-        var update = await new AutoUpdateService(hub.Urls.First()).CheckForUpdateAsync();
+        var service = new AutoUpdateService(hub.Urls.First());
+        UpdateInfo? announced = null;
+        service.OnUpdateAvailable += u => announced = u;
+        var update = await service.CheckForUpdateAsync();
+        Assert.Same(update, announced);
         Assert.Equal(("9.0.0", hub.Urls.First() + "/downloads/agent"), (update!.Version, update.DownloadUrl));
         Assert.Equal(Convert.ToHexString(SHA256.HashData([1, 2, 3])).ToLowerInvariant(), update.Sha256Hash);
+        // What the start hands on to be installed: refused, so the agent keeps running.
+        Assert.False(await service.DownloadAndApplyAsync(update));
     }
 }

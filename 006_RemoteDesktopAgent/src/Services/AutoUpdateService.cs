@@ -17,7 +17,7 @@ public class AutoUpdateService
     private readonly HashSet<string> _allowedDownloadHosts;
     private Timer? _checkTimer;
 
-    public event Action<string>? OnUpdateAvailable;
+    public event Action<UpdateInfo>? OnUpdateAvailable;
     public event Action<string>? OnUpdateProgress;
     public event Action<bool, string>? OnUpdateComplete;
 
@@ -103,7 +103,7 @@ public class AutoUpdateService
             // notified.
             if (string.IsNullOrEmpty(updateInfo.DownloadUrl)) return null;
 
-            OnUpdateAvailable?.Invoke(updateInfo.Version);
+            OnUpdateAvailable?.Invoke(updateInfo);
             return updateInfo;
         }
         catch (Exception ex)

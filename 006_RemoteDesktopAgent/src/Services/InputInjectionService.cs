@@ -24,20 +24,21 @@ public sealed class InputInjectionService
         _captureBounds = captureBounds;
     }
 
-    /// <summary>Checks the command (InputCommandPolicy) and injects it.</summary>
-    public void Inject(InputCommand command)
+    /// <summary>Checks the command (InputCommandPolicy) and injects it; false when it was refused.</summary>
+    public bool Inject(InputCommand command)
     {
         var bounds = _captureBounds();
         if (!InputCommandPolicy.TryValidate(command, bounds.Width, bounds.Height, out var reason))
         {
             Program.Log($"Input refused: {reason}");
-            return;
+            return false;
         }
         lock (_lock)
         {
             _held.Observe(command);
             Send(ToInputs(command, bounds, SystemInformation.VirtualScreen));
         }
+        return true;
     }
 
     /// <summary>Lets go of every key and button the viewer still holds down.</summary>

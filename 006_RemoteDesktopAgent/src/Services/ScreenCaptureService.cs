@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
@@ -11,7 +12,8 @@ namespace RemoteDesktop.Agent.Services;
 /// Captures the selected monitor with GDI while a session streams: BGRA frames go through
 /// VideoEncodingService to the P2P channel when it is up, else to the encrypted relay. The
 /// cursor travels beside the frames (position and shape), and the host's state (locked, secure
-/// desktop, screensaver) is reported when it changes.
+/// desktop, screensaver) is reported when it changes. The session's telemetry gets the encoder's
+/// configuration when it opens, each sent frame's figures and the errors the loop recovers from.
 /// </summary>
 public sealed class ScreenCaptureService
 {
@@ -25,6 +27,7 @@ public sealed class ScreenCaptureService
     private CancellationTokenSource? _cts;
     private Task _loop = Task.CompletedTask;
     private volatile bool _locked;
+    private TelemetryCollectorService? _telemetry;
 
     public ScreenCaptureService(VideoEncodingService video)
     {
@@ -52,13 +55,13 @@ public sealed class ScreenCaptureService
     /// <summary>Starts the capture loop for one session; a running loop is stopped first.</summary>
     /// <param name="mayView">Checked before every frame (the session policy's View grant).</param>
     public async Task StartAsync(string sessionId, SignalRService signalR, Func<WebRTCAgentService?> webRtc,
-        int frameRate, int quality, Func<bool> mayView)
+        TelemetryCollectorService telemetry, int frameRate, int quality, Func<bool> mayView)
     {
         await StopAsync();
         SystemEvents.SessionSwitch += OnSessionSwitch;
         var cts = new CancellationTokenSource();
         // Every session starts on the primary monitor.
-        lock (_gate) { _cts = cts; _monitorIndex = MonitorSelection.Primary; _bounds = Rectangle.Empty; }
+        lock (_gate) { _cts = cts; _monitorIndex = MonitorSelection.Primary; _bounds = Rectangle.Empty; _telemetry = telemetry; }
         Interlocked.Exchange(ref _pendingMonitor, NoMonitorChange);
         _loop = Task.Run(() => RunAsync(sessionId, signalR, webRtc, Math.Max(1, frameRate), quality, mayView, cts.Token));
     }
@@ -132,12 +135,19 @@ public sealed class ScreenCaptureService
                         _video.RequestKeyFrame();
                         if (pending != NoMonitorChange)
                             await signalR.NotifyMonitorChangedAsync(sessionId, index, bounds.Width, bounds.Height);
+                        // The first pass: the configuration the session starts with.
+                        else if (_video.Encoder is { } encoder)
+                            _ = _telemetry?.SendConfigurationAsync(sessionId, frameRate, quality, encoder.Codec.ToString(),
+                                encoder.Settings.Preset.ToString(), _video.UseHardwareEncoder, encoder.EncoderName, index,
+                                $"{bounds.Width}x{bounds.Height}", "GDI");
                     }
 
                     // Nothing leaves before the key exchange (or without the View grant).
                     if ((!signalR.RequireEncryption || signalR.IsEncrypted) && mayView())
                     {
+                        var captureStarted = Stopwatch.GetTimestamp();
                         var captured = Capture(bitmap!, bgra);
+                        var captureMs = (int)Stopwatch.GetElapsedTime(captureStarted).TotalMilliseconds;
                         var now = _locked ? SystemState.Locked
                             : !captured ? SystemState.SecureDesktop
                             : IsScreenSaverRunning() ? SystemState.ScreenSaver
@@ -149,7 +159,7 @@ public sealed class ScreenCaptureService
                         }
                         if (captured)
                         {
-                            await SendFrameAsync(sessionId, signalR, webRtc(), bitmap!, bgra, frameRate, quality);
+                            await SendFrameAsync(sessionId, signalR, webRtc(), bitmap!, bgra, frameRate, quality, captureMs);
                             await cursor.SendAsync(sessionId, signalR, CaptureBounds);
                         }
                     }
@@ -157,6 +167,7 @@ public sealed class ScreenCaptureService
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     Program.Log($"Screen capture: {ex.Message}");
+                    _telemetry?.ReportError(ex, "ScreenCapture", recovered: true);
                 }
                 var wait = 1000 / Math.Max(1, _video.GetCurrentFps(frameRate)) - (int)(Environment.TickCount64 - started);
                 await Task.Delay(Math.Max(wait, 1), token);
@@ -197,7 +208,7 @@ public sealed class ScreenCaptureService
     }
 
     private async Task SendFrameAsync(string sessionId, SignalRService signalR, WebRTCAgentService? webRtc,
-        Bitmap bitmap, byte[] bgra, int frameRate, int quality)
+        Bitmap bitmap, byte[] bgra, int frameRate, int quality, int captureMs)
     {
         var keyFrame = _video.ConsumeKeyFrameRequest();
         // Activity detection sees every frame; an unchanged screen sends nothing unless a key frame is due.
@@ -230,7 +241,12 @@ public sealed class ScreenCaptureService
         if (!sent)
             sent = await signalR.SendEncryptedFrameAsync(sessionId, frame.Data, frame.Width, frame.Height, frame.Codec, frame.IsKeyFrame, number);
         if (sent)
+        {
             _video.RecordFrameSent(stats);
+            _telemetry?.RecordFrameMetrics(captureMs, (int)frame.EncodeTimeMs, frame.Data.Length, frame.Width, frame.Height,
+                frame.Codec.ToString(), _video.UseHardwareEncoder, encoder.EncoderName, frame.IsKeyFrame,
+                (_video.BitrateController?.CurrentBitrate ?? 0) / 1000);
+        }
         else
             // A lost frame breaks the chain of delta frames: the next one starts over.
             _video.RequestKeyFrame();
