@@ -133,20 +133,20 @@ public static class Program
         s.SetAgentSecret(_settings.AgentSecret);
         WireHub(s);
         _signalR = s;
-        _update = new AutoUpdateService(_settings.Server.Url);
-        _update.OnUpdateAvailable += update =>
+        var updates = _update = new AutoUpdateService(_settings.Server.Url);
+        updates.OnUpdateAvailable += update =>
         {
             _tray.ShowNotification("QUATELOR Remote Desktop", $"Update available: {update.Version}");
-            _ = ApplyUpdateAsync(update);
+            _ = ApplyUpdateAsync(updates, update);
         };
-        _update.StartPeriodicCheck();
+        updates.StartPeriodicCheck();
         await ConnectLoopAsync(s);
     }
 
-    /// <summary>Installs what the periodic check found; once the restart script runs, the agent exits.</summary>
-    private static async Task ApplyUpdateAsync(UpdateInfo update)
+    /// <summary>Installs what the service's check found; once the restart script runs, the agent exits.</summary>
+    private static async Task ApplyUpdateAsync(AutoUpdateService service, UpdateInfo update)
     {
-        if (_update is not { } service || !await service.DownloadAndApplyAsync(update)) return;
+        if (!await service.DownloadAndApplyAsync(update)) return;
         Log($"Update {update.Version} applied; exiting for the restart");
         _exit.TrySetResult();
     }
