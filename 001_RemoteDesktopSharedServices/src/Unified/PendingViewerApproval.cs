@@ -70,7 +70,7 @@ internal sealed class PendingViewerApproval
             // The same limit of 16 distinct sessions applies; exceeding it cancels rather than
             // evicting.
             if (_sessions.Count >= 16 && !_sessions.ContainsKey(session.SessionId)) { CancelCore(); return; }
-            _sessions.TryAdd(session.SessionId, session);
+            _sessions[session.SessionId] = session;
             Evaluate();
         }
     }
