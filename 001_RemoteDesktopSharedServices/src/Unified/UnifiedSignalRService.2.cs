@@ -48,7 +48,8 @@ public partial class UnifiedSignalRService : IAsyncDisposable
                 || !policy.HasValidDigest()
                 || !policy.CanView
                 || (!string.IsNullOrEmpty(expectedHostId)
-                    && policy.HostPersistentAgentId != expectedHostId))
+                    && policy.HostPersistentAgentId?
+                        .Replace("-", string.Empty).Replace(" ", string.Empty).ToUpperInvariant() != expectedHostId))
             {
                 Log($"[AGENT] StartStreaming rejected for {sessionId}: invalid or mismatched policy");
                 return;
@@ -669,10 +670,14 @@ public partial class UnifiedSignalRService : IAsyncDisposable
                     "",
                     cancellationToken);
 
-                // After a successful retry with the adjusted identity, that identity is not stored
-                // in _registeredAgentInfo here; later recovery still uses the stored one.
+                // After a successful retry, the adjusted identity is stored in _registeredAgentInfo
+                // so later host-ID checks and recovery use it.
                 if (result.RequiresAdminApproval || result.Accepted)
+                {
+                    if (!cancellationToken.IsCancellationRequested)
+                        _registeredAgentInfo = adjustedInfo;
                     return;
+                }
             }
         }
 
@@ -765,8 +770,8 @@ public partial class UnifiedSignalRService : IAsyncDisposable
     }
 
     /// <summary>
-    /// Keeps retrying registration until it succeeds, Agent mode is disabled, or the mode token
-    /// source it captured is replaced or cancelled.
+    /// Keeps retrying registration until it succeeds, the server refuses it for good, Agent mode is
+    /// disabled, or the mode token source it captured is replaced or cancelled.
     /// </summary>
     private async Task RecoverAgentRegistrationAsync()
     {
@@ -825,6 +830,12 @@ public partial class UnifiedSignalRService : IAsyncDisposable
                 delayMs = Math.Max(1000, retryException.RetryDelayMs);
             }
             catch (OperationCanceledException) { break; }
+            catch (InvalidOperationException ex) when (_connection?.State == HubConnectionState.Connected)
+            {
+                // A terminal registration failure ends recovery.
+                Log($"[AGENT] Recovery registration stopped: {ex.Message}");
+                break;
+            }
             catch (Exception ex)
             {
                 if (!IsAgentEnabled
