@@ -203,6 +203,7 @@ public partial class UnifiedSignalRService : IAsyncDisposable
             {
                 Log($"[ENCRYPTION] Key exchange failed for {sessionId}: " +
                     $"state={state}, initiator={keysDerived}");
+                if (created) secure.Dispose();
                 return;
             }
 
@@ -268,6 +269,7 @@ public partial class UnifiedSignalRService : IAsyncDisposable
         {
             Log($"[ENCRYPTION] Error handling key exchange response: {ex.Message}");
             if (_agentSessionId == sessionId) CleanupAgentEncryption();
+            if (_clientSessionId == sessionId) CleanupClientEncryption();
         }
     }
 
@@ -616,15 +618,18 @@ public partial class UnifiedSignalRService : IAsyncDisposable
 
     private async Task EndClientSessionAsync(string sessionId)
     {
-        // When the hub is not connected this returns at once, and none of the local cleanup below
-        // runs.
-        if (_connection?.State != HubConnectionState.Connected)
-            return;
-
-        await _connection.InvokeAsync("EndSession", sessionId);
-        CleanupClientEncryption();
-        if (WebRTC != null)
-            await WebRTC.CleanupClientP2PAsync();
-        IsClientSessionActive = false;
+        // The hub call is made only when connected; the local cleanup below always runs.
+        try
+        {
+            if (_connection?.State == HubConnectionState.Connected)
+                await _connection.InvokeAsync("EndSession", sessionId);
+        }
+        finally
+        {
+            CleanupClientEncryption();
+            if (WebRTC != null)
+                await WebRTC.CleanupClientP2PAsync();
+            IsClientSessionActive = false;
+        }
     }
 }
