@@ -203,7 +203,7 @@ namespace RemoteDesktop.Shared.Services.Unified
             if (_connection == null || _connection.State != HubConnectionState.Connected) return;
 
             // This client path bypasses E2ESendPolicy: it encrypts whenever the session is secure
-            // and otherwise sends plain, with no grace window, strict mode or peer-rejected check.
+            // and otherwise sends plain unless strict mode is on, with no grace window or peer-rejected check.
             try
             {
                 if (_clientSecureSession?.IsSecure == true)
@@ -215,6 +215,7 @@ namespace RemoteDesktop.Shared.Services.Unified
                 }
                 else
                 {
+                    if (StrictNoPlaintextFallback) return;
                     await _connection.InvokeAsync("SendFileChunk", sessionId, chunk);
                 }
             }
