@@ -260,18 +260,19 @@ public class WebRTCUnifiedService : IAsyncDisposable
     {
         // Both the flag and the peer's channel state have to agree. A closed channel makes this
         // return false even before the close event resets the flag.
-        if (!IsAgentP2PConnected || _agentPeer is null)
+        var agentPeer = _agentPeer;
+        if (!IsAgentP2PConnected || agentPeer is null)
             return false;
 
         // With RequireEncryption on, a peer without a cipher is refused here, and the frame goes
         // over the relay instead.
-        if (RemoteDesktop.Shared.Security.P2PEncryptionGate.ShouldBlock(RequireEncryption, _agentPeer.HasCipher))
+        if (RemoteDesktop.Shared.Security.P2PEncryptionGate.ShouldBlock(RequireEncryption, agentPeer.HasCipher))
             return false;
 
         try
         {
             // P2P frame sending path
-            return await _agentPeer.SendFrameAsync(frameData, width, height, codec, isKeyFrame);
+            return await agentPeer.SendFrameAsync(frameData, width, height, codec, isKeyFrame);
         }
         catch (Exception ex)
         {
@@ -530,17 +531,18 @@ public class WebRTCUnifiedService : IAsyncDisposable
     {
         // The client-side path works like the agent-side path. A false return tells the caller to
         // send the input over the relay.
-        if (!IsClientP2PConnected || _clientPeer is null)
+        var clientPeer = _clientPeer;
+        if (!IsClientP2PConnected || clientPeer is null)
             return false;
 
-        if (RemoteDesktop.Shared.Security.P2PEncryptionGate.ShouldBlock(RequireEncryption, _clientPeer.HasCipher))
+        if (RemoteDesktop.Shared.Security.P2PEncryptionGate.ShouldBlock(RequireEncryption, clientPeer.HasCipher))
             return false;
 
         try
         {
             var json = JsonSerializer.Serialize(command);
             var data = Encoding.UTF8.GetBytes(json);
-            return await _clientPeer.SendInputAsync(data);
+            return await clientPeer.SendInputAsync(data);
         }
         catch (Exception ex)
         {
