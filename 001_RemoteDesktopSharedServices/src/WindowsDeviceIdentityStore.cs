@@ -1,5 +1,7 @@
 using System.IO;
+using System.Security.AccessControl;
 using System.Security.Cryptography;
+using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
 using RemoteDesktop.Shared.Security;
@@ -43,6 +45,24 @@ public sealed class WindowsDeviceIdentityStore : IDeviceIdentityStore
         if (string.IsNullOrWhiteSpace(directory))
             throw new ArgumentException("Identity path must have a parent directory.", nameof(customPath));
         Directory.CreateDirectory(directory);
+        if (serviceOwned && string.IsNullOrWhiteSpace(customPath))
+            RestrictToPrivilegedAccounts(directory);
+    }
+
+    private static void RestrictToPrivilegedAccounts(string directory)
+    {
+        var security = new DirectorySecurity();
+        security.SetAccessRuleProtection(true, false);
+        foreach (var sidType in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
+        {
+            security.AddAccessRule(new FileSystemAccessRule(
+                new SecurityIdentifier(sidType, null),
+                FileSystemRights.FullControl,
+                InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+                PropagationFlags.None,
+                AccessControlType.Allow));
+        }
+        new DirectoryInfo(directory).SetAccessControl(security);
     }
 
     public DeviceIdentity LoadOrCreate()
