@@ -281,6 +281,11 @@ public partial class ChatPanel : UserControl
             sent = sendFile is not null &&
                 await sendFile(path, bytes => Dispatcher.BeginInvoke(() => bubble.Progress(bytes)), cts.Token);
         }
+        catch (Exception)
+        {
+            // A cancelled or broken send counts as not sent, so the bubble shows it as failed.
+            sent = false;
+        }
         finally
         {
             // Runs even when sendFile throws, so the source never stays in _outgoing. A cancel
