@@ -25,6 +25,7 @@ public sealed class LanguageSelector : ComboBox
         Reload();
         Loc.Changed += Reload;
         Unloaded += (_, _) => Loc.Changed -= Reload;
+        Loaded += (_, _) => { Loc.Changed -= Reload; Loc.Changed += Reload; Reload(); };
     }
 
     private void Reload()
