@@ -238,8 +238,18 @@ public partial class MainWindow : Window
         // The button stays disabled while the renewal runs, so a second click cannot start another
         // one.
         NewPasswordButton.IsEnabled = false;
-        await _controller.NewPasswordAsync();
-        NewPasswordButton.IsEnabled = true;
+        try
+        {
+            await _controller.NewPasswordAsync();
+        }
+        catch (Exception)
+        {
+            // The current password stays in place when the renewal does not complete.
+        }
+        finally
+        {
+            NewPasswordButton.IsEnabled = _status != ClientStatus.Expired;
+        }
     }
 
     /// <summary>فهرست دستگاه‌های همراه را دوباره می‌سازد.</summary>
