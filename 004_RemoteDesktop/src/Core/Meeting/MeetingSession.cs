@@ -1536,7 +1536,9 @@ public sealed class MeetingSession : IAsyncDisposable
             var room = await RoomConnection.ConnectAsync(relayUrl, "organizer", meetingId, licenseKey, ct, key: plan?.Key, device: device).ConfigureAwait(false);
             // The relay's first reply must be "ROOM" followed by a time limit in seconds; a
             // non-numeric limit counts as 0.
-            var first = await room.ReceiveAsync(ct).ConfigureAwait(false);
+            RoomEvent? first;
+            try { first = await room.ReceiveAsync(ct).ConfigureAwait(false); }
+            catch { await room.DisposeAsync().ConfigureAwait(false); throw; }
             if (first is { Text: { } a } && a.StartsWith("ROOM ", StringComparison.Ordinal))
             {
                 var session = new MeetingSession(room, meetingId, password, organizer: true, name)
@@ -1575,7 +1577,9 @@ public sealed class MeetingSession : IAsyncDisposable
         var room = await RoomConnection.ConnectAsync(relayUrl, "participant", meetingId, licenseKey, ct).ConfigureAwait(false);
         // The relay must answer "WAIT" followed by this member's slot; anything else closes the
         // connection and throws the relay's error.
-        var attached = await room.ReceiveAsync(ct).ConfigureAwait(false);
+        RoomEvent? attached;
+        try { attached = await room.ReceiveAsync(ct).ConfigureAwait(false); }
+        catch { await room.DisposeAsync().ConfigureAwait(false); throw; }
         if (attached is not { Text: { } text } || !text.StartsWith("WAIT ", StringComparison.Ordinal)
             || !int.TryParse(text[5..].Trim(), out var slot))
         {
