@@ -79,7 +79,7 @@ public static class PresenceClient
             }
             // Offline is set only once a reply has parsed, so an id absent from both lists is
             // reported offline rather than unknown.
-            foreach (var id in ids)
+            foreach (var id in ids.Take(MaxIds))
             {
                 result[id] = PresenceState.Offline;
             }
