@@ -700,15 +700,26 @@ public sealed class DirectPeerConnection : IDisposable
 
         _connectTimer?.Dispose();
         _readyPoll?.Dispose();
-        _tuning = SctpTuning.Start(_pc);
-        if (_tuning is null)
+        var tuning = SctpTuning.Start(_pc);
+        if (tuning is null)
         {
             _log.LogWarning("Datenkanal-Beschleunigung nicht verfügbar");
         }
         // Resets the idle clock before the heartbeat starts. The field starts at 0, so without
         // this the first tick would measure time since system start and end the session at once.
         Interlocked.Exchange(ref _lastRemoteActivity, Environment.TickCount64);
-        _heartbeatTimer = new Timer(_ => HeartbeatTick(), null, _options.HeartbeatInterval, _options.HeartbeatInterval);
+        var heartbeat = new Timer(_ => HeartbeatTick(), null, _options.HeartbeatInterval, _options.HeartbeatInterval);
+        lock (_sync)
+        {
+            if (_state == 3)
+            {
+                heartbeat.Dispose();
+                tuning?.Dispose();
+                return;
+            }
+            _tuning = tuning;
+            _heartbeatTimer = heartbeat;
+        }
 
         _log.LogInformation("P2P-Verbindung hergestellt ({Local} ⇄ {Remote})",
             path.LocalType, path.RemoteType);
