@@ -110,7 +110,7 @@ public class EncryptionService : IDisposable
             {
                 throw new InvalidOperationException("Encryption not established - complete key exchange first");
             }
-            sharedSecret = _sharedSecret;
+            sharedSecret = (byte[])_sharedSecret.Clone();
         }
 
         // XChaCha20-Poly1305 AEAD — encrypt with the secret key,
@@ -145,7 +145,7 @@ public class EncryptionService : IDisposable
             {
                 throw new InvalidOperationException("Encryption not established - complete key exchange first");
             }
-            sharedSecret = _sharedSecret;
+            sharedSecret = (byte[])_sharedSecret.Clone();
         }
 
         var nonce = SecretAeadXChaCha20Poly1305.GenerateNonce();
@@ -172,7 +172,7 @@ public class EncryptionService : IDisposable
             {
                 throw new InvalidOperationException("Encryption not established - complete key exchange first");
             }
-            sharedSecret = _sharedSecret;
+            sharedSecret = (byte[])_sharedSecret.Clone();
         }
 
         if (encryptedData.Length < 40) // Minimum: 24 (nonce) + 16 (Poly1305 MAC) + 0 data
@@ -203,7 +203,7 @@ public class EncryptionService : IDisposable
             {
                 throw new InvalidOperationException("Encryption not established - complete key exchange first");
             }
-            sharedSecret = _sharedSecret;
+            sharedSecret = (byte[])_sharedSecret.Clone();
         }
 
         if (encryptedData.Length < 40)
