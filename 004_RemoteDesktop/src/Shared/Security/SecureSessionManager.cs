@@ -300,7 +300,8 @@ public class SecureSessionManager : IDisposable
             // Pin matches remain sufficient when no callback is configured.
             return true;
         }
-        // No configured policy: trusted only when trust is not required. Otherwise
+        // No configured policy: the session may proceed only when trust is not required,
+        // without marking the peer trusted. Otherwise
         // approval can come later via ApprovePeerIdentity/RejectPeerIdentity.
         return !_requireRemoteIdentityTrust;
     }
@@ -698,7 +699,7 @@ public class SecureSessionManager : IDisposable
                                 // it, or discards it.
                                 if (TrustsVerifiedRemoteIdentity(_remoteIdentityPublicKey))
                                 {
-                                    _peerIdentityTrusted = true;
+                                    _peerIdentityTrusted = _expectedRemoteIdentityPublicKey != null || _remoteIdentityTrustValidator != null;
                                     _state = EncryptionState.Established;
                                     pendingStateChange = _state;
                                     result = true;
@@ -847,7 +848,7 @@ public class SecureSessionManager : IDisposable
                         _peerIdentityVerified = true;
                         if (TrustsVerifiedRemoteIdentity(_remoteIdentityPublicKey))
                         {
-                            _peerIdentityTrusted = true;
+                            _peerIdentityTrusted = _expectedRemoteIdentityPublicKey != null || _remoteIdentityTrustValidator != null;
                             _state = EncryptionState.Established;
                             pendingStateChange = _state;
                             result = true;
