@@ -41,9 +41,8 @@ public class ConnectionHistoryService
     {
         lock (_lock)
         {
-            // This wraps the live list, not a copy; it reflects later edits to the same list, but
-            // not replacements of _entries.
-            return _entries.AsReadOnly();
+            // This wraps a copy taken under the lock; it does not reflect later edits.
+            return _entries.ToList().AsReadOnly();
         }
     }
 
