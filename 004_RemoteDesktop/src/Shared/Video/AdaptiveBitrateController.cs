@@ -325,8 +325,9 @@ public class AdaptiveBitrateController
             {
                 _targetBitrate = effectiveMax;
                 // ApplyChanges only takes a bitrate change larger than 10% of the current value,
-                // so a cap just slightly below the current bitrate leaves _currentBitrate above
-                // it.
+                // so the clamp is applied directly here before it runs.
+                _currentBitrate = effectiveMax;
+                OnBitrateChanged?.Invoke(_currentBitrate);
                 ApplyChanges();
             }
         }
@@ -411,7 +412,7 @@ public class AdaptiveBitrateController
             int effectiveMax = EffectiveMaxBitrate();
 
             // Ramp toward tier's starting point inside the new bounds.
-            _targetBitrate = Math.Clamp(clamp.InitialBitrate, _minBitrate, effectiveMax);
+            _targetBitrate = Math.Clamp(clamp.InitialBitrate, Math.Min(_minBitrate, effectiveMax), effectiveMax);
             _targetFps = Math.Clamp(clamp.InitialFps, _minFps, _maxFps);
 
             // Explicit tiers other than Low restore full resolution.
@@ -746,8 +747,9 @@ public class AdaptiveBitrateController
 
     private void ApplyChanges()
     {
-        // Only apply if change is significant (>10%) to avoid jitter
-        if (Math.Abs(_targetBitrate - _currentBitrate) > _currentBitrate * 0.1)
+        // Only apply if change is significant (>10%) to avoid jitter, or if it reaches the floor
+        if (Math.Abs(_targetBitrate - _currentBitrate) > _currentBitrate * 0.1
+            || (_targetBitrate == _minBitrate && _currentBitrate > _minBitrate))
         {
             _currentBitrate = _targetBitrate;
             OnBitrateChanged?.Invoke(_currentBitrate);
