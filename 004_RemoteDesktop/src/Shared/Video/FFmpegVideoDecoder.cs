@@ -227,14 +227,22 @@ namespace RemoteDesktop.Shared.Video
                 // The packet borrows the managed buffer only while it is pinned, which relies on
                 // send_packet copying or referencing data that is not refcounted before the fixed
                 // block ends.
+                int receiveResult = 0;
+                bool frameReceived = false;
                 fixed (byte* dataPtr = encodedData)
                 {
                     _packet->data = dataPtr;
                     _packet->size = encodedData.Length;
 
                     int ret = ffmpeg.avcodec_send_packet(_codecContext, _packet);
-                    // EAGAIN on send means the decoder's output is full. The packet is treated as
-                    // accepted and the receive below drains a frame.
+                    // EAGAIN on send means the decoder's output is full. A frame is received
+                    // first to make room, then the same packet is sent again.
+                    if (ret == ffmpeg.AVERROR(ffmpeg.EAGAIN))
+                    {
+                        receiveResult = ffmpeg.avcodec_receive_frame(_codecContext, _frame);
+                        frameReceived = receiveResult >= 0;
+                        ret = ffmpeg.avcodec_send_packet(_codecContext, _packet);
+                    }
                     if (ret < 0 && ret != ffmpeg.AVERROR(ffmpeg.EAGAIN))
                     {
                         Console.WriteLine($"Failed to send packet: {GetErrorMessage(ret)}");
@@ -243,7 +251,8 @@ namespace RemoteDesktop.Shared.Video
                 }
 
                 // Receive decoded frame
-                int receiveResult = ffmpeg.avcodec_receive_frame(_codecContext, _frame);
+                if (!frameReceived)
+                    receiveResult = ffmpeg.avcodec_receive_frame(_codecContext, _frame);
                 // Only one frame is received for each packet. A packet that yields more frames
                 // leaves the rest queued until a later call or Flush.
                 if (receiveResult == ffmpeg.AVERROR(ffmpeg.EAGAIN) || receiveResult == ffmpeg.AVERROR_EOF)
