@@ -305,8 +305,7 @@ public unsafe partial class FFmpegVideoEncoder : IVideoEncoder
         hwFramesContext->sw_format = AVPixelFormat.AV_PIX_FMT_NV12;
         hwFramesContext->width = _settings.Width;
         hwFramesContext->height = _settings.Height;
-        // A small fixed pool is enough because only one _hwFrame buffer is taken, at
-        // initialization.
+        // A small fixed pool; _hwFrame takes a fresh buffer from it for each frame sent.
         hwFramesContext->initial_pool_size = 4;
 
         int err = ffmpeg.av_hwframe_ctx_init(hwFramesRef);
@@ -463,6 +462,15 @@ public unsafe partial class FFmpegVideoEncoder : IVideoEncoder
             AVFrame* sendframe = _frame;
             if (_hwType != HardwareEncoderType.None && _hwFrame != null)
             {
+                // The encoder keeps its own reference to the previous surface, so a new one is taken.
+                ffmpeg.av_frame_unref(_hwFrame);
+                ret = ffmpeg.av_hwframe_get_buffer(_codecContext->hw_frames_ctx, _hwFrame, 0);
+                if (ret < 0)
+                {
+                    Console.WriteLine("Failed to allocate hardware frame buffer: " + GetErrorMessage(ret));
+                    return null;
+                }
+
                 // Transfer to GPU
                 ret = ffmpeg.av_hwframe_transfer_data(_hwFrame, _frame, 0);
                 if (ret < 0)
