@@ -190,11 +190,25 @@ public static class H264AccessUnitParser
     }
 
     /// <summary>
-    /// Only the first 32 bytes are scanned, so AVCC data whose length prefix contains 00 00 01
-    /// there is taken as Annex B.
+    /// A buffer whose 4-byte length prefixes chain exactly to its end is taken as AVCC; otherwise
+    /// only the first 32 bytes are scanned for a start code.
     /// </summary>
     private static bool LooksLikeAnnexB(ReadOnlySpan<byte> accessUnit)
     {
+        int avccPosition = 0;
+        while (avccPosition + 4 <= accessUnit.Length)
+        {
+            uint avccLength = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(accessUnit.Slice(avccPosition, 4));
+            if (avccLength == 0 || avccPosition + 4 + (long)avccLength > accessUnit.Length)
+            {
+                break;
+            }
+            avccPosition += 4 + (int)avccLength;
+        }
+        if (avccPosition > 0 && avccPosition == accessUnit.Length)
+        {
+            return false;
+        }
         int limit = Math.Min(accessUnit.Length, 32);
         for (int i = 0; i + 3 <= limit; i++)
         {
