@@ -645,6 +645,7 @@ public class WebRTCPeerService : IWebRtcPeer
         
         _connectionCts?.Cancel();
         _connectionCts?.Dispose();
+        _connectionCts = null;
         _dataChannel?.close();
         _peerConnection?.close();
         // After this, a send still pending would fail on the disposed semaphore.
