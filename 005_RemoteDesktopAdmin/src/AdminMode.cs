@@ -18,7 +18,10 @@ public static class AdminMode
 
         var login = new LoginWindow(controller, settings);
         if (login.ShowDialog() != true)
+        {
+            _ = controller.DisposeAsync();
             return null;
+        }
 
         var main = new MainWindow(controller, settings);
         app.MainWindow = main;
