@@ -13,6 +13,7 @@ public partial class LoginWindow : Window
     private readonly AdminSessionController _controller;
     private readonly AdminSettings _settings;
     private string? _errorKey;
+    private bool _closed;
 
     public LoginWindow(AdminSessionController controller, AdminSettings settings)
     {
@@ -23,7 +24,7 @@ public partial class LoginWindow : Window
         ApplyTexts();
         Loc.Changed += ApplyTexts;
         // Detach on close so Loc no longer references this window.
-        Closed += (_, _) => Loc.Changed -= ApplyTexts;
+        Closed += (_, _) => { Loc.Changed -= ApplyTexts; _closed = true; };
         Loaded += (_, _) => NameBox.Focus();
     }
 
@@ -61,7 +62,7 @@ public partial class LoginWindow : Window
             // The name is saved only after going online; setting DialogResult closes the dialog
             // and makes ShowDialog return true.
             _settings.SaveDisplayName(name);
-            DialogResult = true;
+            if (!_closed) DialogResult = true;
         }
         else
         {
