@@ -303,7 +303,7 @@ namespace RemoteDesktop.Admin.UI
             // The position is scaled by the image's rendered size, so nothing is shown until an
             // image is displayed and laid out. "none" hides the pointer.
             var known = cursor != null && cursor.C != "none" && RemoteImage.Source != null && RemoteImage.ActualWidth > 0;
-            RemoteImage.Cursor = known ? LocalCursor(cursor!.C) : Cursors.Arrow;
+            RemoteImage.Cursor = known && _controller.CanControl ? LocalCursor(cursor!.C) : Cursors.Arrow;
 
             // While controlling with the pointer over the image, the local cursor takes the remote
             // shape instead of drawing a second pointer.
