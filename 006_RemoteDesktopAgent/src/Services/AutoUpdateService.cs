@@ -92,7 +92,7 @@ public class AutoUpdateService
             {
                 Version = manifest.Version,
                 DownloadUrl = manifest.Downloads?.Agent is not null
-                    ? new Uri(new Uri(_serverUrl), manifest.Downloads.Agent).ToString()
+                    ? new Uri(new Uri(_serverUrl + "/"), manifest.Downloads.Agent).ToString()
                     : "",
                 Sha256Hash = manifest.Downloads?.AgentSha256,
                 ReleaseNotes = mandatory ? "עדכון חובה — הגרסה הנוכחית מתחת למינימום הנתמך" : null,
