@@ -317,6 +317,25 @@ public sealed partial class AgentHubTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Files_ADownloadCutShort_ResumesFromTheFirstChunkWithTheWholeFile()
+    {
+        var content = RandomNumberGenerator.GetBytes(150_000);
+        var path = Path.Combine(_dir, "cut.bin");
+        File.WriteAllBytes(path, content);
+        using var files = new FileTransferService(_dir, [_dir]);
+        var down = new FileTransferRequest { SessionId = "s", SourcePath = path, Direction = FileTransferDirection.Download };
+        Assert.True(files.HandleTransferRequest(down).Accepted);
+        await foreach (var _ in files.ReadChunksAsync(down.TransferId)) break; // the send stops after one chunk
+        using var received = new MemoryStream();
+        await foreach (var chunk in files.ReadChunksFromAsync(down.TransferId, 0))
+        {
+            Assert.Equal(received.Length, chunk.Offset);
+            received.Write(chunk.Data);
+        }
+        Assert.Equal(content, received.ToArray());
+    }
+
+    [Fact]
     public async Task ClipboardAndChat_FromTheViewer_ReachTheAgentsEvents()
     {
         var (agent, viewer, _, sid) = await Session(requireEncryption: false);

@@ -574,6 +574,10 @@ public class FileTransferService : IDisposable
 
             var totalChunks = (int)Math.Ceiling((double)transfer.TotalSize / transfer.ChunkSize);
             var offset = 0L;
+            if (transfer.FileStream.Position != offset)
+            {
+                transfer.FileStream.Seek(offset, SeekOrigin.Begin);
+            }
 
             for (var chunkIndex = 0; offset < transfer.TotalSize; chunkIndex++)
             {
@@ -689,9 +693,9 @@ public class FileTransferService : IDisposable
             var absoluteOffset = (long)fromChunkIndex * transfer.ChunkSize;
             var chunkIndex = fromChunkIndex;
 
-            // For index 0 there is no seek. The stream is then either freshly reopened or still
-            // where an earlier read left it, so this assumes a fresh stream at position 0.
-            if (absoluteOffset > 0 && transfer.FileStream.Position != absoluteOffset)
+            // The stream is either freshly reopened or still where an earlier read left it, so it
+            // is moved to the resume offset whenever it is not already there, including index 0.
+            if (transfer.FileStream.Position != absoluteOffset)
             {
                 transfer.FileStream.Seek(absoluteOffset, SeekOrigin.Begin);
             }
