@@ -542,6 +542,8 @@ namespace RemoteDesktop.Agent.Services
 
                 connectionForCallbacks.Closed += (error) =>
                 {
+                    var currentConnection = _connection;
+                    if (currentConnection != null && !ReferenceEquals(currentConnection, connectionForCallbacks)) return Task.CompletedTask;
                     Volatile.Write(ref _registrationState, RegistrationStateNone);
                     CleanupEncryption();
                     Console.WriteLine($"Connection closed: {error?.Message}");
