@@ -230,7 +230,7 @@ public class TelemetryCollectorService
                 _inputStats.LatencyCount++;
                 if (latencyMs.Value > _inputStats.MaxLatency)
                     _inputStats.MaxLatency = latencyMs.Value;
-                if (_inputStats.MinLatency == 0 || latencyMs.Value < _inputStats.MinLatency)
+                if (_inputStats.LatencyCount == 1 || latencyMs.Value < _inputStats.MinLatency)
                     _inputStats.MinLatency = latencyMs.Value;
             }
         }
@@ -471,6 +471,8 @@ public class TelemetryCollectorService
             _inputStatsWindowStart = DateTime.UtcNow;
         }
 
+        var elapsedSeconds = Math.Max(1, (int)Math.Round((DateTime.UtcNow - windowStart).TotalSeconds));
+
         try
         {
             var conn = _hubConnectionAccessor();
@@ -480,7 +482,7 @@ public class TelemetryCollectorService
                 {
                     SessionId = _currentSessionId,
                     WindowStartTimestamp = new DateTimeOffset(windowStart).ToUnixTimeMilliseconds(),
-                    WindowDurationSeconds = InputStatsIntervalSeconds,
+                    WindowDurationSeconds = elapsedSeconds,
                     KeyboardEventCount = stats.KeyboardCount,
                     MouseMoveCount = stats.MouseMoveCount,
                     MouseClickCount = stats.MouseClickCount,
@@ -488,12 +490,12 @@ public class TelemetryCollectorService
                     TextInputCount = stats.TextInputCount,
                     AverageLatencyMs = stats.LatencyCount > 0 ? stats.LatencySum / stats.LatencyCount : null,
                     MaxLatencyMs = stats.MaxLatency > 0 ? stats.MaxLatency : null,
-                    MinLatencyMs = stats.MinLatency > 0 ? stats.MinLatency : null,
+                    MinLatencyMs = stats.LatencyCount > 0 ? stats.MinLatency : null,
                     DroppedInputCount = stats.DroppedCount,
                     RateLimitedCount = stats.RateLimitedCount,
                     DuplicatesFiltered = stats.DuplicatesFiltered,
                     TotalInputCommands = stats.TotalCommands,
-                    InputRatePerSecond = (decimal)stats.TotalCommands / InputStatsIntervalSeconds
+                    InputRatePerSecond = (decimal)stats.TotalCommands / elapsedSeconds
                 };
 
                 await conn.InvokeAsync("SendInputStats", report);
@@ -544,8 +546,9 @@ public class TelemetryCollectorService
 
             // Memory info
             var process = Process.GetCurrentProcess();
-            report.AvailableMemoryMB = (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 1024 / 1024);
-            report.TotalMemoryMB = report.AvailableMemoryMB + (int)(process.WorkingSet64 / 1024 / 1024);
+            var gcMemoryInfo = GC.GetGCMemoryInfo();
+            report.TotalMemoryMB = (int)(gcMemoryInfo.TotalAvailableMemoryBytes / 1024 / 1024);
+            report.AvailableMemoryMB = (int)((gcMemoryInfo.TotalAvailableMemoryBytes - gcMemoryInfo.MemoryLoadBytes) / 1024 / 1024);
 
             // GPU info (first display adapter entry in the registry)
             try
