@@ -145,6 +145,8 @@ public sealed class VideoEncodingService : IDisposable
             var jpegQualityFinal = quality > 0 ? Math.Min(quality, jpegQualityFromBitrate) : jpegQualityFromBitrate;
 
             _encoder = VideoEncoderFactory.CreateJpegFallbackEncoder(screenWidth, screenHeight, jpegQualityFinal);
+            _currentEncoderWidth = screenWidth;
+            _currentEncoderHeight = screenHeight;
 
             Console.WriteLine();
             Console.WriteLine("=== Video Encoder (Fallback) ===");
@@ -239,8 +241,11 @@ public sealed class VideoEncodingService : IDisposable
             try { _encoder?.Dispose(); } catch (Exception ex) { Console.WriteLine($"[Agent/Codec] Old encoder Dispose threw: {ex.Message}"); }
 
             // The JPEG encoder is built at native size, so any ABR resolution scale is dropped.
-            // _activeResolutionScale is not reset here.
+            // _activeResolutionScale and the current dimensions are reset to native here.
             _encoder = VideoEncoderFactory.CreateJpegFallbackEncoder(_nativeWidth, _nativeHeight, jpegQuality);
+            _activeResolutionScale = 1.0;
+            _currentEncoderWidth = _nativeWidth;
+            _currentEncoderHeight = _nativeHeight;
             _useHardwareEncoder = false;
             _forceNextKeyFrame = true;
         }
@@ -467,12 +472,8 @@ public sealed class VideoEncodingService : IDisposable
     /// </summary>
     public (int Width, int Height) GetEncoderDimensions()
     {
-        // This masks to an even number, not a multiple of 16 like ApplyPendingResolutionScale. At
-        // 0.5 of 1920x1080 it returns 960x540 while the encoder was built at 960x528.
-        // _currentEncoderWidth and _currentEncoderHeight hold the built size.
-        var ew = ((int)Math.Round(_nativeWidth * _activeResolutionScale)) & ~1;
-        var eh = ((int)Math.Round(_nativeHeight * _activeResolutionScale)) & ~1;
-        return (ew, eh);
+        // _currentEncoderWidth and _currentEncoderHeight hold the size the encoder was built at.
+        return (_currentEncoderWidth, _currentEncoderHeight);
     }
 
     public void Dispose()
