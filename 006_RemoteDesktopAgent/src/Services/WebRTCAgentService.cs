@@ -330,22 +330,32 @@ public class WebRTCAgentService : IAsyncDisposable
 
         Log($"WebRTC initialized for session {sessionId}, waiting for offer from Client");
 
-        // Open the gate and drain the signals queued while the peer was being prepared.
+        // Drain the signals queued while the peer was being prepared, then open the gate once
+        // the queue is empty.
         List<WebRTCSignal> deferred;
-        lock (_signalQueueLock)
+        while (true)
         {
-            _readyForSignals = true;
-            // The queue is copied and cleared under the lock. The signals are then processed
-            // outside it, because ProcessSignalAsync awaits.
-            deferred = _pendingSignals.Count > 0 ? new List<WebRTCSignal>(_pendingSignals) : new List<WebRTCSignal>();
-            _pendingSignals.Clear();
-        }
-        foreach (var signal in deferred)
-        {
-            Log($"Draining queued WebRTC {signal.Type}");
-            // Signals are drained in arrival order, so an offer queued before its ICE candidates
-            // is still applied first.
-            await ProcessSignalAsync(sessionId, signal);
+            lock (_signalQueueLock)
+            {
+                if (Volatile.Read(ref _disposed) != 0 || _peerService != peer)
+                    return;
+                // The queue is copied and cleared under the lock. The signals are then processed
+                // outside it, because ProcessSignalAsync awaits.
+                deferred = new List<WebRTCSignal>(_pendingSignals);
+                _pendingSignals.Clear();
+                if (deferred.Count == 0)
+                {
+                    _readyForSignals = true;
+                    break;
+                }
+            }
+            foreach (var signal in deferred)
+            {
+                Log($"Draining queued WebRTC {signal.Type}");
+                // Signals are drained in arrival order, so an offer queued before its ICE candidates
+                // is still applied first.
+                await ProcessSignalAsync(sessionId, signal);
+            }
         }
 
         OnPeerInitialized?.Invoke();
@@ -472,21 +482,22 @@ public class WebRTCAgentService : IAsyncDisposable
     {
         // Returning false at any point tells the caller to send this frame through the SignalR
         // relay instead.
-        if (!IsP2PConnected || _peerService == null)
+        var peer = _peerService;
+        if (!IsP2PConnected || peer == null)
         {
             return false;
         }
 
         // With encryption required and no cipher yet, refuse P2P so the caller uses the relay.
         // Rechecked every frame rather than cached.
-        if (Shared.Security.P2PEncryptionGate.ShouldBlock(RequireEncryption, _peerService.HasCipher))
+        if (Shared.Security.P2PEncryptionGate.ShouldBlock(RequireEncryption, peer.HasCipher))
         {
             return false;
         }
 
         // H.264 frames go over the RTP video track once a real keyframe has switched it over;
         // everything else goes over the DataChannel.
-        if (!RequireEncryption && _peerService.IsRtpVideoActive && codec == (byte)VideoCodec.H264 && frameData.Length >= 4)
+        if (!RequireEncryption && peer.IsRtpVideoActive && codec == (byte)VideoCodec.H264 && frameData.Length >= 4)
         {
             // Before the switchover, only keyframes can start RTP. After it, every H.264 frame is
             // sent over RTP.
@@ -509,7 +520,7 @@ public class WebRTCAgentService : IAsyncDisposable
                     {
                         // On send failure this frame goes over the DataChannel; the gate stays
                         // set so later frames retry RTP.
-                        if (_peerService.TrySendVideoAccessUnit(frameData, frameDurationRtpUnits))
+                        if (peer.TrySendVideoAccessUnit(frameData, frameDurationRtpUnits))
                         {
                             if (!_rtpVideoSwitchedOver)
                             {
@@ -538,7 +549,7 @@ public class WebRTCAgentService : IAsyncDisposable
                 }
             }
         }
-        else if (_rtpVideoSwitchedOver && !_peerService.IsRtpVideoActive)
+        else if (_rtpVideoSwitchedOver && !peer.IsRtpVideoActive)
         {
             // RTP path died after the switchover. Clear the gate so a later
             // keyframe can switch over again.
@@ -549,7 +560,7 @@ public class WebRTCAgentService : IAsyncDisposable
         try
         {
             // DataChannel path.
-            return await _peerService.SendFrameAsync(frameData, width, height, codec, isKeyFrame, frameNumber);
+            return await peer.SendFrameAsync(frameData, width, height, codec, isKeyFrame, frameNumber);
         }
         catch (Exception ex)
         {
@@ -560,18 +571,19 @@ public class WebRTCAgentService : IAsyncDisposable
 
     public async Task<bool> TrySendAudioAsync(byte[] audioData, uint frameDurationRtpUnits)
     {
-        if (!IsP2PConnected || _peerService == null) return false;
-        if (Shared.Security.P2PEncryptionGate.ShouldBlock(RequireEncryption, _peerService.HasCipher)) return false;
+        var peer = _peerService;
+        if (!IsP2PConnected || peer == null) return false;
+        if (Shared.Security.P2PEncryptionGate.ShouldBlock(RequireEncryption, peer.HasCipher)) return false;
         // B4: when the RTP audio track is active and encryption is not required, send audio
         // over RTP; if that fails, fall back to the DataChannel.
-        if (!RequireEncryption && _peerService.IsRtpAudioActive && audioData is { Length: > 0 })
+        if (!RequireEncryption && peer.IsRtpAudioActive && audioData is { Length: > 0 })
         {
-            if (_peerService.TrySendAudioRtp(audioData, frameDurationRtpUnits))
+            if (peer.TrySendAudioRtp(audioData, frameDurationRtpUnits))
                 return true;
         }
         try
         {
-            return await _peerService.SendAudioAsync(audioData);
+            return await peer.SendAudioAsync(audioData);
         }
         catch (Exception ex)
         {
@@ -584,14 +596,15 @@ public class WebRTCAgentService : IAsyncDisposable
     {
         // File chunks use their own channel, so this checks IsFileChannelOpen and not the video
         // DataChannel state.
-        if (!IsFileChannelOpen || _peerService == null) return false;
+        var peer = _peerService;
+        if (!IsFileChannelOpen || peer == null) return false;
         // E2E gate: never ship a file chunk in plaintext when encryption is required.
         // Returning false lets the caller fall back to the relay.
-        if (Shared.Security.P2PEncryptionGate.ShouldBlock(RequireEncryption, _peerService.HasCipher)) return false;
+        if (Shared.Security.P2PEncryptionGate.ShouldBlock(RequireEncryption, peer.HasCipher)) return false;
 
         try
         {
-            return await _peerService.SendFileChunkAsync(transferId, chunkIndex, totalChunks, data);
+            return await peer.SendFileChunkAsync(transferId, chunkIndex, totalChunks, data);
         }
         catch (Exception ex)
         {
