@@ -24,6 +24,7 @@ public class SessionBanner : Form
     /// Hide or when the message loop ends.
     /// </summary>
     private static SessionBanner? _instance;
+    private static object? _pending;
     private static readonly object _lock = new();
 
     // ── Events ──
@@ -113,11 +114,13 @@ public class SessionBanner : Form
     /// <summary>מציג באנר על thread נפרד (לא חוסם)</summary>
     public static void Show(string controllerName, Action? onDisconnect = null)
     {
-        // Only the read happens under the lock. The new instance is published later, from inside
-        // the banner thread.
+        // The check and the reservation of the slot happen under the lock. The new instance is
+        // published later, from inside the banner thread.
+        var token = new object();
         lock (_lock)
         {
-            if (_instance != null) return; // Already showing
+            if (_instance != null || _pending != null) return; // Already showing
+            _pending = token;
         }
 
         var thread = new Thread(() =>
@@ -126,12 +129,23 @@ public class SessionBanner : Form
             var banner = new SessionBanner(controllerName);
             if (onDisconnect != null)
                 banner.OnDisconnectRequested += onDisconnect;
-            // Until this line runs, Hide sees no instance and returns without closing anything.
-            lock (_lock) { _instance = banner; }
+            // Until this line runs, Hide cancels the pending start instead of closing a banner.
+            _ = banner.Handle;
+            lock (_lock)
+            {
+                if (_pending != token)
+                {
+                    banner._blinkTimer.Dispose();
+                    banner.Dispose();
+                    return;
+                }
+                _pending = null;
+                _instance = banner;
+            }
             Application.Run(banner);
-            // Clears the slot once the message loop ends, whether the banner closed itself or was
-            // closed by Hide.
-            lock (_lock) { _instance = null; }
+            // Clears the slot, if it still holds this banner, once the message loop ends, whether
+            // the banner closed itself or was closed by Hide.
+            lock (_lock) { if (_instance == banner) _instance = null; }
         });
 
         thread.SetApartmentState(ApartmentState.STA);
@@ -147,6 +161,7 @@ public class SessionBanner : Form
         // the same banner.
         lock (_lock)
         {
+            _pending = null;
             if (_instance == null) return;
             banner = _instance;
             _instance = null;
