@@ -208,7 +208,7 @@ public class SettingsDialog : Form
         var thread = new Thread(() =>
         {
             Application.EnableVisualStyles();
-            var dialog = new SettingsDialog(settings, configService);
+            using var dialog = new SettingsDialog(settings, configService);
             dialog.ShowDialog();
             saved = dialog._saved;
         });
