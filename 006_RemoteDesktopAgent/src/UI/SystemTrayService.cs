@@ -75,6 +75,9 @@ public class SystemTrayService : IDisposable
         _contextMenu.Items.Add(new ToolStripSeparator());
         _contextMenu.Items.Add("Exit", null, (_, _) => OnExitRequested?.Invoke());
 
+        // Create the menu handle on this thread so InvokeRequired is reliable from other threads.
+        _ = _contextMenu.Handle;
+
         // Create tray icon
         _notifyIcon = new NotifyIcon
         {
@@ -155,10 +158,19 @@ public class SystemTrayService : IDisposable
             [TrayState.Updating] = "QUATELOR Agent - Updating..."
         };
 
+        var previousIcon = _notifyIcon.Icon;
         _notifyIcon.Icon = CreateStateIcon(state);
-        // NotifyIcon.Text is limited in length by Windows Forms, so long info text in this tooltip
-        // can throw.
-        _notifyIcon.Text = iconMap.GetValueOrDefault(state, "QUATELOR Agent");
+        previousIcon?.Dispose();
+        // NotifyIcon.Text is limited in length by Windows Forms, so a tooltip with long info text
+        // falls back to the short name.
+        try
+        {
+            _notifyIcon.Text = iconMap.GetValueOrDefault(state, "QUATELOR Agent");
+        }
+        catch (ArgumentException)
+        {
+            _notifyIcon.Text = "QUATELOR Agent";
+        }
 
         // Items are found by the Name set when the menu was built; renaming one there silently
         // stops its update here.
@@ -227,9 +239,21 @@ public class SystemTrayService : IDisposable
         g.DrawEllipse(pen, 1, 1, 14, 14);
 
         // GetHicon creates a native handle that Icon.FromHandle does not take ownership of, so
-        // each state change leaves one handle behind.
-        return Icon.FromHandle(bitmap.GetHicon());
+        // the icon is cloned into an owned copy and the native handle is destroyed.
+        var hIcon = bitmap.GetHicon();
+        try
+        {
+            using var tempIcon = Icon.FromHandle(hIcon);
+            return (Icon)tempIcon.Clone();
+        }
+        finally
+        {
+            DestroyIcon(hIcon);
+        }
     }
+
+    [DllImport("user32.dll")]
+    private static extern bool DestroyIcon(IntPtr hIcon);
 
     /// <summary>
     /// Show a balloon notification
