@@ -114,7 +114,7 @@ public partial class UnifiedSignalRService : IAsyncDisposable
     /// Without this, HandleViewerResponse's single-viewer guard treated every later
     /// viewer connection as a duplicate ("viewer send blocked until peer ready") and
     /// dropped it, even after the earlier one ended or was declined — so a second
-    /// viewer could never connect and keyboard input stayed blocked. (C26/C27)
+    /// viewer could never connect and keyboard input stayed blocked.
     /// </summary>
     private void CleanupClientEncryption()
     {

@@ -134,7 +134,7 @@ namespace RemoteDesktop.Shared.Services.Unified
         /// <see cref="EncryptionState.AuthenticationFailed"/>.
         /// </summary>
         public event Func<PeerVerificationRequest, Task<bool>>? OnPeerVerificationRequired;
-        // ─── Events raised by the Security Baseline (Phase 1.5) ────────────────
+        // ─── Events raised by the Security Baseline ────────────────
 
         /// <summary>
         /// Fires after the agent finishes credential registration. The callback
@@ -255,7 +255,7 @@ namespace RemoteDesktop.Shared.Services.Unified
         /// </summary>
         private readonly object _drainLock = new();
 
-        /// <summary>Bound on the client pre-secure input queue (P0021).</summary>
+        /// <summary>Bound on the client pre-secure input queue.</summary>
         private const int MaxPendingPerQueue = 256;
         /// <summary>
         /// Maximum bounded attempts when the service creates its own initial client
@@ -272,7 +272,7 @@ namespace RemoteDesktop.Shared.Services.Unified
         private const int MaxIdCollisionRetries = 3;
         /// <summary>Upper bound for an advertised registration retry delay.</summary>
         private const int MaxRegistrationRetryAfterMs = 15 * 60 * 1000;
-        // Pending input/clipboard holds (P0021).
+        // Pending input/clipboard holds.
         private readonly PendingInputQueue<InputCommand> _clientPendingInput = new(maxCount: MaxPendingPerQueue);
         private readonly LatestOnlyHold<ClipboardData> _agentClipboardHold = new();
         private readonly LatestOnlyHold<ClipboardData> _clientClipboardHold = new();

@@ -47,7 +47,7 @@ public class WebRTCAgentService : IAsyncDisposable
     // and against finishing initialization on an already disposed service.
     private int _disposed;
 
-    // W13: RTP video/audio track paths. Off by default; chosen through the constructor.
+    // RTP video/audio track paths. Off by default; chosen through the constructor.
     private readonly bool _useRtpVideoTrack;
     private readonly bool _useRtpAudioTrack;
     /// <summary>
@@ -109,7 +109,7 @@ public class WebRTCAgentService : IAsyncDisposable
     }
 
     /// <summary>
-    /// W13: True when the peer set up the RTP video track.
+    /// True when the peer set up the RTP video track.
     /// Whether frames actually flow over it is shown by IsRtpVideoStreaming.
     /// </summary>
     public bool IsRtpVideoActive => _peerService?.IsRtpVideoActive == true;
@@ -122,13 +122,13 @@ public class WebRTCAgentService : IAsyncDisposable
     public bool RequireEncryption { get; set; }
 
     /// <summary>
-    /// W13: True once a keyframe has been sent over the RTP video track and the
+    /// True once a keyframe has been sent over the RTP video track and the
     /// track is still active; later frames then go over the track as well.
     /// </summary>
     public bool IsRtpVideoStreaming => IsRtpVideoActive && _rtpVideoSwitchedOver;
 
     /// <summary>
-    /// W13: number of H.264 access units sent over the RTP video track.
+    /// Number of H.264 access units sent over the RTP video track.
     /// </summary>
     public long RtpFramesSent => _peerService?.RtpFramesSent ?? 0;
 
@@ -143,7 +143,7 @@ public class WebRTCAgentService : IAsyncDisposable
     public long RtpAudioFramesSent => _peerService?.RtpAudioFramesSent ?? 0;
 
     /// <summary>
-    /// W13 RTCP feedback: PLI (Picture Loss Indication) / FIR (Full Intra
+    /// RTCP feedback: PLI (Picture Loss Indication) / FIR (Full Intra
     /// Request) / NACK counts since the peer was created.
     /// </summary>
     public long PliCount => _peerService?.PliCount ?? 0;
@@ -574,7 +574,7 @@ public class WebRTCAgentService : IAsyncDisposable
         var peer = _peerService;
         if (!IsP2PConnected || peer == null) return false;
         if (Shared.Security.P2PEncryptionGate.ShouldBlock(RequireEncryption, peer.HasCipher)) return false;
-        // B4: when the RTP audio track is active and encryption is not required, send audio
+        // When the RTP audio track is active and encryption is not required, send audio
         // over RTP; if that fails, fall back to the DataChannel.
         if (!RequireEncryption && peer.IsRtpAudioActive && audioData is { Length: > 0 })
         {
