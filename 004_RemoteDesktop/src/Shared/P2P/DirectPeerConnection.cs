@@ -295,7 +295,7 @@ public sealed class DirectPeerConnection : IDisposable
         try
         {
             // Each fragment carries at most 16384 bytes of image data.
-            foreach (var fragment in FrameCodec.Split(frameId, width, height, jpeg, 16384))
+            foreach (var fragment in FrameCodec.Split(frameId, width, height, jpeg, FrameCodec.DefaultChunkPayload))
             {
                 dc.send(fragment, 0, fragment.Length);
             }
@@ -563,7 +563,7 @@ public sealed class DirectPeerConnection : IDisposable
                 bufferSize: 64 * 1024, useAsync: true);
             var size = fs.Length;
             if (!ChatFiles.IsAllowedSize(size)) return false;
-            var buffer = new byte[16384];
+            var buffer = new byte[ChatCodec.ChunkPayload];
             using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
 
             // Checks the first 64 bytes, or fewer for a shorter file, against the name, then

@@ -4,5 +4,5 @@ public static class RelayFramePolicy
 {
     /// <summary>Rejects zero or oversized frame payloads before cast/unwrap.</summary>
     public static bool IsPayloadSizeAllowed(int payloadLength) =>
-        payloadLength > 0 && payloadLength <= 3670016;
+        payloadLength > 0 && payloadLength <= Video.FrameTransportLimits.MaxRelayFrameBytes;
 }

@@ -89,7 +89,7 @@ public sealed class FrameContinuityGate
         }
     }
 
-    public FrameContinuityGate(long keyFrameRequestIntervalMs = 2000, long awaitFailOpenMs = 5000)
+    public FrameContinuityGate(long keyFrameRequestIntervalMs = DefaultKeyFrameRequestIntervalMs, long awaitFailOpenMs = DefaultAwaitFailOpenMs)
     {
         _requestIntervalMs = Math.Max(0L, keyFrameRequestIntervalMs);
         // Floor of 1 ms so fail-open always needs some time in the awaiting state; a zero request
@@ -118,7 +118,7 @@ public sealed class FrameContinuityGate
             {
                 // A key frame at least 30 behind the watermark means the sender restarted
                 // numbering, e.g. watermark 500 and key frame 3, so the watermark drops to 3.
-                if (_watermark > 0 && frameNumber <= _watermark && isKeyFrame && _watermark - frameNumber >= 30)
+                if (_watermark > 0 && frameNumber <= _watermark && isKeyFrame && _watermark - frameNumber >= RestartBackwardDistance)
                 {
                     _watermark = frameNumber;
                     _staleRun = 0;
@@ -128,7 +128,7 @@ public sealed class FrameContinuityGate
                 {
                     // Near-behind frames (less than 30 back) are treated as late or duplicated and
                     // dropped.
-                    if (_watermark - frameNumber < 30)
+                    if (_watermark - frameNumber < RestartBackwardDistance)
                     {
                         _staleRun = 0;
                         if (isKeyFrame)
@@ -153,7 +153,7 @@ public sealed class FrameContinuityGate
                     // resets the watermark to it and, without a key frame, enters awaiting.
                     int staleRun = _staleRun + 1;
                     _staleRun = staleRun;
-                    if (staleRun < 3)
+                    if (staleRun < StaleRunRestartThreshold)
                     {
                         return Discard(requestKeyFrame: false);
                     }
@@ -294,11 +294,11 @@ public static class FrameGeometry
 
     public static bool IsPlausible(int width, int height)
     {
-        if (width > 0 && height > 0 && width <= 16384 && height <= 16384)
+        if (width > 0 && height > 0 && width <= MaxDimension && height <= MaxDimension)
         {
             // Widened to long so 16384 x 16384 does not overflow int before the pixel cap is
             // checked.
-            return (long)width * (long)height <= 33177600L;
+            return (long)width * (long)height <= MaxPixels;
         }
         return false;
     }

@@ -16,15 +16,15 @@ public static class H264AccessUnitParser
 
         public readonly byte HeaderByte;
 
-        public bool IsKeyFrameSlice => Type == 5;
+        public bool IsKeyFrameSlice => Type == NalIdr;
 
         public bool IsParameterSet
         {
             get
             {
-                if (Type != 7)
+                if (Type != NalSps)
                 {
-                    return Type == 8;
+                    return Type == NalPps;
                 }
                 return true;
             }
@@ -123,15 +123,15 @@ public static class H264AccessUnitParser
                 NalUnit nal = new NalUnit(start, length, headerByte);
                 nals.Add(nal);
                 totalPayloadBytes += length;
-                if (nal.Type == 5)
+                if (nal.Type == NalIdr)
                 {
                     keyframe = 1;
                 }
-                if (nal.Type == 7)
+                if (nal.Type == NalSps)
                 {
                     sps = 1;
                 }
-                if (nal.Type == 8)
+                if (nal.Type == NalPps)
                 {
                     pps = 1;
                 }
@@ -163,15 +163,15 @@ public static class H264AccessUnitParser
             NalUnit nal = new NalUnit(position, (int)length, headerByte);
             nals.Add(nal);
             totalPayloadBytes += (int)length;
-            if (nal.Type == 5)
+            if (nal.Type == NalIdr)
             {
                 keyframe = 1;
             }
-            if (nal.Type == 7)
+            if (nal.Type == NalSps)
             {
                 sps = 1;
             }
-            if (nal.Type == 8)
+            if (nal.Type == NalPps)
             {
                 pps = 1;
             }
