@@ -495,7 +495,7 @@ public class AdaptiveBitrateController
             var now = DateTime.UtcNow;
             // Only frames aged 1200 to 3200 ms count: younger ones may still get an ack, and older
             // ones have left the window being judged.
-            var recentFrames = frameArray
+            var matureFrames = frameArray
                 .Where(f =>
                 {
                     double frameAgeMs = (now - f.SentTime).TotalMilliseconds;
@@ -504,8 +504,8 @@ public class AdaptiveBitrateController
                 .ToArray();
             // Fewer than 10 mature frames means loss is taken as 0, not as unknown; cleanGood
             // checks the same count separately.
-            double packetLoss = recentFrames.Length >= 10
-                ? (double)(recentFrames.Length - recentFrames.Count(f => f.Acknowledged)) / recentFrames.Length
+            double packetLoss = matureFrames.Length >= 10
+                ? (double)(matureFrames.Length - matureFrames.Count(f => f.Acknowledged)) / matureFrames.Length
                 : 0;
 
             // The window holds at least 10 frames here, so Average never throws.
@@ -517,9 +517,7 @@ public class AdaptiveBitrateController
 
             // Client-reported cross-check: moves the host's verdict one step
             // toward the client's, and is ignored once the report is stale.
-            var (clientRawQuality, clientReportedTs) = UnpackClientReport(Interlocked.Read(ref _clientReportedPacked));
-            int clientQualityRaw = clientRawQuality;
-            int clientReportedAt = clientReportedTs;
+            var (clientQualityRaw, clientReportedAt) = UnpackClientReport(Interlocked.Read(ref _clientReportedPacked));
             // The unset marker (-1) and reports older than 3 s are ignored. The unchecked
             // subtraction keeps the age right across a TickCount wrap.
             if (clientQualityRaw != ClientQualityUnset &&
@@ -537,7 +535,7 @@ public class AdaptiveBitrateController
             // "Clean Good" gate for full recovery: Good with enough mature
             // samples to trust the loss estimate and loss below 1%.
             bool cleanGood = quality == NetworkQuality.Good
-                && recentFrames.Length >= 10
+                && matureFrames.Length >= 10
                 && packetLoss < LowPacketLossThreshold;
             // Good but not clean resets this counter in the Good branch below instead.
             if (quality != NetworkQuality.Good)

@@ -292,10 +292,10 @@ public sealed class ContentClassifier : IDisposable
                 }
 
                 // Edge detection: horizontal neighbor diff
-                int nx1 = x + sampleStride;
-                if (nx1 < width)
+                int neighborX = x + sampleStride;
+                if (neighborX < width)
                 {
-                    int j = rowOffset + nx1 * 4;
+                    int j = rowOffset + neighborX * 4;
                     if (j + 2 < bgra.Length)
                     {
                         int diffH = Math.Abs(b - bgra[j + 0])

@@ -9,14 +9,14 @@ namespace RemoteDesktop.Shared.Video;
 /// </summary>
 public sealed class VideoStatsWindower
 {
-    private bool _have;
+    private bool _hasPreviousSnapshot;
     private long _prevLost;
     private long _prevReceived;
     private long _prevDropped;
     private long _prevDecoded;
 
     /// <summary>Forget the previous snapshot (session restart re-seeds from the new cumulative base).</summary>
-    public void Reset() => _have = false;
+    public void Reset() => _hasPreviousSnapshot = false;
 
     /// <summary>
     /// The window since the previous Window()/Reset() call.
@@ -35,15 +35,15 @@ public sealed class VideoStatsWindower
         double fallbackLossPct, double fallbackFramesDropped, double fallbackFramesDecoded)
     {
         double lossPct = fallbackLossPct, dropped = fallbackFramesDropped, decoded = fallbackFramesDecoded;
-        if (_have)
+        if (_hasPreviousSnapshot)
         {
             var dLost = packetsLost - _prevLost;
             var dReceived = packetsReceived - _prevReceived;
             // A negative delta (counter reset) or a window with no received packets carries
             // no usable loss percentage.
-            var senderKnown = dLost >= 0 && dReceived > 0;
+            var lossDeltaUsable = dLost >= 0 && dReceived > 0;
 
-            if (senderKnown)
+            if (lossDeltaUsable)
             {
                 var totalForWindow = dReceived + dLost;
                 // e.g. 5 lost and 95 received in the window gives 5%.
@@ -66,7 +66,7 @@ public sealed class VideoStatsWindower
         _prevReceived = packetsReceived;
         _prevDropped = framesDropped;
         _prevDecoded = framesDecoded;
-        _have = true;
+        _hasPreviousSnapshot = true;
         return (lossPct, dropped, decoded);
     }
 }
