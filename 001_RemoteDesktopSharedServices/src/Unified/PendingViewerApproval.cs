@@ -94,7 +94,7 @@ internal sealed class PendingViewerApproval
         var policy = session.Policy;
         // A session that arrived but fails any policy check cancels the approval for good; it is
         // not kept waiting for a later session.
-        if (!session.IsActive || policy is null || policy.SessionId != session.SessionId || policy.Version != 1 ||
+        if (!session.IsActive || policy is null || policy.SessionId != session.SessionId || policy.Version != SessionPolicy.CurrentVersion ||
             policy.AgentLeaseGeneration <= 0 || policy.ExpiresAtUtc <= DateTime.UtcNow || !policy.CanView ||
             !policy.HasValidDigest() || !HostMatches(session, _persistentAgentId))
         {

@@ -26,7 +26,7 @@ public partial class UnifiedSignalRService
 
         // At most three identity-collision rounds; each regeneration consumes one, and running out
         // falls through to the MaxRegenerationAttemptsReached throw after the loop.
-        for (int collisionAttempt = 0; collisionAttempt < 3; collisionAttempt++)
+        for (int collisionAttempt = 0; collisionAttempt < MaxIdCollisionRetries; collisionAttempt++)
         {
             AgentRegistrationResult result;
             try
@@ -82,11 +82,10 @@ public partial class UnifiedSignalRService
                 }
 
                 Log($"[AGENT] Secure registration failed: {result.Error}");
-                var registrationErrorCode = result.ErrorCode;
                 // Any failure other than a collision is final and carries the server's error code
                 // and lockout time to the caller.
                 throw new AgentRegistrationRejectedException(
-                    registrationErrorCode,
+                    result.ErrorCode,
                     $"Secure agent registration was rejected ({result.ErrorCode}): {result.Error ?? "unspecified error"}",
                     result.LockedUntil);
             }

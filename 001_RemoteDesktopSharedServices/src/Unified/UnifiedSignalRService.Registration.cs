@@ -42,7 +42,7 @@ public partial class UnifiedSignalRService : IAsyncDisposable
             // Any failed check rejects the stream before session state is touched, so a rejected
             // policy never replaces the active session or its keys.
             if (policy.SessionId != sessionId
-                || policy.Version != 1
+                || policy.Version != SessionPolicy.CurrentVersion
                 || policy.AgentLeaseGeneration <= 0
                 || policy.ExpiresAtUtc <= DateTime.UtcNow
                 || !policy.HasValidDigest()
@@ -609,7 +609,7 @@ public partial class UnifiedSignalRService : IAsyncDisposable
         return (int)Math.Clamp(
             delayUntilRetry.TotalMilliseconds,
             0,
-            900_000);
+            MaxRegistrationRetryAfterMs);
     }
 
     /// <summary>

@@ -48,7 +48,7 @@ namespace RemoteDesktop.Shared.Services.Unified
             // digest and grant this capability. A missing policy denies.
             return policy != null
                 && policy.SessionId == _agentSessionId
-                && policy.Version == 1
+                && policy.Version == SessionPolicy.CurrentVersion
                 && policy.AgentLeaseGeneration > 0
                 && policy.ExpiresAtUtc > DateTime.UtcNow
                 && policy.HasValidDigest()
