@@ -11,10 +11,10 @@ namespace RemoteDesktop.Shared.Services.Unified;
 /// </summary>
 public partial class UnifiedSignalRService : IAsyncDisposable
 {
-    private void RegisterAllCallbacks(HubConnection _connection)
+    private void RegisterAllCallbacks(HubConnection connection)
     {
         // === Agent Callbacks ===
-        _connection.On<ConnectionApprovalRequest>("ReceiveConnectionRequest", request =>
+        connection.On<ConnectionApprovalRequest>("ReceiveConnectionRequest", request =>
         {
             // The event is copied once so a handler removed concurrently cannot null it between
             // the check and the dispatch.
@@ -26,7 +26,7 @@ public partial class UnifiedSignalRService : IAsyncDisposable
             }
         });
 
-        _connection.On<string, string, SessionPolicy>("StartStreaming", async (sessionId, clientId, policy) =>
+        connection.On<string, string, SessionPolicy>("StartStreaming", async (sessionId, clientId, policy) =>
         {
             Log($"[AGENT] StartStreaming requested: Session={sessionId}, ClientId={clientId}");
             if (!IsAgentEnabled)
@@ -82,7 +82,7 @@ public partial class UnifiedSignalRService : IAsyncDisposable
             }
         });
 
-        _connection.On<string>("StopStreaming", async (sessionId) =>
+        connection.On<string>("StopStreaming", async (sessionId) =>
         {
             Log($"[AGENT] StopStreaming requested: Session={sessionId}");
 
@@ -92,7 +92,7 @@ public partial class UnifiedSignalRService : IAsyncDisposable
             }
         });
 
-        _connection.On<string, InputCommand>("ReceiveInput", (sessionId, command) =>
+        connection.On<string, InputCommand>("ReceiveInput", (sessionId, command) =>
         {
             bool shouldDispatch = false;
             // The session, policy and downgrade checks run together under the encryption lock so
@@ -127,12 +127,12 @@ public partial class UnifiedSignalRService : IAsyncDisposable
                 OnInputReceived?.Invoke(command);
         });
 
-        _connection.On<EncryptedMessage>("ReceiveEncryptedInput", encryptedCommand =>
+        connection.On<EncryptedMessage>("ReceiveEncryptedInput", encryptedCommand =>
         {
             HandleEncryptedInputAsAgent(encryptedCommand);
         });
 
-        _connection.On<string, int>("SwitchMonitor", async (sessionId, monitorIndex) =>
+        connection.On<string, int>("SwitchMonitor", async (sessionId, monitorIndex) =>
         {
             Log($"[AGENT] Monitor switch requested: Session={sessionId}, Monitor={monitorIndex}");
 
@@ -142,27 +142,27 @@ public partial class UnifiedSignalRService : IAsyncDisposable
             }
         });
 
-        _connection.On<string>("SwitchVideoQualityPreset", (qualityPreset) =>
+        connection.On<string>("SwitchVideoQualityPreset", (qualityPreset) =>
         {
             Log($"[AGENT] Quality preset change requested: {qualityPreset}");
             OnQualityPresetChanged?.Invoke(qualityPreset);
         });
 
         // ★ 비밀 모드: Viewer 요청으로 Agent 측 화면 가림 토글
-        _connection.On<bool>("SetScreenBlanking", (enabled) =>
+        connection.On<bool>("SetScreenBlanking", (enabled) =>
         {
             Log($"[AGENT] Screen blanking toggle requested: {enabled}");
             OnScreenBlankingChanged?.Invoke(enabled);
         });
 
-        _connection.On<int>("SetVideoBandwidthCap", (capBps) =>
+        connection.On<int>("SetVideoBandwidthCap", (capBps) =>
         {
             Log($"[AGENT] Bandwidth cap set: {capBps} bps");
             OnBandwidthCapChanged?.Invoke(capBps);
         });
 
         // 파일 전송 콜백
-        _connection.On<string, FileTransferRequest>("ReceiveFileTransferRequest", async (sessionId, request) =>
+        connection.On<string, FileTransferRequest>("ReceiveFileTransferRequest", async (sessionId, request) =>
         {
             Log($"[AGENT] File transfer request: {request.TransferId} - {request.FileName}");
 
@@ -173,7 +173,7 @@ public partial class UnifiedSignalRService : IAsyncDisposable
         });
 
         // 양방향 파일 전송 지원
-        _connection.On<string, BrowseDirectoryRequest>("ReceiveBrowseDirectoryRequest", async (sessionId, request) =>
+        connection.On<string, BrowseDirectoryRequest>("ReceiveBrowseDirectoryRequest", async (sessionId, request) =>
         {
             Log($"[AGENT] Browse directory request: {request.Path ?? "(root)"}");
             if (OnBrowseDirectoryRequestReceived != null)
@@ -183,7 +183,7 @@ public partial class UnifiedSignalRService : IAsyncDisposable
         });
 
         // 오디오 디바이스 요청 핸들러 (Agent에서 수신)
-        _connection.On<string>("ReceiveAudioDeviceRequest", async (sessionId) =>
+        connection.On<string>("ReceiveAudioDeviceRequest", async (sessionId) =>
         {
             Log($"[AGENT] Audio device request: Session={sessionId}");
             if (OnAudioDeviceRequestReceived != null)
@@ -193,14 +193,14 @@ public partial class UnifiedSignalRService : IAsyncDisposable
         });
 
         // 오디오 설정 변경 핸들러 (Agent에서 수신)
-        _connection.On<AudioStreamSettings>("ReceiveAudioSettings", (settings) =>
+        connection.On<AudioStreamSettings>("ReceiveAudioSettings", (settings) =>
         {
             Log($"[AGENT] Audio settings received: Enabled={settings.Enabled}, Muted={settings.IsMuted}");
             OnAudioSettingsReceived?.Invoke(settings);
         });
 
         // 클립보드 동기화 콜백 (Agent & Client)
-        _connection.On<ClipboardData>("ReceiveClipboardData", (data) =>
+        connection.On<ClipboardData>("ReceiveClipboardData", (data) =>
         {
             // A payload whose session ID matches neither the host nor the viewer session is
             // dropped; the host session is checked first.
@@ -229,32 +229,32 @@ public partial class UnifiedSignalRService : IAsyncDisposable
             }
         });
 
-        _connection.On<EncryptedMessage>("ReceiveEncryptedClipboardData", encrypted =>
+        connection.On<EncryptedMessage>("ReceiveEncryptedClipboardData", encrypted =>
         {
             HandleEncryptedClipboardData(encrypted);
         });
 
-        _connection.On<ClipboardSyncSettings>("ReceiveClipboardSettings", (settings) =>
+        connection.On<ClipboardSyncSettings>("ReceiveClipboardSettings", (settings) =>
         {
             Log($"[AGENT] Clipboard settings received: Enabled={settings.Enabled}");
             OnClipboardSettingsReceivedAsAgent?.Invoke(settings);
         });
 
         // 자동 비밀번호 교체 알림
-        _connection.On<string>("NotifyPasswordRotated", (password) =>
+        connection.On<string>("NotifyPasswordRotated", (password) =>
         {
             Log($"[AGENT] Password rotation notification received from server");
             OnPasswordRotated?.Invoke(password);
         });
 
         // === Client Callbacks ===
-        _connection.On<List<AgentInfo>>("AgentListUpdated", (agents) =>
+        connection.On<List<AgentInfo>>("AgentListUpdated", (agents) =>
         {
             Log($"[CLIENT] Agent list updated: {agents.Count} agents");
             OnAgentListUpdated?.Invoke(agents);
         });
 
-        _connection.On<byte[], int, int>("ReceiveFrame", (data, width, height) =>
+        connection.On<byte[], int, int>("ReceiveFrame", (data, width, height) =>
         {
             if (!PlaintextDowngradePolicy.ShouldAcceptIncomingPlaintext(_requireAuthenticatedKeyExchange, _clientEverSecure))
             {
@@ -271,7 +271,7 @@ public partial class UnifiedSignalRService : IAsyncDisposable
         });
 
         // 확장 버전 (코덱 + isKeyFrame 포함)
-        _connection.On<byte[], int, int, int, bool>("ReceiveFrameEx", (data, width, height, codec, isKeyFrame) =>
+        connection.On<byte[], int, int, int, bool>("ReceiveFrameEx", (data, width, height, codec, isKeyFrame) =>
         {
             if (!PlaintextDowngradePolicy.ShouldAcceptIncomingPlaintext(_requireAuthenticatedKeyExchange, _clientEverSecure))
             {
@@ -286,12 +286,12 @@ public partial class UnifiedSignalRService : IAsyncDisposable
         });
 
         // E2E 암호화된 프레임 수신
-        _connection.On<EncryptedFrame>("ReceiveEncryptedFrame", (frame) =>
+        connection.On<EncryptedFrame>("ReceiveEncryptedFrame", (frame) =>
         {
             HandleEncryptedFrameAsClient(frame);
         });
 
-        _connection.On<SessionInfo>("SessionStarted", (session) =>
+        connection.On<SessionInfo>("SessionStarted", (session) =>
         {
             Log($"[CLIENT] Session started: {session.SessionId}");
             // The pending approval is given the session even when the ID does not match the
@@ -303,7 +303,7 @@ public partial class UnifiedSignalRService : IAsyncDisposable
             }
         });
 
-        _connection.On<ConnectionApprovalResponse>("ReceiveApprovalResponse", response =>
+        connection.On<ConnectionApprovalResponse>("ReceiveApprovalResponse", response =>
         {
             // A response consumed by the pending viewer approval is not handled further.
             if (_pendingViewerApproval?.ReceiveResponse(response) == true)
@@ -315,11 +315,11 @@ public partial class UnifiedSignalRService : IAsyncDisposable
                 !string.IsNullOrWhiteSpace(response.SessionId) &&
                 response.SessionId != _clientSessionId)
             {
-                _ = EndRemoteViewerSessionAsync(_connection, response.SessionId);
+                _ = EndRemoteViewerSessionAsync(connection, response.SessionId);
             }
         });
 
-        _connection.On<string>("ApprovalRequestTimedOut", requestId =>
+        connection.On<string>("ApprovalRequestTimedOut", requestId =>
         {
             // A timeout or a cancel is reported as a response holding only the request ID, which
             // signals a non-approval to the waiter.
@@ -329,7 +329,7 @@ public partial class UnifiedSignalRService : IAsyncDisposable
             });
         });
 
-        _connection.On<string>("ApprovalRequestCancelled", requestId =>
+        connection.On<string>("ApprovalRequestCancelled", requestId =>
         {
             _pendingViewerApproval?.ReceiveResponse(new ConnectionApprovalResponse
             {
@@ -337,7 +337,7 @@ public partial class UnifiedSignalRService : IAsyncDisposable
             });
         });
 
-        _connection.On<string, string>("SessionEnded", (sessionId, reason) =>
+        connection.On<string, string>("SessionEnded", (sessionId, reason) =>
         {
             Log($"[BOTH] Session ended: {sessionId} - {reason}");
 
@@ -362,20 +362,20 @@ public partial class UnifiedSignalRService : IAsyncDisposable
             OnSessionEnded?.Invoke(sessionId, reason);
         });
 
-        _connection.On<string>("Error", (message) =>
+        connection.On<string>("Error", (message) =>
         {
             Log($"[ERROR] {message}");
             ReportError(message);
         });
 
-        _connection.On<string, int, int, int>("MonitorChanged", (sessionId, monitorIndex, width, height) =>
+        connection.On<string, int, int, int>("MonitorChanged", (sessionId, monitorIndex, width, height) =>
         {
             Log($"[CLIENT] Monitor changed: Session={sessionId}, Index={monitorIndex}, {width}x{height}");
             OnMonitorChanged?.Invoke(sessionId, monitorIndex, width, height);
         });
 
         // 오디오 스트리밍 수신 핸들러
-        _connection.On<AudioFrame>("ReceiveAudioFrame", (frame) =>
+        connection.On<AudioFrame>("ReceiveAudioFrame", (frame) =>
         {
             if (!PlaintextDowngradePolicy.ShouldAcceptIncomingPlaintext(_requireAuthenticatedKeyExchange, _clientEverSecure))
             {
@@ -385,20 +385,20 @@ public partial class UnifiedSignalRService : IAsyncDisposable
             ValidateAndDispatchClientAudio(frame);
         });
 
-        _connection.On<EncryptedMessage>("ReceiveEncryptedAudioFrame", encrypted =>
+        connection.On<EncryptedMessage>("ReceiveEncryptedAudioFrame", encrypted =>
         {
             HandleEncryptedAudioFrame(encrypted);
         });
 
         // 오디오 디바이스 목록 수신 핸들러 (Client)
-        _connection.On<AudioDeviceListResponse>("ReceiveAudioDeviceList", (response) =>
+        connection.On<AudioDeviceListResponse>("ReceiveAudioDeviceList", (response) =>
         {
             Log($"[CLIENT] Audio device list received: {response.Devices?.Count ?? 0} devices");
             OnAudioDeviceListReceived?.Invoke(response);
         });
 
         // 파일 전송 콜백 (Client)
-        _connection.On<string, FileTransferResponse>("ReceiveFileTransferResponse", (sessionId, response) =>
+        connection.On<string, FileTransferResponse>("ReceiveFileTransferResponse", (sessionId, response) =>
         {
             Log($"[CLIENT] File transfer response: {response.TransferId} - Accepted={response.Accepted}");
             OnFileTransferResponse?.Invoke(sessionId, response);
@@ -406,7 +406,7 @@ public partial class UnifiedSignalRService : IAsyncDisposable
 
         // The same session and downgrade checks as clipboard apply, so a plaintext chunk cannot
         // reach either side once that side is secure.
-        _connection.On<string, FileChunk>("ReceiveFileChunk", (sessionId, chunk) =>
+        connection.On<string, FileChunk>("ReceiveFileChunk", (sessionId, chunk) =>
         {
             var isForAgent = sessionId == _agentSessionId;
             var isForClient = sessionId == _clientSessionId;
@@ -422,49 +422,49 @@ public partial class UnifiedSignalRService : IAsyncDisposable
             OnFileChunkReceived?.Invoke(chunk);
         });
 
-        _connection.On<EncryptedMessage>("ReceiveEncryptedFileChunk", encrypted =>
+        connection.On<EncryptedMessage>("ReceiveEncryptedFileChunk", encrypted =>
         {
             HandleEncryptedFileChunk(encrypted);
         });
 
-        _connection.On<FileTransferProgress>("ReceiveFileTransferProgress", (progress) =>
+        connection.On<FileTransferProgress>("ReceiveFileTransferProgress", (progress) =>
         {
             OnFileTransferProgress?.Invoke(progress);
         });
 
-        _connection.On<FileTransferComplete>("ReceiveFileTransferComplete", (complete) =>
+        connection.On<FileTransferComplete>("ReceiveFileTransferComplete", (complete) =>
         {
             Log($"[CLIENT] File transfer complete: {complete.TransferId} - Success={complete.Success}");
             OnFileTransferComplete?.Invoke(complete);
         });
 
-        _connection.On<BrowseDirectoryResponse>("ReceiveBrowseDirectoryResponse", (response) =>
+        connection.On<BrowseDirectoryResponse>("ReceiveBrowseDirectoryResponse", (response) =>
         {
             Log($"[CLIENT] Browse directory response: {response.CurrentPath}");
             OnBrowseDirectoryResponse?.Invoke(response);
         });
 
         // 시스템 상태 변경 수신 (UAC, 잠금화면, 로그인 등)
-        _connection.On<string, int>("ReceiveSystemState", (sessionId, state) =>
+        connection.On<string, int>("ReceiveSystemState", (sessionId, state) =>
         {
             Log($"[CLIENT] System state changed: Session={sessionId}, State={state}");
             OnSystemStateChanged?.Invoke(sessionId, state);
         });
 
         // ★ E2E Encryption Callbacks (v8.0: x25519-chacha20-poly1305)
-        _connection.On<string, KeyExchangeRequest>("ReceiveKeyExchangeRequest", async (sessionId, request) =>
+        connection.On<string, KeyExchangeRequest>("ReceiveKeyExchangeRequest", async (sessionId, request) =>
         {
             Log($"[ENCRYPTION] Key exchange request received for session: {sessionId}");
             await HandleKeyExchangeRequest(sessionId, request);
         });
 
-        _connection.On<string, KeyExchangeResponse>("ReceiveKeyExchangeResponse", async (sessionId, response) =>
+        connection.On<string, KeyExchangeResponse>("ReceiveKeyExchangeResponse", async (sessionId, response) =>
         {
             Log($"[ENCRYPTION] Key exchange response received for session: {sessionId}");
             await HandleKeyExchangeResponse(sessionId, response);
         });
 
-        _connection.On<string, KeyExchangeConfirm>("ReceiveKeyExchangeConfirm", (sessionId, confirm) =>
+        connection.On<string, KeyExchangeConfirm>("ReceiveKeyExchangeConfirm", (sessionId, confirm) =>
         {
             HandleKeyExchangeConfirm(sessionId, confirm);
         });
