@@ -314,7 +314,7 @@ public class FileTransferService : IDisposable
 
         // The policy opens the source and returns its resolved name. The size, name and checksum
         // therefore all refer to the file that was actually opened.
-        if (!_pathPolicy.TryOpenRead(request.SourcePath, request.ChunkSize, out var fileStream, out var fileName, out var openError))
+        if (!_pathPolicy.TryOpenRead(request.SourcePath, request.ChunkSize, out var fileStream, out var sourcePath, out var openError))
         {
             return new FileTransferResponse
             {
@@ -347,11 +347,11 @@ public class FileTransferService : IDisposable
         {
             TransferId = request.TransferId,
             SessionId = request.SessionId,
-            FileName = Path.GetFileName(fileName),
+            FileName = Path.GetFileName(sourcePath),
             TotalSize = fileStream.Length,
             ChunkSize = request.ChunkSize,
             Direction = request.Direction,
-            SourcePath = fileName,
+            SourcePath = sourcePath,
             StartTime = DateTime.UtcNow,
             LastActivityAt = DateTime.UtcNow,
             Status = FileTransferStatus.InProgress,

@@ -751,7 +751,7 @@ namespace RemoteDesktop.Agent.Services
             {
                 await connection.InvokeAsync("SendFrameEx", sessionId, frameData, width, height, (int)codec, isKeyFrame);
             }
-            catch (Exception exEx)
+            catch (Exception sendFrameExError)
             {
                 // If the extended call fails, the frame is sent again through the older call,
                 // without codec or key-frame data. An error is logged only when both calls fail.
@@ -761,7 +761,7 @@ namespace RemoteDesktop.Agent.Services
                 }
                 catch
                 {
-                    Console.WriteLine($"Error sending frame: {exEx.Message}");
+                    Console.WriteLine($"Error sending frame: {sendFrameExError.Message}");
                 }
             }
         }

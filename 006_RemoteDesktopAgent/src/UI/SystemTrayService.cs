@@ -149,7 +149,7 @@ public class SystemTrayService : IDisposable
             [TrayState.Updating] = "Updating..."
         };
 
-        var iconMap = new Dictionary<TrayState, string>
+        var tooltipMap = new Dictionary<TrayState, string>
         {
             [TrayState.Disconnected] = "QUATELOR Agent - Disconnected",
             [TrayState.Connected] = "QUATELOR Agent - Connected, waiting for sessions",
@@ -165,7 +165,7 @@ public class SystemTrayService : IDisposable
         // falls back to the short name.
         try
         {
-            _notifyIcon.Text = iconMap.GetValueOrDefault(state, "QUATELOR Agent");
+            _notifyIcon.Text = tooltipMap.GetValueOrDefault(state, "QUATELOR Agent");
         }
         catch (ArgumentException)
         {
