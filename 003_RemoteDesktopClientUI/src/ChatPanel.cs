@@ -253,7 +253,7 @@ public partial class ChatPanel : UserControl
         }
         // a file too big is its own case, not a permission question; unknown types must say,
         // silently doing nothing when you clicked send looks like a broken button
-        if (ChatFiles.IsAllowedName(path) && size > 1024 * 1024)
+        if (ChatFiles.IsAllowedName(path) && size > ChatFiles.MaxFileSize)
         {
             ShowHint("chat.tooLarge", Path.GetFileName(path), ChatFiles.FormatSize(size));
             return;

@@ -119,9 +119,9 @@ public partial class MainWindow : Window
         ChatTab.Header = Loc.T("chat.title");
         // These bounds only fill the label text. The entered values are not checked against them
         // here.
-        FpsLabel.Text = Loc.T("settings.fps", 1, 30);
-        QualityLabel.Text = Loc.T("settings.quality", 20, 95);
-        WidthLabel.Text = Loc.T("settings.width", 640, 3840);
+        FpsLabel.Text = Loc.T("settings.fps", ClientSettings.MinFramesPerSecond, ClientSettings.MaxFramesPerSecondLimit);
+        QualityLabel.Text = Loc.T("settings.quality", ClientSettings.MinJpegQuality, ClientSettings.MaxJpegQuality);
+        WidthLabel.Text = Loc.T("settings.width", ClientSettings.MinWidth, ClientSettings.MaxWidthLimit);
         SettingsHint.Text = Loc.T("settings.hint");
         SaveSettingsButton.Content = Loc.T("settings.save");
         ResetSettingsButton.Content = Loc.T("settings.reset");
@@ -279,7 +279,7 @@ public partial class MainWindow : Window
             PairResult.AlreadyPaired => "pair.err.exists",
             PairResult.TooMany => "pair.err.tooMany",
             _ => "pair.err.id",
-        }, 20);
+        }, DevicePairing.MaxDevices);
         PairMessage.Foreground = result == PairResult.Ok ? Brushes.SeaGreen : Brushes.IndianRed;
         PairMessage.Visibility = Visibility.Visible;
         // On failure the inputs are kept so the user can correct them.
