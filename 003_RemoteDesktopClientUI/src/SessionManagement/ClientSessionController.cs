@@ -19,7 +19,7 @@ namespace RemoteDesktop.Client.SessionManagement;
 public sealed class ClientSessionController : IAsyncDisposable
 {
     /// <summary>How long NewPasswordAsync waits for the server to confirm.</summary>
-    private static readonly TimeSpan PasswordReply = TimeSpan.FromSeconds(10);
+    private static readonly TimeSpan PasswordReplyTimeout = TimeSpan.FromSeconds(10);
 
     private readonly IdentityStore _identity;
     private readonly PairingStore _pairingStore;
@@ -515,7 +515,7 @@ public sealed class ClientSessionController : IAsyncDisposable
         try
         {
             await sig.SendAsync("client.setPassword", new ClientSetPasswordPayload(pw)).ConfigureAwait(false);
-            await reply.Task.WaitAsync(PasswordReply).ConfigureAwait(false);
+            await reply.Task.WaitAsync(PasswordReplyTimeout).ConfigureAwait(false);
         }
         catch (Exception)
         {

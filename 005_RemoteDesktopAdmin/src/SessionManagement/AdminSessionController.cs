@@ -88,13 +88,13 @@ namespace RemoteDesktop.Admin.SessionManagement {
             if (endSession) await LogoutAsync();
 
             const string type = "admin.hello";
-            var (server, custom) = BellezaServer.Resolve();
+            var (server, allowCleartext) = BellezaServer.Resolve();
 
             SignalingClient sig;
             try {
                 // A bad server setting makes the constructor throw; this is reported like an
                 // unreachable server.
-                sig = new SignalingClient(server, custom, fallbackAddress: BellezaServer.FallbackFor(server));
+                sig = new SignalingClient(server, allowCleartext, fallbackAddress: BellezaServer.FallbackFor(server));
             }
             catch (ArgumentException) {
                 return (false, Key(ErrorCode.ServerUnreachable));
