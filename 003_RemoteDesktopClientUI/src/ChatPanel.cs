@@ -253,7 +253,7 @@ public partial class ChatPanel : UserControl
         }
         // a file too big is its own case, not a permission question; unknown types must say,
         // silently doing nothing when you clicked send looks like a broken button
-        if (ChatFiles.IsAllowedName(path) && size > 1024 * 1024)
+        if (ChatFiles.IsAllowedName(path) && size > ChatFiles.MaxFileSize)
         {
             ShowHint("chat.tooLarge", Path.GetFileName(path), ChatFiles.FormatSize(size));
             return;
@@ -280,6 +280,11 @@ public partial class ChatPanel : UserControl
             // posts arriving after Complete or Fail are dropped by the state check in Progress.
             sent = sendFile is not null &&
                 await sendFile(path, bytes => Dispatcher.BeginInvoke(() => bubble.Progress(bytes)), cts.Token);
+        }
+        catch (Exception)
+        {
+            // A cancelled or broken send counts as not sent, so the bubble shows it as failed.
+            sent = false;
         }
         finally
         {

@@ -295,7 +295,7 @@ public sealed class DirectPeerConnection : IDisposable
         try
         {
             // Each fragment carries at most 16384 bytes of image data.
-            foreach (var fragment in FrameCodec.Split(frameId, width, height, jpeg, 16384))
+            foreach (var fragment in FrameCodec.Split(frameId, width, height, jpeg, FrameCodec.DefaultChunkPayload))
             {
                 dc.send(fragment, 0, fragment.Length);
             }
@@ -563,7 +563,7 @@ public sealed class DirectPeerConnection : IDisposable
                 bufferSize: 64 * 1024, useAsync: true);
             var size = fs.Length;
             if (!ChatFiles.IsAllowedSize(size)) return false;
-            var buffer = new byte[16384];
+            var buffer = new byte[ChatCodec.ChunkPayload];
             using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
 
             // Checks the first 64 bytes, or fewer for a shorter file, against the name, then
@@ -700,15 +700,26 @@ public sealed class DirectPeerConnection : IDisposable
 
         _connectTimer?.Dispose();
         _readyPoll?.Dispose();
-        _tuning = SctpTuning.Start(_pc);
-        if (_tuning is null)
+        var tuning = SctpTuning.Start(_pc);
+        if (tuning is null)
         {
             _log.LogWarning("Datenkanal-Beschleunigung nicht verfügbar");
         }
         // Resets the idle clock before the heartbeat starts. The field starts at 0, so without
         // this the first tick would measure time since system start and end the session at once.
         Interlocked.Exchange(ref _lastRemoteActivity, Environment.TickCount64);
-        _heartbeatTimer = new Timer(_ => HeartbeatTick(), null, _options.HeartbeatInterval, _options.HeartbeatInterval);
+        var heartbeat = new Timer(_ => HeartbeatTick(), null, _options.HeartbeatInterval, _options.HeartbeatInterval);
+        lock (_sync)
+        {
+            if (_state == 3)
+            {
+                heartbeat.Dispose();
+                tuning?.Dispose();
+                return;
+            }
+            _tuning = tuning;
+            _heartbeatTimer = heartbeat;
+        }
 
         _log.LogInformation("P2P-Verbindung hergestellt ({Local} ⇄ {Remote})",
             path.LocalType, path.RemoteType);

@@ -16,15 +16,15 @@ public static class H264AccessUnitParser
 
         public readonly byte HeaderByte;
 
-        public bool IsKeyFrameSlice => Type == 5;
+        public bool IsKeyFrameSlice => Type == NalIdr;
 
         public bool IsParameterSet
         {
             get
             {
-                if (Type != 7)
+                if (Type != NalSps)
                 {
-                    return Type == 8;
+                    return Type == NalPps;
                 }
                 return true;
             }
@@ -123,15 +123,15 @@ public static class H264AccessUnitParser
                 NalUnit nal = new NalUnit(start, length, headerByte);
                 nals.Add(nal);
                 totalPayloadBytes += length;
-                if (nal.Type == 5)
+                if (nal.Type == NalIdr)
                 {
                     keyframe = 1;
                 }
-                if (nal.Type == 7)
+                if (nal.Type == NalSps)
                 {
                     sps = 1;
                 }
-                if (nal.Type == 8)
+                if (nal.Type == NalPps)
                 {
                     pps = 1;
                 }
@@ -163,15 +163,15 @@ public static class H264AccessUnitParser
             NalUnit nal = new NalUnit(position, (int)length, headerByte);
             nals.Add(nal);
             totalPayloadBytes += (int)length;
-            if (nal.Type == 5)
+            if (nal.Type == NalIdr)
             {
                 keyframe = 1;
             }
-            if (nal.Type == 7)
+            if (nal.Type == NalSps)
             {
                 sps = 1;
             }
-            if (nal.Type == 8)
+            if (nal.Type == NalPps)
             {
                 pps = 1;
             }
@@ -190,11 +190,25 @@ public static class H264AccessUnitParser
     }
 
     /// <summary>
-    /// Only the first 32 bytes are scanned, so AVCC data whose length prefix contains 00 00 01
-    /// there is taken as Annex B.
+    /// A buffer whose 4-byte length prefixes chain exactly to its end is taken as AVCC; otherwise
+    /// only the first 32 bytes are scanned for a start code.
     /// </summary>
     private static bool LooksLikeAnnexB(ReadOnlySpan<byte> accessUnit)
     {
+        int avccPosition = 0;
+        while (avccPosition + 4 <= accessUnit.Length)
+        {
+            uint avccLength = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(accessUnit.Slice(avccPosition, 4));
+            if (avccLength == 0 || avccPosition + 4 + (long)avccLength > accessUnit.Length)
+            {
+                break;
+            }
+            avccPosition += 4 + (int)avccLength;
+        }
+        if (avccPosition > 0 && avccPosition == accessUnit.Length)
+        {
+            return false;
+        }
         int limit = Math.Min(accessUnit.Length, 32);
         for (int i = 0; i + 3 <= limit; i++)
         {

@@ -114,7 +114,7 @@ public partial class UnifiedSignalRService : IAsyncDisposable
     /// Without this, HandleViewerResponse's single-viewer guard treated every later
     /// viewer connection as a duplicate ("viewer send blocked until peer ready") and
     /// dropped it, even after the earlier one ended or was declined — so a second
-    /// viewer could never connect and keyboard input stayed blocked. (C26/C27)
+    /// viewer could never connect and keyboard input stayed blocked.
     /// </summary>
     private void CleanupClientEncryption()
     {
@@ -203,6 +203,7 @@ public partial class UnifiedSignalRService : IAsyncDisposable
             {
                 Log($"[ENCRYPTION] Key exchange failed for {sessionId}: " +
                     $"state={state}, initiator={keysDerived}");
+                if (created) secure.Dispose();
                 return;
             }
 
@@ -268,6 +269,7 @@ public partial class UnifiedSignalRService : IAsyncDisposable
         {
             Log($"[ENCRYPTION] Error handling key exchange response: {ex.Message}");
             if (_agentSessionId == sessionId) CleanupAgentEncryption();
+            if (_clientSessionId == sessionId) CleanupClientEncryption();
         }
     }
 
@@ -616,15 +618,18 @@ public partial class UnifiedSignalRService : IAsyncDisposable
 
     private async Task EndClientSessionAsync(string sessionId)
     {
-        // When the hub is not connected this returns at once, and none of the local cleanup below
-        // runs.
-        if (_connection?.State != HubConnectionState.Connected)
-            return;
-
-        await _connection.InvokeAsync("EndSession", sessionId);
-        CleanupClientEncryption();
-        if (WebRTC != null)
-            await WebRTC.CleanupClientP2PAsync();
-        IsClientSessionActive = false;
+        // The hub call is made only when connected; the local cleanup below always runs.
+        try
+        {
+            if (_connection?.State == HubConnectionState.Connected)
+                await _connection.InvokeAsync("EndSession", sessionId);
+        }
+        finally
+        {
+            CleanupClientEncryption();
+            if (WebRTC != null)
+                await WebRTC.CleanupClientP2PAsync();
+            IsClientSessionActive = false;
+        }
     }
 }
