@@ -8,8 +8,8 @@ public static class ErrorMessages
     /// Code 0 gives an empty string with no lookup. Other codes look up "error." plus the enum
     /// name.
     /// </summary>
-    public static string Text(this ErrorCode code) => code == 0 ? "" : Loc.T($"error.{code.ToString()}");
-    public static string ToGerman(this ErrorCode code) => code == 0 ? "" : Loc.German($"error.{code.ToString()}");
+    public static string Text(this ErrorCode code) => code == ErrorCode.None ? "" : Loc.T($"error.{code.ToString()}");
+    public static string ToGerman(this ErrorCode code) => code == ErrorCode.None ? "" : Loc.German($"error.{code.ToString()}");
 
     /// <summary>
     /// Fixed German text that does not go through Loc.

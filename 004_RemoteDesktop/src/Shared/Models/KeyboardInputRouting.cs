@@ -29,7 +29,7 @@ public static class KeyboardInputRouting
         or >= 0xBA and <= 0xC0 // ; = , - . / `
         or >= 0xDB and <= 0xDE // [ \ ] '
         or 0xE2                // IntlBackslash (102-key extra key)
-        or 0xE5;               // IME-owned key (VK_PROCESSKEY)
+        or VkProcessKey;       // IME-owned key (VK_PROCESSKEY)
 
     /// <summary>
     /// Numpad digits, identified by virtual key (0x60..0x69) or by the numpad scan
