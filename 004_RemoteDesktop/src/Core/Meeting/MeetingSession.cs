@@ -1259,10 +1259,10 @@ public sealed class MeetingSession : IAsyncDisposable
         var plain = new byte[1 + data.Length];
         plain[0] = (byte)type;
         data.CopyTo(plain.AsSpan(1));
-        var sealed2 = _cipher.Encrypt(MySlot, plain);
+        var sealedFrame = _cipher.Encrypt(MySlot, plain);
         // When Encrypt returns null nothing is sent. Droppable and large are passed on to the
         // relay connection unchanged.
-        if (sealed2 is not null) _room.Send(to, sealed2, droppable, large);
+        if (sealedFrame is not null) _room.Send(to, sealedFrame, droppable, large);
     }
 
     public void SendAudio(byte codec, ReadOnlySpan<byte> data)

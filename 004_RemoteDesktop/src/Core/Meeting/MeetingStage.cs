@@ -79,14 +79,14 @@ public sealed class MeetingStage
         if (Pinned is null && (featured is null || !Talking(featured.Value, now) && now - _featuredSince >= HoldAtLeast))
         {
             int? next = null;
-            var angriest = System.TimeSpan.Zero;
+            var longest = System.TimeSpan.Zero;
             foreach (var (s, t) in _talk)
                 if (s != featured && Talking(s, now))
                 {
-                    var for_ = now - t.Since;
+                    var talkedFor = now - t.Since;
                     // A stretch counts only from TakeAfter on, and the longest wins; on a tie the
                     // first one found stays.
-                    if (for_ >= TakeAfter && for_ > angriest) { next = s; angriest = for_; }
+                    if (talkedFor >= TakeAfter && talkedFor > longest) { next = s; longest = talkedFor; }
                 }
             featured = next ?? featured;
         }

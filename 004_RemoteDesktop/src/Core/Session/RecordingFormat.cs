@@ -34,11 +34,11 @@ public sealed class RecordingReader : IDisposable
             if (r.ReadByte() != 1) throw new InvalidDataException();
             string controller = r.ReadString();
             string host = r.ReadString();
-            int pw = r.ReadInt32();
-            int ph = r.ReadInt32();
-            long ts = r.ReadInt64();
+            int width = r.ReadInt32();
+            int height = r.ReadInt32();
+            long startedMs = r.ReadInt64();
             return new RecordingReader(fs, new RecordingHeader(
-                controller, host, pw, ph, DateTimeOffset.FromUnixTimeMilliseconds(ts)));
+                controller, host, width, height, DateTimeOffset.FromUnixTimeMilliseconds(startedMs)));
         }
         catch
         {

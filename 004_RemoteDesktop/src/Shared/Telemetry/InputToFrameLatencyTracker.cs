@@ -364,12 +364,12 @@ public sealed class InputToFrameLatencyTracker
     {
         // A single sample would divide by N - 1 = 0, so fewer than two samples returns 0.
         if (samples.Length < 2) return 0;
-        double sumSort = 0;
+        double sumOfSquares = 0;
         foreach (var s in samples)
         {
             var diff = s - mean;
-            sumSort += diff * diff;
+            sumOfSquares += diff * diff;
         }
-        return Math.Sqrt(sumSort / (samples.Length - 1));
+        return Math.Sqrt(sumOfSquares / (samples.Length - 1));
     }
 }
