@@ -182,33 +182,25 @@ public static class H264AccessUnitParser
 
     public static ParseResult ParseAuto(ReadOnlySpan<byte> accessUnit)
     {
+        // A buffer whose 4-byte length prefixes chain exactly to its end is taken as AVCC, even
+        // when a length prefix contains 00 00 01.
+        var avcc = ParseAvcc(accessUnit);
+        if (avcc.Nals.Count > 0 && avcc.Nals.Count * 4 + avcc.TotalPayloadBytes == accessUnit.Length)
+        {
+            return avcc;
+        }
         if (LooksLikeAnnexB(accessUnit))
         {
             return ParseAnnexB(accessUnit);
         }
-        return ParseAvcc(accessUnit);
+        return avcc;
     }
 
     /// <summary>
-    /// A buffer whose 4-byte length prefixes chain exactly to its end is taken as AVCC; otherwise
-    /// only the first 32 bytes are scanned for a start code.
+    /// Only the first 32 bytes are scanned for a start code.
     /// </summary>
     private static bool LooksLikeAnnexB(ReadOnlySpan<byte> accessUnit)
     {
-        int avccPosition = 0;
-        while (avccPosition + 4 <= accessUnit.Length)
-        {
-            uint avccLength = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(accessUnit.Slice(avccPosition, 4));
-            if (avccLength == 0 || avccPosition + 4 + (long)avccLength > accessUnit.Length)
-            {
-                break;
-            }
-            avccPosition += 4 + (int)avccLength;
-        }
-        if (avccPosition > 0 && avccPosition == accessUnit.Length)
-        {
-            return false;
-        }
         int limit = Math.Min(accessUnit.Length, 32);
         for (int i = 0; i + 3 <= limit; i++)
         {
