@@ -545,7 +545,6 @@ public class TelemetryCollectorService
             }
 
             // Memory info
-            var process = Process.GetCurrentProcess();
             var gcMemoryInfo = GC.GetGCMemoryInfo();
             report.TotalMemoryMB = (int)(gcMemoryInfo.TotalAvailableMemoryBytes / 1024 / 1024);
             report.AvailableMemoryMB = (int)((gcMemoryInfo.TotalAvailableMemoryBytes - gcMemoryInfo.MemoryLoadBytes) / 1024 / 1024);
