@@ -1,9 +1,11 @@
 using System.Collections.Concurrent;
 using System.Reflection;
+using Microsoft.AspNetCore.Builder;
 using RemoteDesktop.Client.P2P;
 using RemoteDesktop.Client.SessionManagement;
 using RemoteDesktop.Client.InputControl;
 using RemoteDesktop.Client.ScreenSharing;
+using RemoteDesktop.Shared.Configuration;
 using RemoteDesktop.Shared.Models;
 using RemoteDesktop.Shared.Protocol;
 using static RemoteDesktop.Shared.Protocol.NativeInput;
@@ -89,6 +91,25 @@ public sealed class AdminClientTests
     }
 
     [Fact]
+    public async Task GoOnline_ALinkThatDropsBeforeTheHello_IsUnreachable()
+    {
+        // A server that takes the WebSocket and drops it at once, so the hello's send fails.
+        await using var dropper = WebApplication.Create(["--urls", "http://127.0.0.1:0"]);
+        dropper.UseWebSockets();
+        dropper.Map("/ws", async ctx => (await ctx.WebSockets.AcceptWebSocketAsync()).Abort());
+        await dropper.StartAsync();
+        var fixtureServer = BellezaServer.CommandLine;
+        BellezaServer.CommandLine = ["--testserver", dropper.Urls.First().Replace("http://", "ws://") + "/ws"];
+        try
+        {
+            await using var admin = new Supporter();
+            Assert.Equal((false, BellezaFixture.Expired ? "error.Expired" : "error.ServerUnreachable"),
+                await admin.A.GoOnlineAsync("Anna"));
+        }
+        finally { BellezaServer.CommandLine = fixtureServer; }
+    }
+
+    [Fact]
     public async Task PeerLinkLost_BothSidesResumeTheSession()
     {
         ScreenSender.Grab = _ => new ScreenShot(4, 3, [0xFF, 0xD8, 1]);
@@ -122,8 +143,14 @@ public sealed class AdminClientTests
         await using var admin = new Supporter();
         if (await customer.RegisterAsync() is not { } reg) return;
         Assert.True((await admin.A.GoOnlineAsync("Anna")).Ok);
+        // View only: frame acks still go out, here through SendInput; without them the customer
+        // holds back after two frames.
+        var frames = 0;
+        var fiveFrames = Customer.New<bool>();
+        admin.A.FrameReceived += f => { admin.A.SendInput(ControlMessage.Ack(f.FrameId)); if (Interlocked.Increment(ref frames) == 5) fiveFrames.TrySetResult(true); };
         await admin.A.ConnectAsync(reg.Id, reg.Password);
         await customer.Activated.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        await fiveFrames.Task.WaitAsync(TimeSpan.FromSeconds(20));
         var dropped = false;
         var activeAgain = Customer.New<bool>();
         customer.C.StatusChanged += (s, _) =>

@@ -115,7 +115,12 @@ namespace RemoteDesktop.Admin.SessionManagement {
             // running inline inside those callbacks.
             _loginReply = new TaskCompletionSource<SignalingEnvelope>(
                 TaskCreationOptions.RunContinuationsAsynchronously);
-            await sig.SendAsync(type, payload);
+            // The link can drop between connecting and this send, which then throws.
+            try { await sig.SendAsync(type, payload); }
+            catch (Exception) {
+                await DropSignalingAsync();
+                return (false, Key(ErrorCode.ServerUnreachable));
+            }
 
             SignalingEnvelope reply;
             try { reply = await _loginReply.Task.WaitAsync(TimeSpan.FromSeconds(20)); }
@@ -248,7 +253,7 @@ namespace RemoteDesktop.Admin.SessionManagement {
 
         public void SendInput(ControlMessage m) {
             // Input goes out only with assigned control; frame acks go out at any access level.
-            if (m.IsInput && Access == AccessLevel.FullControl)
+            if (!m.IsInput || Access == AccessLevel.FullControl)
                 _p2p?.Peer.SendControl(m);
         }
 
