@@ -20,6 +20,8 @@ public class AudioCaptureService : IDisposable
 
     private AudioStreamSettings _settings = new();
     private long _sequenceNumber;
+    /// <summary>Samples short of a whole Opus frame, held for the next capture buffer.</summary>
+    private short[] _leftover = [];
     private bool _isCapturing;
     private bool _disposed;
     private string? _selectedDeviceId;
@@ -134,6 +136,7 @@ public class AudioCaptureService : IDisposable
         _selectedDeviceId = deviceId;
         // Sequence numbers restart at 1 for each capture.
         _sequenceNumber = 0;
+        _leftover = [];
 
         try
         {
@@ -266,10 +269,8 @@ public class AudioCaptureService : IDisposable
             // Calculate audio levels
             CalculateAudioLevels(samples);
 
-            // Encode with Opus
-            var encodedData = EncodeOpus(samples);
-
-            if (encodedData != null && encodedData.Length > 0)
+            // Encode with Opus, one AudioFrame per Opus packet
+            foreach (var encodedData in EncodeOpus(samples))
             {
                 var frame = new AudioFrame
                 {
@@ -338,19 +339,19 @@ public class AudioCaptureService : IDisposable
 
     private short[] Resample(short[] samples, int sourceSampleRate, int sourceChannels)
     {
-        // Simple nearest-neighbor resampling
-        var targetLength = (int)(samples.Length * (_settings.SampleRate / (double)sourceSampleRate) *
-                                  (_settings.Channels / (double)sourceChannels));
+        // Simple nearest-neighbor resampling, over whole sample frames
+        var targetLength = (int)(samples.Length / sourceChannels * (_settings.SampleRate / (double)sourceSampleRate)) *
+                           _settings.Channels;
         var resampled = new short[targetLength];
 
         var ratio = _settings.SampleRate / (double)sourceSampleRate;
-        var channelRatio = _settings.Channels / (double)sourceChannels;
 
         for (int i = 0; i < targetLength; i++)
         {
-            // Nearest-neighbour over interleaved samples, so channels are not mixed and for a
-            // channel change the picked index ignores channel boundaries.
-            var sourceIndex = (int)(i / ratio / channelRatio);
+            // Nearest-neighbour per sample frame: each target channel takes the same source
+            // channel, or the last one when the source has fewer, so channels are not mixed.
+            var sourceIndex = (int)(i / _settings.Channels / ratio) * sourceChannels +
+                              Math.Min(i % _settings.Channels, sourceChannels - 1);
             sourceIndex = Math.Min(sourceIndex, samples.Length - 1);
             resampled[i] = samples[sourceIndex];
         }
@@ -358,25 +359,26 @@ public class AudioCaptureService : IDisposable
         return resampled;
     }
 
-    private byte[] EncodeOpus(short[] samples)
+    private List<byte[]> EncodeOpus(short[] samples)
     {
         if (_encoder == null || samples.Length == 0)
-            return Array.Empty<byte>();
+            return [];
 
         try
         {
             // Interleaved samples per Opus frame; for example 48000 Hz, 20 ms, 2 channels gives
             // 1920.
             var frameSize = _settings.SampleRate * _settings.FrameDurationMs / 1000 * _settings.Channels;
-            var encodedFrames = new List<byte>();
+            var encodedFrames = new List<byte[]>();
+            samples = [.. _leftover, .. samples];
 
             // Process in frames
             var buffer = _bufferPool.Rent(4000);
             try
             {
-                // Samples left over after the last whole frame are dropped, not carried into the
-                // next buffer.
-                for (int offset = 0; offset + frameSize <= samples.Length; offset += frameSize)
+                // Samples left over after the last whole frame are carried into the next buffer.
+                int offset = 0;
+                for (; offset + frameSize <= samples.Length; offset += frameSize)
                 {
                     var frame = new short[frameSize];
                     Array.Copy(samples, offset, frame, 0, frameSize);
@@ -389,24 +391,23 @@ public class AudioCaptureService : IDisposable
 
                     if (encodedLength > 0)
                     {
-                        // Encoded frames are joined with no length prefixes, so the receiver gets
-                        // several packets as one block.
-                        encodedFrames.AddRange(buffer.Take(encodedLength));
+                        // Each Opus packet stays its own, as the receiver decodes one per frame.
+                        encodedFrames.Add(buffer[..encodedLength]);
                     }
                 }
+                _leftover = samples[offset..];
             }
             finally
             {
                 _bufferPool.Return(buffer);
             }
 
-            // One AudioFrame may hold several Opus packets while DurationMs states a single frame
-            // duration.
-            return encodedFrames.ToArray();
+            // Each packet becomes one AudioFrame, whose DurationMs is one frame duration.
+            return encodedFrames;
         }
         catch (Exception)
         {
-            return Array.Empty<byte>();
+            return [];
         }
     }
 
