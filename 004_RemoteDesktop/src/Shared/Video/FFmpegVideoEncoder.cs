@@ -129,7 +129,7 @@ public unsafe partial class FFmpegVideoEncoder : IVideoEncoder
 
             AVCodec* codec = ffmpeg.avcodec_find_encoder_by_name(encoderName);
             // The software fallback is an H.264 encoder even when settings.Codec asks for HEVC,
-            // while Codec and emitted frames still report the requested codec.
+            // so it sets Codec to H.264 and emitted frames report what they hold.
             if (codec == null)
             {
                 // Try software fallback
@@ -142,6 +142,7 @@ public unsafe partial class FFmpegVideoEncoder : IVideoEncoder
                     // pix_fmt instead of sw_pix_fmt.
                     _hwType = HardwareEncoderType.None;
                     _encoderName = softwareCodec;
+                    settings.Codec = VideoCodec.H264;
                 }
             }
 
