@@ -65,7 +65,12 @@ public static class AccessPassword
         return (sb.ToString(), newCaret);
     }
 
-    /// Bound to the ID so the same password hashes differently for each device.
+    /// <summary>PBKDF2 rounds: each guess at the 10^9 passwords costs this many SHA-256 steps.</summary>
+    public const int HashIterations = 600_000;
+
+    /// Bound to the ID so the same password hashes differently for each device, and slow, so the
+    /// digit space can't be tried through in minutes.
     public static byte[] Hash(string id, string normalized) =>
-        SHA256.HashData(Encoding.UTF8.GetBytes($"Belleza-PW-v1|{id}|{normalized}"));
+        Rfc2898DeriveBytes.Pbkdf2(normalized, Encoding.UTF8.GetBytes($"Belleza-PW-v1|{id}"), HashIterations,
+            HashAlgorithmName.SHA256, SHA256.HashSizeInBytes);
 }
