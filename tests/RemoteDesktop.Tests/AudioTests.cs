@@ -1,6 +1,6 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using Concentus.Structs;
+using Concentus;
 using NAudio.Wave;
 using RemoteDesktop.Agent.Services;
 using RemoteDesktop.Shared.Models;
@@ -40,7 +40,7 @@ public class AudioTests
         Capture(50);
         Assert.Equal(3, frames.Count);
 
-        var decoder = new OpusDecoder(48000, 2);
+        var decoder = OpusCodecFactory.CreateDecoder(48000, 2);
         double left = 0, right = 0;
         foreach (var frame in frames)
         {
